@@ -23,7 +23,7 @@ namespace ZENVIVIK
             {
                 string NewSQLConnectionString = String.Empty;
 
-                string sqlCurrentConnectionString = "Data Source='{0}';User Id={1};Password={2};Integrated Security={3};Asynchronous Processing=True";
+                string sqlCurrentConnectionString = "Data Source='{0}';User Id={1};Password={2};Integrated Security={3}";
                 string CurrentConnectionString = string.Format(sqlCurrentConnectionString, SQLServerName, UserID, Password, IntegratedSecurity);
                 CurrentConnectionString += ";Application Name = SYSPRO Reporting Services";
 
@@ -62,7 +62,7 @@ namespace ZENVIVIK
                                 // connection string.
                                 if (SRSDBName == rdr[0].ToString())
                                 {
-                                    string NewSQLConnectionStringTemplate = "Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4};Asynchronous Processing=True";
+                                    string NewSQLConnectionStringTemplate = "Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}";
                                     NewSQLConnectionString = string.Format(NewSQLConnectionStringTemplate, SQLServerName, SRSDBName, UserID, Password, IntegratedSecurity);
                                     break;
                                 }
@@ -173,7 +173,7 @@ namespace ZENVIVIK
         {
             try
             {
-                string CurrentConnectionStringTemplate = "Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4};Asynchronous Processing=True";
+                string CurrentConnectionStringTemplate = "Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}";
                 string CurrentConnectionString = string.Format(CurrentConnectionStringTemplate, SQLServerName, DBName, UserID, Password, IntegratedSecurity);
                 CurrentConnectionString += ";Application Name = SYSPRO Reporting Services";
                 if (CheckIfTableexist("SRSReportLog", CurrentConnectionString))
@@ -205,13 +205,13 @@ namespace ZENVIVIK
         {
             try
             {
-                string CurrentConnectionStringTemplate = "Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4};Asynchronous Processing=True";
+                string CurrentConnectionStringTemplate = "Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}";
                 string CurrentConnectionString = string.Format(CurrentConnectionStringTemplate, SQLServerName, DBName, UserID, Password, IntegratedSecurity);
                 CurrentConnectionString += ";Application Name = SYSPRO Reporting Services";
                 using (SqlConnection cn = new SqlConnection(CurrentConnectionString))
                 {
                     cn.Open();
-                    using (SqlCommand cmd = new SqlCommand(Resources.CreateReportLogTable, cn))
+                    using (SqlCommand cmd = new SqlCommand(Properties.Resources.CreateReportLogTable, cn))
                     {
                         cmd.ExecuteNonQuery();
                     }
@@ -230,7 +230,7 @@ namespace ZENVIVIK
         {
             try
             {
-                string CurrentConnectionStringTemplate = "Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4};Asynchronous Processing=True";
+                string CurrentConnectionStringTemplate = "Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}";
                 string CurrentConnectionString = string.Format(CurrentConnectionStringTemplate, SQLServerName, SRSDBName, UserID, Password, IntegratedSecurity);
                 CurrentConnectionString += ";Application Name = SYSPRO Reporting Services";
                 DropReportTables(StrGUID, CurrentConnectionString);
@@ -277,7 +277,7 @@ namespace ZENVIVIK
 
                     // The log delete script takes the key as a string literal, so single quotes
                     // are doubled. For example, O'Neil becomes O''Neil.
-                    string sqlDeleteLogInfo = string.Format(Resources.DeleteReportLogItem, EscapeSqlLiteral(StrGUID));
+                    string sqlDeleteLogInfo = string.Format(Properties.Resources.DeleteReportLogItem, EscapeSqlLiteral(StrGUID));
                     using (SqlCommand cmdDeleteLogItem = new SqlCommand(sqlDeleteLogInfo, connection))
                     {
                         cmdDeleteLogItem.ExecuteNonQuery();
@@ -297,7 +297,7 @@ namespace ZENVIVIK
         {
             try
             {
-                string CurrentConnectionStringTemplate = "Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4};Asynchronous Processing=True";
+                string CurrentConnectionStringTemplate = "Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}";
                 CleanUpConnectionString = string.Format(CurrentConnectionStringTemplate, SQLServerName, SRSDBName, UserID, Password, IntegratedSecurity);
                 CleanUpConnectionString += ";Application Name = SYSPRO Reporting Services";
 
@@ -328,7 +328,7 @@ namespace ZENVIVIK
                 {
                     connection.Open();
 
-                    string sqlSearchForReportTable = string.Format(Resources.ListReportLogByExpired, EscapeSqlLiteral(CleanUpOpeatorCode));
+                    string sqlSearchForReportTable = string.Format(Properties.Resources.ListReportLogByExpired, EscapeSqlLiteral(CleanUpOpeatorCode));
 
                     using (SqlCommand cmdSearchReportTable = new SqlCommand(sqlSearchForReportTable, connection))
                     {

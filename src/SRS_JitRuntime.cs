@@ -53,17 +53,17 @@ namespace ZENVIVIK
                     // stale copy in the temp folder is never replaced.
                     if (!File.Exists(TemplateReportPath))
                     {
-                        File.WriteAllBytes(TemplateReportPath, Resources.tem_srs);
+                        File.WriteAllBytes(TemplateReportPath, Properties.Resources.tem_srs);
                     }
 
                     if (!File.Exists(ReportXML))
                     {
-                        File.WriteAllText(ReportXML, Resources.tem_srs_xml_out);
+                        File.WriteAllText(ReportXML, Properties.Resources.tem_srs_xml_out);
                     }
 
                     if (!File.Exists(ReportXSD))
                     {
-                        File.WriteAllText(ReportXSD, Resources.tem_srs_xsd_out);
+                        File.WriteAllText(ReportXSD, Properties.Resources.tem_srs_xsd_out);
                     }
 
                     RepDoc = new ReportDocument();
@@ -127,13 +127,13 @@ namespace ZENVIVIK
                 {
                     if (!File.Exists(TemplateReportPath))
                     {
-                        File.WriteAllBytes(TemplateReportPath, Resources.tem_srs);
+                        File.WriteAllBytes(TemplateReportPath, Properties.Resources.tem_srs);
                     }
 
                     // Replaces the shared document without disposing the previous one.
                     RepDoc = new ReportDocument();
 
-                    object docName = @"C:\Users\ReportUser\AppData\Local\Temp\8f93c67e-fbff-4a6c-b94f-f6b859d1f2e1\tem_abc_analysis_report.rpt";
+                    object docName = TemplateReportPath;
                     ISCDReportClientDocument RCD = RepDoc.ReportClientDocument;
                     RCD.ReportAppServer = RASServer;
                     RCD.Open(ref docName, ReportOpenOption);

@@ -6,7 +6,7 @@ using CrystalDecisions.ReportAppServer.Controllers;
 using CrystalDecisions.CrystalReports.Engine;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
-using BELMEVELReportingServices;
+using sysproreportingservices;
 using Microsoft.Win32;
 
 namespace ZENVIVIK
