@@ -174,7 +174,8 @@ namespace CrystalDecisions.ReportAppServer.ReportDefModel
 
         public CrReportObjectKindEnum Kind { get; }
         public string Name { get; set; }
-        public ObjectFormat Format { get; set; } = new ObjectFormat();
+        ObjectFormat format = new ObjectFormat();
+        public ObjectFormat Format { get => format; set => format = value.Copy(); }
         public int Left { get; set; }
         public int Top { get; set; }
         public int Width { get; set; }

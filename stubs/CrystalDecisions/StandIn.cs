@@ -21,8 +21,8 @@
 // - Every collection is enumerated over a snapshot, so the library may change it inside its loops.
 // - Clone copies deeply whatever its flag. GetSubreportLinks gives a copy; SetSubreportLinks stores one.
 // - ReportObjectController.Add inserts a copy at the index; Modify puts a copy in the old object's
-//   place. Objects are found by reference, else by name. Setting an object's Format stores that
-//   very format object (reference semantics).
+//   place. Objects are found by reference, else by name. Setting an object's Format stores a copy
+//   of that format (copy semantics), so the object it was read from keeps its own.
 // - Engine report objects are looked up by name on each use, so one fetched before a Modify addresses
 //   the replacement. An engine ObjectFormat stays on the format it was taken from; its Dispose does
 //   nothing. ReportObjects[name] throws for a missing name; FindTableByAlias gives null.
