@@ -215,9 +215,8 @@ namespace ZENVIVIK
                             if (((ISCRParagraphTextElement)paragraphTextElement2).Text != null)
                             {
                                 // endSpace and startSpace record edge spaces on the source text,
-                                // so they can be put back around the translated text. endSpace is
-                                // reset after each element, but startSpace stays set for the rest
-                                // of the text object once found.
+                                // so they can be put back around the translated text. Both are
+                                // reset after each element.
                                 if (((ISCRParagraphTextElement)paragraphTextElement2).Text.EndsWith(" "))
                                 {
                                     endSpace = true;
@@ -309,6 +308,7 @@ namespace ZENVIVIK
                         oTranslatedText = string.Empty;
                         oFldDataSource = string.Empty;
                         endSpace = false;
+                        startSpace = false;
                     }
                     ((ISCRTextObject)textObject2).TextObjectFormat = ((ISCRTextObject)textObject3).TextObjectFormat;
                     if (flag)
