@@ -475,6 +475,7 @@ namespace ZENVIVIK
                 }
 
                 clsDebug.WriteDebug("Switch all Database", " tables to point to sql server \n\r");
+                DataDefModel.TableLinks TblLinks = sycciDatabase.TableLinks.Clone(true);
                 // The old links refer to XML field names. They are cleared before VerifyDatabase
                 // so the check does not fail on links whose fields no longer exist in the SQL
                 // tables.
@@ -538,7 +539,7 @@ namespace ZENVIVIK
                 }
                 else
                 {
-                    SetupTableLinks(sycciDatabase.TableLinks.Clone(true));
+                    SetupTableLinks(TblLinks);
                 }
                 clsDebug.WriteDebug("Done adding table links", "\n\r");
                 // A final verify after the links are rebuilt. Any exception in this method is only

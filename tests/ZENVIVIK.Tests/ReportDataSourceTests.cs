@@ -123,6 +123,37 @@ namespace ZENVIVIK.Tests
         }
 
         [Fact]
+        public void OdbcJobRelocatesTablesOverOdbcAndRebuildsTheLinks()
+        {
+            Odbc().SetupReportODBCDataSource();
+
+            // The root table's existence check fails (no server), so it is relocated like the others.
+            Assert.Equal("abc_Documents|SRSDB.dbo.abc_Documents|Documents; abc_Header|SRSDB.dbo.abc_Header|Documents_Document_Header; "
+                + "abc_DetailLine|SRSDB.dbo.abc_DetailLine|Documents_Document_DetailLine", Tables());
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id OuterJoin; "
+                + "Documents_Document_Header.Internal_ID>Documents.Internal_ID OuterJoin", Links());
+            Assert.Equal("abc_Header|SRSDB.dbo.abc_Header|Documents_Document_Header; abc_DetailLine|SRSDB.dbo.abc_DetailLine|Documents_Document_DetailLine", Tables("Lines"));
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id EqualJoin", Links("Lines"));
+            Table line = Db("Lines").Tables[1];
+            Assert.Equal("crdb_odbc.dll", line.ConnectionInfo.Attributes.get_StringValue("Database DLL"));
+            Assert.Equal("Connection String=Driver={SQL Server};Server=SRV1;Database=SRSDB | Database=SRSDB | Server=SRV1 | Trusted_Connection=0 | UseDSNProperties=False", LogonProperties(line));
+            // Notes is on crdb_xml.dll: left alone.
+            Assert.Equal("Documents/Document/DetailData/DetailLine/BalanceBroughtForward", Db("Notes").Tables[0].QualifiedName);
+        }
+
+        [Fact]
+        public void OdbcJobRemovesTheListedLinksAfterTheDefaultRebuild()
+        {
+            SRS_Setup_ODBC_DataSource setup = Odbc();
+            setup.xnRemoveTableLinks = Node("<RemoveTableLinks><MainReport><TableName>Documents</TableName></MainReport>"
+                + "<SubReport><TableName>Documents_Document_Header</TableName></SubReport></RemoveTableLinks>");
+            setup.SetupReportODBCDataSource();
+
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id OuterJoin", Links());
+            Assert.Equal("", Links("Lines"));
+        }
+
+        [Fact]
         public void OdbcJobTakesCustomLinksFromXmlAndSkipsUnknownAliases()
         {
             SRS_Setup_ODBC_DataSource setup = Odbc();
