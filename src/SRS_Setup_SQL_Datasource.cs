@@ -447,8 +447,8 @@ namespace ZENVIVIK
             try
             {
                 string SrcTableName, TrgtTableName; SrcTableName = null; TrgtTableName = null;
-                SrcTableName = TblLink.SourceTableAlias.Substring(TblLink.SourceTableAlias.LastIndexOf("/") + 1);
-                TrgtTableName = TblLink.TargetTableAlias.Substring(TblLink.TargetTableAlias.LastIndexOf("/") + 1);
+                SrcTableName = TblLink.SourceTableAlias.Substring(TblLink.SourceTableAlias.LastIndexOf("_") + 1);
+                TrgtTableName = TblLink.TargetTableAlias.Substring(TblLink.TargetTableAlias.LastIndexOf("_") + 1);
 
                 string STName; string TTName; STName = null; TTName = null;
                 // Unlike the main-report version, the looked-up lists are swapped: STName belongs
