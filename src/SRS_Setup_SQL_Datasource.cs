@@ -689,7 +689,8 @@ namespace ZENVIVIK
                 }
 
                 // TblLinks is a clone taken before the tables were relocated, so its aliases still
-                // hold "/"; they are converted to "_" to point at the renamed tables.
+                // hold "/"; TblGUID plus "_" is put before the last segment and "/" turned into "_",
+                // as SRS_GetNewTable names the relocated tables.
                 foreach (CrystalDecisions.ReportAppServer.DataDefModel.TableLink CurrTableLink in TblLinks)
                 {
                     try
@@ -697,8 +698,8 @@ namespace ZENVIVIK
                         TableLink NewTableLink = new TableLinkClass();
                         GetSrcNTrgFieldsFromLookUpTabel(CurrTableLink, NewTableLink, TablesInReport);
 
-                        NewTableLink.TargetTableAlias = CurrTableLink.TargetTableAlias.Replace("/", "_");
-                        NewTableLink.SourceTableAlias = CurrTableLink.SourceTableAlias.Replace("/", "_");
+                        NewTableLink.TargetTableAlias = CurrTableLink.TargetTableAlias.Insert(CurrTableLink.TargetTableAlias.LastIndexOf("/") + 1, TblGUID + "_").Replace("/", "_");
+                        NewTableLink.SourceTableAlias = CurrTableLink.SourceTableAlias.Insert(CurrTableLink.SourceTableAlias.LastIndexOf("/") + 1, TblGUID + "_").Replace("/", "_");
                         RCD.DatabaseController.AddTableLink(NewTableLink);
                     }
                     catch (Exception ex)

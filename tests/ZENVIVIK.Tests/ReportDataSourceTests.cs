@@ -123,6 +123,31 @@ namespace ZENVIVIK.Tests
         }
 
         [Fact]
+        public void SqlJobRelocatesEveryTableOverOleDbAndRebuildsTheLinks()
+        {
+            SRS_Setup_SQL_Datasource setup = new SRS_Setup_SQL_Datasource(Conn, ref doc, xml, "abc");
+            setup.SetupReportSQLDataSource();
+            setup.LogonReport();
+
+            // The root table (named like the data XML's root) is removed with its link.
+            Assert.Equal("Documents_Document_abc_Header|SRSDB.dbo.abc_Header|Documents_Document_abc_Header; "
+                + "Documents_Document_abc_DetailLine|SRSDB.dbo.abc_DetailLine|Documents_Document_abc_DetailLine", Tables());
+            Assert.Equal("Documents_Document_abc_DetailLine.Header_Id>Documents_Document_abc_Header.Header_Id LeftOuterJoin", Links());
+            Assert.Equal(Tables(), Tables("Lines"));
+            Assert.Equal("Documents_Document_abc_DetailLine.Header_Id>Documents_Document_abc_Header.Header_Id EqualJoin", Links("Lines"));
+            Assert.Equal("Documents_Document_DetailData_DetailLine_abc_BalanceBroughtForward|SRSDB.dbo.abc_BalanceBroughtForward|Documents_Document_DetailData_DetailLine_abc_BalanceBroughtForward", Tables("Notes"));
+            Table header = Db().Tables[0];
+            Assert.Equal("crdb_ado.dll", header.ConnectionInfo.Attributes.get_StringValue("Database DLL"));
+            Assert.Equal("SRV1", header.ConnectionInfo.Attributes.get_StringValue("QE_ServerDescription"));
+            Assert.Contains("Connect Timeout=15 | Data Source=SRV1 | General Timeout=0 | Initial Catalog=SRSDB | Integrated Security=False | Locale Identifier=1033 | OLE DB Services=-5 | Provider=SQLNCLI11", LogonProperties(Db("Lines").Tables[1]));
+            Assert.Equal("srs", Db("Notes").Tables[0].ConnectionInfo.UserName);
+            Assert.Equal(new[] { "{Documents/Document/Header.DocNo}" }, doc.ReportClientDocument.SubreportController.GetSubreportLinks("Lines"));
+            // LogonReport logged the subreport on: the stand-in keeps the last LogonEx arguments.
+            object report = typeof(ReportDocument).GetField("report", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(doc.Subreports["Notes"]);
+            Assert.Equal(new[] { "SRV1", "SRSDB", "srs", "pw" }, (string[])report.GetType().GetField("Logon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(report));
+        }
+
+        [Fact]
         public void OdbcJobRelocatesTablesOverOdbcAndRebuildsTheLinks()
         {
             Odbc().SetupReportODBCDataSource();
