@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using CrystalDecisions.CrystalReports.Engine;
 using SqlServerStandIn;
 using Xunit;
 
@@ -37,6 +40,7 @@ namespace ZENVIVIK.Tests
     public class DatabaseTests : IClassFixture<SqlServerFixture>
     {
         private static readonly string Today = DateTime.Now.ToString("yyyyMMdd");
+        private static readonly string DataFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Database");
         private readonly SqlServerFixture sql;
 
         public DatabaseTests(SqlServerFixture fixture)
@@ -191,6 +195,101 @@ namespace ZENVIVIK.Tests
 
             Assert.Equal(new[] { "NEW1_Order", "OLD2_Order", "SRSReportLog" }, Tables("Rep5"));
             Assert.Equal(new[] { "ADMIN|NEW1|" + Today + "|N", "CLERK|OLD2|20200101|N" }, LogRows("Rep5"));
+        }
+
+        private SRS_SQL_Utilities NewUtilities(string db, string key)
+        {
+            ReportDocument doc = new ZENVIVIK.Resources.Cachedtem_srs().CreateReport();
+            return new SRS_SQL_Utilities(ref doc, sql.ConnectionString(db), Path.Combine(DataFolder, "orders.xml"), key, "ADMIN");
+        }
+
+        [Fact]
+        public void SqlUtilitiesLogsTheRun()
+        {
+            CreateReportDatabase("Biz6", "Rep6");
+
+            NewUtilities("Rep6", "R6");
+            clsDebug.PrintDebug = true;
+            try
+            {
+                NewUtilities("Rep6", "R7");
+            }
+            finally
+            {
+                clsDebug.PrintDebug = false;
+            }
+
+            Assert.Equal(new[] { "ADMIN|R6|" + Today + "|N", "ADMIN|R7|" + Today + "|Y" }, LogRows("Rep6"));
+        }
+
+        private string[] Columns(string db, string table)
+        {
+            List<string> columns = new List<string>();
+            using (SqlConnection cn = new SqlConnection(sql.ConnectionString(db)))
+            using (SqlCommand cmd = new SqlCommand("SELECT * FROM [" + table + "]", cn))
+            {
+                cn.Open();
+                using (SqlDataReader rdr = cmd.ExecuteReader())
+                {
+                    for (int i = 0; i < rdr.FieldCount; i++)
+                    {
+                        columns.Add(rdr.GetName(i) + " " + rdr.GetDataTypeName(i));
+                    }
+                }
+            }
+            return columns.ToArray();
+        }
+
+        [Fact]
+        public void CreateSQLTablesFromXSDCreatesATablePerXsdTable()
+        {
+            CreateReportDatabase("Biz7", "Rep7");
+            string xsd = Path.Combine(DataFolder, "orders.xsd");
+
+            NewUtilities("Rep7", "T7").CreateSQLTablesFromXSD(xsd, new List<string>());
+            NewUtilities("Rep7", "X7").CreateSQLTablesFromXSD(xsd, new List<string> { "Qty" });
+
+            Assert.Equal(new[] { "SRSReportLog", "T7_Line", "T7_Order", "T7_SystemInformation", "X7_Line", "X7_Order", "X7_SystemInformation" }, Tables("Rep7"));
+            Assert.Equal(new[] { "DecCharToUse nvarchar", "Internal_ID int" }, Columns("Rep7", "T7_SystemInformation"));
+            Assert.Equal(new[] { "OrderNo nvarchar", "Customer nvarchar", "Order_Id int", "Internal_ID int" }, Columns("Rep7", "T7_Order"));
+            Assert.Equal(new[] { "StockCode nvarchar", "Qty int", "Price float", "Order_Id int", "Internal_ID int" }, Columns("Rep7", "T7_Line"));
+            // A column in the exception list is kept as text.
+            Assert.Equal(new[] { "StockCode nvarchar", "Qty nvarchar", "Price float", "Order_Id int", "Internal_ID int" }, Columns("Rep7", "X7_Line"));
+        }
+
+        [Fact]
+        public void PeformSQLBulkCopyLoadsTheXmlRowsAndCountsThem()
+        {
+            CreateReportDatabase("Biz8", "Rep8");
+            string folder = Path.Combine(Path.GetTempPath(), "srs_db_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                string xml = Path.Combine(folder, "orders.xml"), xsd = Path.Combine(folder, "orders.xsd");
+                File.Copy(Path.Combine(DataFolder, "orders.xml"), xml);
+                File.Copy(Path.Combine(DataFolder, "orders.xsd"), xsd);
+                SRS_SQL_Utilities utilities = NewUtilities("Rep8", "B8");
+                utilities.CreateSQLTablesFromXSD(xsd, new List<string>());
+
+                // The service runs where the decimal character of the XML's SystemInformation is the culture's.
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                utilities.PeformSQLBulkCopy(xml, xsd);
+                Thread.CurrentThread.CurrentCulture = culture;
+
+                Assert.Equal(new[] { "SystemInformation records in table: 1", "Order records in table: 2", "Line records in table: 3" },
+                    File.ReadAllLines(Path.Combine(folder, "orders.txt")));
+                Assert.Equal(new[] { "000100|Bayside|0|1", "000101|Coast|1|2" },
+                    Query("Rep8", "SELECT OrderNo, Customer, Order_Id, Internal_ID FROM B8_Order").Select(r => string.Join("|", r)));
+                Assert.Equal(new[] { "A100|3|12.5|0|1", "B200|1|1234.5|0|2", "C300|2|0.75|1|3" },
+                    Query("Rep8", "SELECT StockCode, Qty, Price, Order_Id, Internal_ID FROM B8_Line")
+                        .Select(r => string.Join("|", r.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)))));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                Directory.Delete(folder, true);
+            }
         }
     }
 }
