@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -7,6 +8,7 @@ using System.Xml;
 using System.Xml.Linq;
 using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.ReportAppServer.DataDefModel;
+using SqlServerStandIn;
 using Xunit;
 
 namespace ZENVIVIK.Tests
@@ -164,6 +166,33 @@ namespace ZENVIVIK.Tests
             Assert.Equal("Connection String=Driver={SQL Server};Server=SRV1;Database=SRSDB | Database=SRSDB | Server=SRV1 | Trusted_Connection=0 | UseDSNProperties=False", LogonProperties(line));
             // Notes is on crdb_xml.dll: left alone.
             Assert.Equal("Documents/Document/DetailData/DetailLine/BalanceBroughtForward", Db("Notes").Tables[0].QualifiedName);
+        }
+
+        [Fact]
+        public void OdbcJobRemovesTheRootTableThatTheDatabaseLacks()
+        {
+            using (TdsServer server = new TdsServer(0))
+            {
+                server.Start();
+                string sql = "Data Source='127.0.0.1," + server.Port + "';User Id=sa;Password=x;Integrated Security=False";
+                using (SqlConnection conn = new SqlConnection(sql))
+                using (SqlCommand cmd = new SqlCommand("CREATE DATABASE SRSDB", conn))
+                {
+                    conn.Open();
+                    cmd.ExecuteNonQuery();
+                }
+                try
+                {
+                    new SRS_Setup_ODBC_DataSource(Conn, ref doc, xml, "abc", "", "", sql + ";Initial Catalog=SRSDB").SetupReportODBCDataSource();
+                }
+                finally
+                {
+                    SqlConnection.ClearAllPools();
+                }
+            }
+
+            Assert.Equal("abc_Header|SRSDB.dbo.abc_Header|Documents_Document_Header; abc_DetailLine|SRSDB.dbo.abc_DetailLine|Documents_Document_DetailLine", Tables());
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id OuterJoin", Links());
         }
 
         [Fact]
