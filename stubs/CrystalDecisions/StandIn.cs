@@ -1,4 +1,4 @@
-// STAND-IN for the SAP Crystal Reports engine (CrystalDecisions.*), which can't be had here.
+// STAND-IN for the Crystal Reports engine (CrystalDecisions.*), which can't be had here.
 // It is a plain in-memory object model of one report and its subreports, with only the types and
 // members the ZENVIVIK library uses. The real engine, its .rpt format, databases and printers are
 // not rebuilt: a report is read from the plain XML form below, and no data is ever read or shown.
