@@ -1765,8 +1765,10 @@ namespace ZENVIVIK
                     {
                         // Tables are keyed by the text after the last '_' of their alias.
                         // "Doc_Line" gives the key "Line", so two tables with the same tail share
-                        // one key.
-                        TmpAlias = table.Alias.Substring(table.Alias.LastIndexOf("_") + 1);
+                        // one key. A shortened alias is keyed by its long one, which the link
+                        // clone still names.
+                        TmpAlias = NewTableAliases.ContainsKey(table.Alias) ? NewTableAliases[table.Alias] : table.Alias;
+                        TmpAlias = TmpAlias.Substring(TmpAlias.LastIndexOf("_") + 1);
 
                         for (int j = 0; j < table.DataFields.Count; j++)
                         {
@@ -1811,9 +1813,10 @@ namespace ZENVIVIK
                     {
                         GetSrcNTrgFieldsFromLookUpTabel(TblLink, NewTableLink, TablesInReport);
 						// Link aliases keep their full form, with '/' turned into '_', even though
-						// the lookup above used only the tail.
-						NewTableLink.TargetTableAlias = TblLink.TargetTableAlias.Replace("/", "_");
-						NewTableLink.SourceTableAlias = TblLink.SourceTableAlias.Replace("/", "_");
+						// the lookup above used only the tail. A shortened alias is then replaced
+						// by its short one.
+						NewTableLink.TargetTableAlias = GetUpdatedTableAlias(TblLink.TargetTableAlias.Replace("/", "_"));
+						NewTableLink.SourceTableAlias = GetUpdatedTableAlias(TblLink.SourceTableAlias.Replace("/", "_"));
 
 						(RCD.DatabaseController).AddTableLink(NewTableLink);
 

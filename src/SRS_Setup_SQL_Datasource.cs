@@ -108,8 +108,8 @@ namespace ZENVIVIK
                 SubreportController rcd_sbc = RCD.SubreportController;
 
                 // Links are cloned before the tables are relocated, because relocation and removal
-                // change the live link list. After each removal the clone is taken again so links
-                // to the dropped table are not rebuilt.
+                // change the live link list. After each removal the dropped table's links are taken
+                // out of this clone, so they are not rebuilt and the others keep their "/" aliases.
                 TableLinks AllNewTableLinks = database.TableLinks.Clone(true);
                 foreach (CrystalDecisions.ReportAppServer.DataDefModel.Table table in database.Tables)
                 {
@@ -121,7 +121,7 @@ namespace ZENVIVIK
                         try
                         {
                             rcd_dbc.RemoveTable(table.Alias);
-                            AllNewTableLinks = database.TableLinks.Clone(true);
+                            RemoveLinksOfTable(AllNewTableLinks, table.Alias);
                             continue;
                         }
                         catch (Exception)
@@ -180,9 +180,9 @@ namespace ZENVIVIK
                     catch (Exception exerr)
                     {
                         // A table that cannot be relocated is removed instead of failing the whole
-                        // report, and the link clone is refreshed to exclude it.
+                        // report, and its links are taken out of the link clone.
                         rcd_dbc.RemoveTable(table.Alias);
-                        AllNewTableLinks = database.TableLinks.Clone(true);
+                        RemoveLinksOfTable(AllNewTableLinks, table.Alias);
                     }
                     crtable = null;
                 }
@@ -639,6 +639,20 @@ namespace ZENVIVIK
             catch (Exception ex)
             {
                 throw ex;
+            }
+        }
+
+        /// <summary>
+        /// Removes from a link clone every link that names the given table alias.
+        /// </summary>
+        private static void RemoveLinksOfTable(TableLinks TblLinks, string Alias)
+        {
+            for (int i = TblLinks.Count - 1; i >= 0; i--)
+            {
+                if (TblLinks[i].SourceTableAlias == Alias || TblLinks[i].TargetTableAlias == Alias)
+                {
+                    TblLinks.Remove(i);
+                }
             }
         }
 

@@ -150,6 +150,18 @@ namespace ZENVIVIK.Tests
         }
 
         [Fact]
+        public void SqlJobRebuildsTheLinksWhenTheRootTableIsNotFirst()
+        {
+            // Long.rpt's main report lists Header, then the root table Documents, then Serial.
+            doc = Load("Long.rpt");
+            new SRS_Setup_SQL_Datasource(Conn, ref doc, xml, "S4711").SetupReportSQLDataSource();
+
+            string serial = LongAlias.Insert(LongAlias.LastIndexOf('_') + 1, "S4711_");
+            Assert.Equal("Documents_Document_S4711_Header; " + serial, string.Join("; ", Db().Tables.Select(t => t.Alias)));
+            Assert.Equal(serial + ".Header_Id>Documents_Document_S4711_Header.Header_Id EqualJoin", Links());
+        }
+
+        [Fact]
         public void OdbcJobRelocatesTablesOverOdbcAndRebuildsTheLinks()
         {
             Odbc().SetupReportODBCDataSource();
@@ -267,6 +279,18 @@ namespace ZENVIVIK.Tests
             again.xnTableLinks = Node(links);
             again.SetupReportODBCDataSource();
             Assert.Equal(Db("Serials").Tables[1].Alias + ".Header_Id>Documents_Document_Header.Header_Id EqualJoin", Links("Serials"));
+        }
+
+        [Fact]
+        public void OdbcJobKeepsEveryMainReportLinkWhenAnAliasIsShortened()
+        {
+            doc = Load("Long.rpt");
+            Odbc().SetupReportODBCDataSource();
+
+            Table serial = Db().Tables[2];
+            Assert.Matches("^[0-9a-f]{26}$", serial.Alias);
+            Assert.Equal(serial.Alias + ".Header_Id>Documents_Document_Header.Header_Id OuterJoin; "
+                + "Documents_Document_Header.Internal_ID>Documents.Internal_ID OuterJoin", Links());
         }
 
         [Fact]
