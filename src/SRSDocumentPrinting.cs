@@ -71,11 +71,10 @@ namespace ZENVIVIK
 
                     if (ConnectedToService)
                     {
-                        // The whole request document goes into the query string without encoding,
-                        // so its size is bounded by URL length limits. Since RESTAddress is
-                        // extended here, each call must first reset it through
-                        // GetSRSServiceVersion.
-                        RESTAddress = RESTAddress + Function + "?XmlIn=" + oXml.OuterXml;
+                        // The whole request document goes URL-encoded into the query string, so its
+                        // size is bounded by URL length limits. Since RESTAddress is extended here,
+                        // each call must first reset it through GetSRSServiceVersion.
+                        RESTAddress = RESTAddress + Function + "?XmlIn=" + WebUtility.UrlEncode(oXml.OuterXml);
 
                         using (WebClient client = new WebClient())
                         {

@@ -8,11 +8,11 @@ namespace ZENVIVIK.Tests
 {
     public class DocumentPrintingTests
     {
-        private static string WriteRequest(string address)
+        private static string WriteRequest(string address, string document = "100231")
         {
             string path = Path.Combine(Path.GetTempPath(), "SRS_DocumentPrint_Request.xml");
             File.WriteAllText(path, "<DocumentPrint><SRSServiceAddress>" + address + "</SRSServiceAddress>"
-                + "<Document Type='Invoice'>100231</Document></DocumentPrint>");
+                + "<Document Type='Invoice'>" + document + "</Document></DocumentPrint>");
             return path;
         }
 
@@ -27,6 +27,19 @@ namespace ZENVIVIK.Tests
 
                 Assert.Equal("<DocumentPrintResult><Function>PrintDocument</Function><RequestRoot>DocumentPrint</RequestRoot>"
                     + "<Documents Count=\"1\"><Document Type=\"Invoice\">100231</Document></Documents></DocumentPrintResult>", answer);
+            }
+        }
+
+        [Fact]
+        public void ProcessReportSendsPlusSignsAndHashMarksIntact()
+        {
+            using (RestServer server = new RestServer(0))
+            using (SRSDocumentPrinting printing = new SRSDocumentPrinting())
+            {
+                server.Start();
+                string answer = printing.ProcessReport("PrintDocument", WriteRequest(server.BaseAddress, "Order #100231+2"));
+
+                Assert.Contains("<Document Type=\"Invoice\">Order #100231+2</Document>", answer);
             }
         }
 
