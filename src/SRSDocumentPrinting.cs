@@ -178,10 +178,11 @@ namespace ZENVIVIK
                 // Strip from end
                 OutputString = OutputString.Replace("</string>", "");
 
-                // Restore "<" and ">"
+                // Restore "<", ">" and "&"; "&" last, so that an entity of the output itself,
+                // wrapped as "&amp;lt;", comes back as "&lt;".
                 OutputString = OutputString.Replace("&lt;", "<");
-                // Only "<" and ">" are restored; other entities such as "&amp;" are left encoded.
                 OutputString = OutputString.Replace("&gt;", ">");
+                OutputString = OutputString.Replace("&amp;", "&");
 
                 return OutputString;
             }

@@ -44,6 +44,19 @@ namespace ZENVIVIK.Tests
         }
 
         [Fact]
+        public void ProcessReportReturnsAmpersandsAsTheServiceSentThem()
+        {
+            using (RestServer server = new RestServer(0))
+            using (SRSDocumentPrinting printing = new SRSDocumentPrinting())
+            {
+                server.Start();
+                string answer = printing.ProcessReport("PrintDocument", WriteRequest(server.BaseAddress, "Smith &amp; Sons"));
+
+                Assert.Contains("<Document Type=\"Invoice\">Smith &amp; Sons</Document>", answer);
+            }
+        }
+
+        [Fact]
         public void ProcessReportWritesTheErrorFileWhenTheServiceIsNotThere()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
