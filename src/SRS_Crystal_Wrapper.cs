@@ -43,10 +43,13 @@ namespace ZENVIVIK
            try
            {
                // Copies, page range, collation and printer name come from the dialog's printer
-               // settings. The page range is always added, even when the user picked all pages.
+               // settings. The page range is added only when the user did not pick all pages.
                PrintReportOptions PRO = new PrintReportOptionsClass();
                PRO.NumberOfCopies = (int)PD.PrinterSettings.Copies;
-               PRO.AddPrinterPageRange(PD.PrinterSettings.FromPage, PD.PrinterSettings.ToPage);
+               if (PD.PrinterSettings.PrintRange != System.Drawing.Printing.PrintRange.AllPages)
+               {
+                   PRO.AddPrinterPageRange(PD.PrinterSettings.FromPage, PD.PrinterSettings.ToPage);
+               }
                PRO.Collated = PD.PrinterSettings.Collate;
                
 
