@@ -82,9 +82,9 @@ namespace ZENVIVIK
 
                             using (Stream stream = client.OpenRead(RESTAddress))
                             {
-                                // Read timeouts are in milliseconds, so this allows 120 ms per
+                                // Read timeouts are in milliseconds, so this allows 120 s per
                                 // read.
-                                stream.ReadTimeout = 120;
+                                stream.ReadTimeout = 120000;
 
                                 using (var reader = new StreamReader(stream))
                                 {
@@ -142,7 +142,7 @@ namespace ZENVIVIK
 
                     using (Stream stream = client.OpenRead(BaseAddress))
                     {
-                        stream.ReadTimeout = 60;
+                        stream.ReadTimeout = 60000;
 
                         using (var reader = new StreamReader(stream))
                         {
