@@ -108,7 +108,7 @@ namespace ZENVIVIK
                 // Every failure is reported through the same temp file, which is overwritten each
                 // time; the caller gets the file path instead of the output.
                 Result = Path.GetTempPath() + "SRS_Document_Print_Exception.xml";
-                File.WriteAllText(Result, "<DocumentPrint><ERROR>" + exCom.Message + "</ERROR></DocumentPrint>");
+                File.WriteAllText(Result, "<DocumentPrint><ERROR>" + System.Security.SecurityElement.Escape(exCom.Message) + "</ERROR></DocumentPrint>");
             }
 
             return Result;
