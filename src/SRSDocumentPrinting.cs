@@ -146,8 +146,7 @@ namespace ZENVIVIK
 
                         using (var reader = new StreamReader(stream))
                         {
-                            // ConnectedToService is set only on success and never reset, so after
-                            // one success a later failed probe still counts as connected.
+                            // ConnectedToService is set on success and reset by a failed probe.
                             ConnectedToService = true;
                             return reader.ReadToEnd();
                         }
@@ -158,6 +157,7 @@ namespace ZENVIVIK
             {
                 // Callers must check ConnectedToService instead of this result to detect a
                 // failure.
+                ConnectedToService = false;
                 return null;
             }
 
