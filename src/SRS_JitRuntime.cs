@@ -66,6 +66,7 @@ namespace ZENVIVIK
                         File.WriteAllText(ReportXSD, Properties.Resources.tem_srs_xsd_out);
                     }
 
+                    Dispose();
                     RepDoc = new ReportDocument();
 
                     RepDoc.Load(TemplateReportPath);
@@ -130,7 +131,8 @@ namespace ZENVIVIK
                         File.WriteAllBytes(TemplateReportPath, Properties.Resources.tem_srs);
                     }
 
-                    // Replaces the shared document without disposing the previous one.
+                    // Releases the previous shared document before replacing it.
+                    Dispose();
                     RepDoc = new ReportDocument();
 
                     object docName = TemplateReportPath;

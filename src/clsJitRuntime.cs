@@ -89,6 +89,7 @@ namespace ZENVIVIK
 
                     // The report must be loaded before the data source setup, which receives
                     // RepDoc by reference and may replace it.
+                    DisposeRPT();
                     this.RepDoc = new CrystalDecisions.CrystalReports.Engine.ReportDocument();
                     this.RepDoc.Load(RptFile);
 
