@@ -80,6 +80,10 @@ namespace ZENVIVIK
                         // the empty catch below and leaves the previous result unchanged.
                         Result = "The Java Runtime for BELMEVEL Reporting Services has not been installed. Please ensure BELMEVEL Reporting Services has been installed.";
                     }
+                    else
+                    {
+                        RegKey.Close();
+                    }
                 }
                 catch (Exception)
                 {
