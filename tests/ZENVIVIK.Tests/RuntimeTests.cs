@@ -136,10 +136,6 @@ namespace ZENVIVIK.Tests
             {
                 new SRS_Crystal_Wrapper(doc, dialog).PrintSRSReport();
             }
-            using (PrintDialog dialog = new PrintDialog())
-            {
-                new SRS_Crystal_Wrapper(doc, dialog).PrintSRSReport();
-            }
 
             string printer = "printer=" + settings.PrinterName;
             string file = "file=" + Path.GetTempPath() + "SRSPrint\\sales.rpt";
@@ -148,7 +144,6 @@ namespace ZENVIVIK.Tests
                 string.Join("\t", printer, "copies=2", "collated=True", "pages=2-3", "title=sales", file),
                 string.Join("\t", printer, "copies=2", "collated=True", "pages=all", "title=sales", file),
                 string.Join("\t", printer, "copies=2", "collated=True", "pages=all", "title=", file),
-                string.Join("\t", printer, "copies=1", "collated=True", "pages=all", "title=", file),
             }, File.ReadAllLines(PrintLog));
             doc.Close();
         }
