@@ -31,10 +31,10 @@ namespace ZENVIVIK
 		public string DSNName { get; set; }
 		private bool UseConnectionString { get; set; }
 		/// <summary>
-		/// This is static, so every instance shares it. The last constructor to run decides which
-		/// connection string the table existence checks use, even for objects built earlier.
+		/// Each instance keeps its own, so the table existence checks use the connection string
+		/// given to this object's constructor.
 		/// </summary>
-		public static string ConnectionString { get; set; }
+		public string ConnectionString { get; set; }
 		public XmlNode xnTableLinks { get; set; }
 		public XmlNode xnRemoveTableLinks { get; set; }
 		private string Reportdirectory { get; set; }

@@ -208,6 +208,35 @@ namespace ZENVIVIK.Tests
         }
 
         [Fact]
+        public void OdbcJobChecksTheRootTableInItsOwnReportDatabase()
+        {
+            using (TdsServer server = new TdsServer(0))
+            {
+                server.Start();
+                string sql = "Data Source='127.0.0.1," + server.Port + "';User Id=sa;Password=x;Integrated Security=False";
+                using (SqlConnection conn = new SqlConnection(sql))
+                using (SqlCommand cmd = new SqlCommand("CREATE DATABASE SRSDB", conn))
+                {
+                    conn.Open();
+                    cmd.ExecuteNonQuery();
+                }
+                try
+                {
+                    SRS_Setup_ODBC_DataSource setup = new SRS_Setup_ODBC_DataSource(Conn, ref doc, xml, "abc", "", "", sql + ";Initial Catalog=SRSDB");
+                    ReportDocument other = Load("Invoice.rpt");
+                    new SRS_Setup_ODBC_DataSource(Conn, ref other, xml, "abc", "", "", Unreachable);
+                    setup.SetupReportODBCDataSource();
+                }
+                finally
+                {
+                    SqlConnection.ClearAllPools();
+                }
+            }
+
+            Assert.Equal("abc_Header|SRSDB.dbo.abc_Header|Documents_Document_Header; abc_DetailLine|SRSDB.dbo.abc_DetailLine|Documents_Document_DetailLine", Tables());
+        }
+
+        [Fact]
         public void OdbcJobRemovesTheListedLinksAfterTheDefaultRebuild()
         {
             SRS_Setup_ODBC_DataSource setup = Odbc();
