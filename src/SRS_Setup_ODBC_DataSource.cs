@@ -519,10 +519,9 @@ namespace ZENVIVIK
                 }
                 if (xnTableLinks != null)
                 {
-                    // SelectNodes returns an empty list rather than null, so this test always
-                    // passes once xnTableLinks is set. With no main report entries,
-                    // AddCustomTableLinks then runs with an empty list and only clears the links.
-                    if (xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink") != null)
+                    // SelectNodes returns an empty list rather than null, so the entries are
+                    // counted. With no main report entries, the default rebuild runs below.
+                    if (xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink").Count > 0)
                     {
                         XmlNodeList xnMainRPTTableLinks = xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink");
                         AddCustomTableLinks(xnMainRPTTableLinks);
@@ -530,10 +529,9 @@ namespace ZENVIVIK
                     }
                     else
                     {
-                        // The links are cloned from the verified database before SetupTableLinks
-                        // clears the live collection. The clone is the only source it rebuilds
-                        // from.
-                        SetupTableLinks(sycciDatabase.TableLinks.Clone(true));
+                        // The links cloned before they were cleared above are the only source
+                        // SetupTableLinks rebuilds from.
+                        SetupTableLinks(TblLinks);
                         clsDebug.WriteDebug("Done Setup Table Links", "\n\r");
                     }
                 }
@@ -743,7 +741,7 @@ namespace ZENVIVIK
 							XmlNode xnTblLink = null;
 							// SelectNodes never returns null, so the SubReports node is always
 							// looked up. When it is absent, xnSubReports stays null and this
-							// subreport gets no link rebuild at all.
+							// subreport gets the default rebuild.
 							if (xnTableLinks.SelectNodes("SubReports/SubReport") != null)
 							{
 								xnSubReports = xnTableLinks.SelectSingleNode("SubReports");
@@ -775,6 +773,10 @@ namespace ZENVIVIK
 								{
 									SetupSubreportTableLinks(SubRCD, crDatabase);
 								}
+							}
+							else
+							{
+								SetupSubreportTableLinks(SubRCD, crDatabase);
 							}
 						}
 						else
@@ -1044,9 +1046,9 @@ namespace ZENVIVIK
 
 						if (xnTableLinks != null)
 						{
-							// SelectNodes never returns null, so this branch is always taken. It
-							// then depends on SelectSingleNode finding MainReport/TableLinks.
-							if (xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink") != null)
+							// SelectNodes never returns null, so the entries are counted. Without
+							// any, MainReport/TableLinks may be absent and the default rebuild runs.
+							if (xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink").Count > 0)
 							{
 								XmlNode xnTblLink = xnTableLinks.SelectSingleNode("MainReport/TableLinks");
 

@@ -260,6 +260,28 @@ namespace ZENVIVIK.Tests
         }
 
         [Fact]
+        public void OdbcJobRebuildsTheLinksThatTheLinkXmlLeavesOut()
+        {
+            SRS_Setup_ODBC_DataSource setup = Odbc();
+            setup.xnTableLinks = Node("<TableJoins HasTableLinks='true'/>");
+            setup.SetupReportODBCDataSource();
+
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id OuterJoin; "
+                + "Documents_Document_Header.Internal_ID>Documents.Internal_ID OuterJoin", Links());
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id EqualJoin", Links("Lines"));
+        }
+
+        [Fact]
+        public void OdbcDocumentJobRebuildsTheLinksWhenTheLinkXmlHasNoMainReport()
+        {
+            SRS_Setup_ODBC_DataSource setup = Odbc();
+            setup.xnTableLinks = Node("<TableJoins HasTableLinks='true'><SubReports/></TableJoins>");
+            setup.SetupDocumentODBCDataSource();
+
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id EqualJoin", Links("Lines"));
+        }
+
+        [Fact]
         public void OdbcDocumentJobGivesSubreportsTheMainReportsCustomLinks()
         {
             SRS_Setup_ODBC_DataSource setup = Odbc();
