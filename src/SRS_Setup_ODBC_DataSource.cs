@@ -1800,6 +1800,7 @@ namespace ZENVIVIK
                     }
                     catch (Exception Ex)
                     {
+                        TmpFields = null;
                         continue;
                     }
 
@@ -1940,6 +1941,7 @@ namespace ZENVIVIK
                     }
                     catch (Exception Ex)
                     {
+                        TmpFields = null;
                         continue;
                     }
 

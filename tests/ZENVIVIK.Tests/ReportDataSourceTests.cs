@@ -237,6 +237,18 @@ namespace ZENVIVIK.Tests
         }
 
         [Fact]
+        public void OdbcJobJoinsOnTheIdFieldsAfterTwoTablesOfOneName()
+        {
+            // Archive.rpt has Header, Archive/Header (keyed "Header" too) and DetailLine, in the
+            // main report and in the subreport Lines.
+            doc = Load("Archive.rpt");
+            Odbc().SetupReportODBCDataSource();
+
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id OuterJoin", Links());
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id EqualJoin", Links("Lines"));
+        }
+
+        [Fact]
         public void OdbcJobRemovesTheListedLinksAfterTheDefaultRebuild()
         {
             SRS_Setup_ODBC_DataSource setup = Odbc();
