@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Security;
 using System.Collections.Generic;
 using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.ReportAppServer.DataDefModel;
@@ -77,27 +78,26 @@ namespace ZENVIVIK
                     {
                         sXML.Append("<TableLink>");
 
-                        sXML.Append("<TargetTableAlias>" + GetCorrectTableAlias(oTableLink.TargetTableAlias) + "</TargetTableAlias>");
+                        sXML.Append("<TargetTableAlias>" + SecurityElement.Escape(GetCorrectTableAlias(oTableLink.TargetTableAlias)) + "</TargetTableAlias>");
 
                         sXML.Append("<TargetFields>");
 
                         foreach (string sTarget in oTableLink.TargetFieldNames)
                         {
-                            // Field names and aliases are appended as they are, with no XML
-                            // escaping, so names containing characters such as "<" or "&" end up
-                            // in the output unchanged.
-                            sXML.Append("<TargetField>" + sTarget + "</TargetField>");
+                            // Field names and aliases are XML-escaped, so names containing
+                            // characters such as "<" or "&" are read back unchanged.
+                            sXML.Append("<TargetField>" + SecurityElement.Escape(sTarget) + "</TargetField>");
                         }
 
                         sXML.Append("</TargetFields>");
 
-                        sXML.Append("<SourceTableAlias>" + GetCorrectTableAlias(oTableLink.SourceTableAlias) + "</SourceTableAlias>");
+                        sXML.Append("<SourceTableAlias>" + SecurityElement.Escape(GetCorrectTableAlias(oTableLink.SourceTableAlias)) + "</SourceTableAlias>");
 
                         sXML.Append("<SourceFields>");
 
                         foreach (string sSource in oTableLink.SourceFieldNames)
                         {
-                            sXML.Append("<SourceField>" + sSource + "</SourceField>");
+                            sXML.Append("<SourceField>" + SecurityElement.Escape(sSource) + "</SourceField>");
                         }
 
                         sXML.Append("</SourceFields>");
@@ -145,30 +145,30 @@ namespace ZENVIVIK
                     // subreport uses its mappings.
                     LoadNewTableAliasList(ReportDirectory + _ReportDocument.Subreports[i].Name + ".txt");
 
-                    sXML.Append("<SubReport Name='" + _ReportDocument.Subreports[i].Name + "'>");
+                    sXML.Append("<SubReport Name='" + SecurityElement.Escape(_ReportDocument.Subreports[i].Name) + "'>");
                     sXML.Append("<TableLinks>");
                     foreach (CrystalDecisions.ReportAppServer.DataDefModel.TableLink oTableLink in oSubRpt.DataDefController.Database.TableLinks)
                     {
                         sXML.Append("<TableLink>");
 
-                        sXML.Append("<TargetTableAlias>" + GetCorrectTableAlias(oTableLink.TargetTableAlias) + "</TargetTableAlias>");
+                        sXML.Append("<TargetTableAlias>" + SecurityElement.Escape(GetCorrectTableAlias(oTableLink.TargetTableAlias)) + "</TargetTableAlias>");
 
                         sXML.Append("<TargetFields>");
 
                         foreach (string sTarget in oTableLink.TargetFieldNames)
                         {
-                            sXML.Append("<TargetField>" + sTarget + "</TargetField>");
+                            sXML.Append("<TargetField>" + SecurityElement.Escape(sTarget) + "</TargetField>");
                         }
 
                         sXML.Append("</TargetFields>");
 
-                        sXML.Append("<SourceTableAlias>" + GetCorrectTableAlias(oTableLink.SourceTableAlias) + "</SourceTableAlias>");
+                        sXML.Append("<SourceTableAlias>" + SecurityElement.Escape(GetCorrectTableAlias(oTableLink.SourceTableAlias)) + "</SourceTableAlias>");
 
                         sXML.Append("<SourceFields>");
 
                         foreach (string sSource in oTableLink.SourceFieldNames)
                         {
-                            sXML.Append("<SourceField>" + sSource + "</SourceField>");
+                            sXML.Append("<SourceField>" + SecurityElement.Escape(sSource) + "</SourceField>");
                         }
 
                         sXML.Append("</SourceFields>");
@@ -205,15 +205,14 @@ namespace ZENVIVIK
                 {
                     string Content = File.ReadAllText(FileName);
 
-                    // Colons and commas both split, so "A:B,C:D" gives A, B, C, D and entries pair
-                    // up by position. Line breaks are not separators, so in a multi-line file they
-                    // stay attached to the names around them.
-                    string[] Aliases = Content.Split(new char[] { ':', ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    // Colons, commas and line breaks all split, so "A:B,C:D" on one line or on
+                    // two gives A, B, C, D and entries pair up by position.
+                    string[] Aliases = Content.Split(new char[] { ':', ',', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
                     // Steps two at a time, taking each odd entry as the new name for the even
-                    // entry before it. An odd count makes the last step read past the end of the
-                    // array and throw. A repeated old alias makes Add throw.
-                    for (int i = 0; i < Aliases.Length; i = i + 2)
+                    // entry before it. A trailing old name without a new one is left out. A
+                    // repeated old alias makes Add throw.
+                    for (int i = 0; i + 1 < Aliases.Length; i = i + 2)
                     {
                         string sOldAlias = Aliases[i];
                         string sNewAlias = Aliases[i + 1];
@@ -235,7 +234,7 @@ namespace ZENVIVIK
             {
                 string sNewName = null;
                 // A lookup finds an alias only on an exact, case-sensitive match with the key as
-                // read from the file, including any spaces or line breaks left in it.
+                // read from the file, including any spaces left in it.
                 if (NewTableAliases.ContainsKey(Alias))
                 {
                     NewTableAliases.TryGetValue(Alias, out sNewName);

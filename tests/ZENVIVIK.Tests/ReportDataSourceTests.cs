@@ -345,6 +345,20 @@ namespace ZENVIVIK.Tests
         }
 
         [Fact]
+        public void SerializerReadsAnAliasFileOfSeveralRuns()
+        {
+            // Each run appends its line to Long.txt and Serials.txt.
+            for (int run = 0; run < 2; run++)
+            {
+                doc = Load("Long.rpt");
+                Odbc().SetupReportODBCDataSource();
+            }
+
+            string links = new SRS_Serialize_Table_Links_To_XML(doc) { ReportDirectory = dir + Path.DirectorySeparatorChar }.SerializeTableLinksToXML();
+            Assert.Equal(new[] { LongAlias, "Documents_Document_Header", LongAlias }, XElement.Parse(links).Descendants("SourceTableAlias").Select(e => e.Value));
+        }
+
+        [Fact]
         public void OdbcJobKeepsEveryMainReportLinkWhenAnAliasIsShortened()
         {
             doc = Load("Long.rpt");
