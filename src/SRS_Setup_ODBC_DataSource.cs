@@ -748,12 +748,12 @@ namespace ZENVIVIK
 							}
 							if (xnSubReports != null)
 							{
-								// The subreport name is placed inside quotes in the XPath. A name
-								// containing an apostrophe makes the expression invalid and
-								// throws.
-								if (xnSubReports.SelectSingleNode("SubReport [@Name = '" + _ReportDocument.Subreports[i].Name + "']") != null)
+								// The subreport name is placed inside apostrophes in the XPath, or
+								// inside double quotes when it contains an apostrophe.
+								string sQuote = _ReportDocument.Subreports[i].Name.Contains("'") ? "\"" : "'";
+								if (xnSubReports.SelectSingleNode("SubReport [@Name = " + sQuote + _ReportDocument.Subreports[i].Name + sQuote + "]") != null)
 								{
-									xnSubReport = xnSubReports.SelectSingleNode("SubReport [@Name = '" + _ReportDocument.Subreports[i].Name + "']");
+									xnSubReport = xnSubReports.SelectSingleNode("SubReport [@Name = " + sQuote + _ReportDocument.Subreports[i].Name + sQuote + "]");
 									xnTblLink = xnSubReport.SelectSingleNode("TableLinks");
 									// An empty TableLinks element means the default rebuild from
 									// the report's own links is used. Any child elements are taken
@@ -1831,7 +1831,7 @@ namespace ZENVIVIK
 
                             foreach (string s in NewTableLink.SourceFieldNames)
                             {
-                                tmp = s + " ";
+                                tmp += s + " ";
                             }
 
                             clsDebug.WriteDebug("SourceFieldNames: ", tmp);
@@ -1840,7 +1840,7 @@ namespace ZENVIVIK
 
                             foreach (string s in NewTableLink.TargetFieldNames)
                             {
-                                tmp = s + " ";
+                                tmp += s + " ";
                             }
 
                             clsDebug.WriteDebug("TargetFieldNames: ", tmp + "\n");
