@@ -125,14 +125,14 @@ namespace ZENVIVIK
 
                         if (isDocument == true)
                         {
-                            // The rename only reaches the report when the connection is CRQE,
-                            // because the clone is applied only inside that branch.
+                            // The rename only reaches the report when the connection is CRQE on
+                            // crdb_xml.dll, because the clone is applied only inside that branch.
                             CheckDocumentTableNames(ref l_table, currentTable);
                         }
 
-                        // Only CRQE connections are repointed; tables with any other connection
-                        // kind keep their current location.
-                        if (conn_Info.Kind == CrConnectionInfoKindEnum.crConnectionInfoKindCRQE)
+                        // Only CRQE connections through crdb_xml.dll are repointed; tables with
+                        // any other connection kind or driver keep their current location.
+                        if (conn_Info.Kind == CrConnectionInfoKindEnum.crConnectionInfoKindCRQE && l_newbag.get_StringValue("Database DLL").ToLower() == "crdb_xml.dll")
                         {
                             l_bag = new PropertyBagClass();
 
@@ -147,12 +147,13 @@ namespace ZENVIVIK
 
                             try
                             {
-                                // A table that cannot be moved is skipped, and the loop goes on to
-                                // the remaining tables.
+                                // A table that cannot be moved fails the setup, so the report is
+                                // not left on its old data source unnoticed.
                                 dbc.SetTableLocation(currentTable, l_table);
                             }
                             catch (Exception)
                             {
+                                throw;
                             }
 
                         }
@@ -184,8 +185,8 @@ namespace ZENVIVIK
                                     l_newbag = conn_Info.Attributes;
 
                                     // Subreport tables are repointed only when their connection
-                                    // uses crdb_xml.dll, compared case-insensitively, while main
-                                    // report tables have no such check.
+                                    // uses crdb_xml.dll, compared case-insensitively, as main
+                                    // report tables are.
                                     if (l_newbag.get_StringValue("Database DLL").ToLower() == "crdb_xml.dll")
                                     {
                                         if (isDocument == true)
@@ -213,6 +214,7 @@ namespace ZENVIVIK
                                             }
                                             catch (Exception)
                                             {
+                                                throw;
                                             }
 
                                         }
