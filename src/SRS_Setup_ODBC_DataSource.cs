@@ -31,10 +31,10 @@ namespace ZENVIVIK
 		public string DSNName { get; set; }
 		private bool UseConnectionString { get; set; }
 		/// <summary>
-		/// This is static, so every instance shares it. The last constructor to run decides which
-		/// connection string the table existence checks use, even for objects built earlier.
+		/// Each instance keeps its own, so the table existence checks use the connection string
+		/// given to this object's constructor.
 		/// </summary>
-		public static string ConnectionString { get; set; }
+		public string ConnectionString { get; set; }
 		public XmlNode xnTableLinks { get; set; }
 		public XmlNode xnRemoveTableLinks { get; set; }
 		private string Reportdirectory { get; set; }
@@ -519,10 +519,9 @@ namespace ZENVIVIK
                 }
                 if (xnTableLinks != null)
                 {
-                    // SelectNodes returns an empty list rather than null, so this test always
-                    // passes once xnTableLinks is set. With no main report entries,
-                    // AddCustomTableLinks then runs with an empty list and only clears the links.
-                    if (xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink") != null)
+                    // SelectNodes returns an empty list rather than null, so the entries are
+                    // counted. With no main report entries, the default rebuild runs below.
+                    if (xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink").Count > 0)
                     {
                         XmlNodeList xnMainRPTTableLinks = xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink");
                         AddCustomTableLinks(xnMainRPTTableLinks);
@@ -530,10 +529,9 @@ namespace ZENVIVIK
                     }
                     else
                     {
-                        // The links are cloned from the verified database before SetupTableLinks
-                        // clears the live collection. The clone is the only source it rebuilds
-                        // from.
-                        SetupTableLinks(sycciDatabase.TableLinks.Clone(true));
+                        // The links cloned before they were cleared above are the only source
+                        // SetupTableLinks rebuilds from.
+                        SetupTableLinks(TblLinks);
                         clsDebug.WriteDebug("Done Setup Table Links", "\n\r");
                     }
                 }
@@ -743,19 +741,19 @@ namespace ZENVIVIK
 							XmlNode xnTblLink = null;
 							// SelectNodes never returns null, so the SubReports node is always
 							// looked up. When it is absent, xnSubReports stays null and this
-							// subreport gets no link rebuild at all.
+							// subreport gets the default rebuild.
 							if (xnTableLinks.SelectNodes("SubReports/SubReport") != null)
 							{
 								xnSubReports = xnTableLinks.SelectSingleNode("SubReports");
 							}
 							if (xnSubReports != null)
 							{
-								// The subreport name is placed inside quotes in the XPath. A name
-								// containing an apostrophe makes the expression invalid and
-								// throws.
-								if (xnSubReports.SelectSingleNode("SubReport [@Name = '" + _ReportDocument.Subreports[i].Name + "']") != null)
+								// The subreport name is placed inside apostrophes in the XPath, or
+								// inside double quotes when it contains an apostrophe.
+								string sQuote = _ReportDocument.Subreports[i].Name.Contains("'") ? "\"" : "'";
+								if (xnSubReports.SelectSingleNode("SubReport [@Name = " + sQuote + _ReportDocument.Subreports[i].Name + sQuote + "]") != null)
 								{
-									xnSubReport = xnSubReports.SelectSingleNode("SubReport [@Name = '" + _ReportDocument.Subreports[i].Name + "']");
+									xnSubReport = xnSubReports.SelectSingleNode("SubReport [@Name = " + sQuote + _ReportDocument.Subreports[i].Name + sQuote + "]");
 									xnTblLink = xnSubReport.SelectSingleNode("TableLinks");
 									// An empty TableLinks element means the default rebuild from
 									// the report's own links is used. Any child elements are taken
@@ -775,6 +773,10 @@ namespace ZENVIVIK
 								{
 									SetupSubreportTableLinks(SubRCD, crDatabase);
 								}
+							}
+							else
+							{
+								SetupSubreportTableLinks(SubRCD, crDatabase);
 							}
 						}
 						else
@@ -1044,9 +1046,9 @@ namespace ZENVIVIK
 
 						if (xnTableLinks != null)
 						{
-							// SelectNodes never returns null, so this branch is always taken. It
-							// then depends on SelectSingleNode finding MainReport/TableLinks.
-							if (xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink") != null)
+							// SelectNodes never returns null, so the entries are counted. Without
+							// any, MainReport/TableLinks may be absent and the default rebuild runs.
+							if (xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink").Count > 0)
 							{
 								XmlNode xnTblLink = xnTableLinks.SelectSingleNode("MainReport/TableLinks");
 
@@ -1798,6 +1800,7 @@ namespace ZENVIVIK
                     }
                     catch (Exception Ex)
                     {
+                        TmpFields = null;
                         continue;
                     }
 
@@ -1828,7 +1831,7 @@ namespace ZENVIVIK
 
                             foreach (string s in NewTableLink.SourceFieldNames)
                             {
-                                tmp = s + " ";
+                                tmp += s + " ";
                             }
 
                             clsDebug.WriteDebug("SourceFieldNames: ", tmp);
@@ -1837,7 +1840,7 @@ namespace ZENVIVIK
 
                             foreach (string s in NewTableLink.TargetFieldNames)
                             {
-                                tmp = s + " ";
+                                tmp += s + " ";
                             }
 
                             clsDebug.WriteDebug("TargetFieldNames: ", tmp + "\n");
@@ -1938,6 +1941,7 @@ namespace ZENVIVIK
                     }
                     catch (Exception Ex)
                     {
+                        TmpFields = null;
                         continue;
                     }
 

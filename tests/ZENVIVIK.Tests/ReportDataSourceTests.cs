@@ -208,6 +208,47 @@ namespace ZENVIVIK.Tests
         }
 
         [Fact]
+        public void OdbcJobChecksTheRootTableInItsOwnReportDatabase()
+        {
+            using (TdsServer server = new TdsServer(0))
+            {
+                server.Start();
+                string sql = "Data Source='127.0.0.1," + server.Port + "';User Id=sa;Password=x;Integrated Security=False";
+                using (SqlConnection conn = new SqlConnection(sql))
+                using (SqlCommand cmd = new SqlCommand("CREATE DATABASE SRSDB", conn))
+                {
+                    conn.Open();
+                    cmd.ExecuteNonQuery();
+                }
+                try
+                {
+                    SRS_Setup_ODBC_DataSource setup = new SRS_Setup_ODBC_DataSource(Conn, ref doc, xml, "abc", "", "", sql + ";Initial Catalog=SRSDB");
+                    ReportDocument other = Load("Invoice.rpt");
+                    new SRS_Setup_ODBC_DataSource(Conn, ref other, xml, "abc", "", "", Unreachable);
+                    setup.SetupReportODBCDataSource();
+                }
+                finally
+                {
+                    SqlConnection.ClearAllPools();
+                }
+            }
+
+            Assert.Equal("abc_Header|SRSDB.dbo.abc_Header|Documents_Document_Header; abc_DetailLine|SRSDB.dbo.abc_DetailLine|Documents_Document_DetailLine", Tables());
+        }
+
+        [Fact]
+        public void OdbcJobJoinsOnTheIdFieldsAfterTwoTablesOfOneName()
+        {
+            // Archive.rpt has Header, Archive/Header (keyed "Header" too) and DetailLine, in the
+            // main report and in the subreport Lines.
+            doc = Load("Archive.rpt");
+            Odbc().SetupReportODBCDataSource();
+
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id OuterJoin", Links());
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id EqualJoin", Links("Lines"));
+        }
+
+        [Fact]
         public void OdbcJobRemovesTheListedLinksAfterTheDefaultRebuild()
         {
             SRS_Setup_ODBC_DataSource setup = Odbc();
@@ -228,6 +269,28 @@ namespace ZENVIVIK.Tests
 
             Assert.Equal("Documents_Document_DetailLine.X>Documents_Document_Header.DocNo LeftOuterJoin", Links());
             Assert.Equal("Documents_Document_Header.X>Documents_Document_DetailLine.X RightOuterJoin", Links("Lines"));
+        }
+
+        [Fact]
+        public void OdbcJobRebuildsTheLinksThatTheLinkXmlLeavesOut()
+        {
+            SRS_Setup_ODBC_DataSource setup = Odbc();
+            setup.xnTableLinks = Node("<TableJoins HasTableLinks='true'/>");
+            setup.SetupReportODBCDataSource();
+
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id OuterJoin; "
+                + "Documents_Document_Header.Internal_ID>Documents.Internal_ID OuterJoin", Links());
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id EqualJoin", Links("Lines"));
+        }
+
+        [Fact]
+        public void OdbcDocumentJobRebuildsTheLinksWhenTheLinkXmlHasNoMainReport()
+        {
+            SRS_Setup_ODBC_DataSource setup = Odbc();
+            setup.xnTableLinks = Node("<TableJoins HasTableLinks='true'><SubReports/></TableJoins>");
+            setup.SetupDocumentODBCDataSource();
+
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id EqualJoin", Links("Lines"));
         }
 
         [Fact]
@@ -279,6 +342,20 @@ namespace ZENVIVIK.Tests
             again.xnTableLinks = Node(links);
             again.SetupReportODBCDataSource();
             Assert.Equal(Db("Serials").Tables[1].Alias + ".Header_Id>Documents_Document_Header.Header_Id EqualJoin", Links("Serials"));
+        }
+
+        [Fact]
+        public void SerializerReadsAnAliasFileOfSeveralRuns()
+        {
+            // Each run appends its line to Long.txt and Serials.txt.
+            for (int run = 0; run < 2; run++)
+            {
+                doc = Load("Long.rpt");
+                Odbc().SetupReportODBCDataSource();
+            }
+
+            string links = new SRS_Serialize_Table_Links_To_XML(doc) { ReportDirectory = dir + Path.DirectorySeparatorChar }.SerializeTableLinksToXML();
+            Assert.Equal(new[] { LongAlias, "Documents_Document_Header", LongAlias }, XElement.Parse(links).Descendants("SourceTableAlias").Select(e => e.Value));
         }
 
         [Fact]
