@@ -127,7 +127,8 @@ namespace ZENVIVIK
                                     // reach its text.
                                     if (reader.IsEmptyElement)
                                     {
-                                        SystemInformation.Add(strNodeName, "");
+                                        try { SystemInformation.Add(strNodeName, ""); }
+                                        catch (System.Exception) { }
                                     }
                                     else
                                     {
@@ -176,7 +177,8 @@ namespace ZENVIVIK
                                     {
                                         // An empty option is stored with an empty string value,
                                         // not left out.
-                                        QueryOptions.Add(strNodeName, "");
+                                        try { QueryOptions.Add(strNodeName, ""); }
+                                        catch (System.Exception) { }
                                     }
                                     else
                                     {
@@ -230,7 +232,8 @@ namespace ZENVIVIK
                                     strNodeName = reader.Name;
                                     if (reader.IsEmptyElement)
                                     {
-                                        TranslatedText.Add(strNodeName, "");
+                                        try { TranslatedText.Add(strNodeName, ""); }
+                                        catch (System.Exception) { }
                                     }
                                     else
                                     {

@@ -43,12 +43,21 @@ namespace ZENVIVIK.Tests
             }
         }
 
-        static ReportDocument LegacyJob(sysproreportingservices.sysproreportingservices cci, bool showCoverSheet, XmlDocument theme, int paperSize)
+        static ReportDocument LegacyJob(sysproreportingservices.sysproreportingservices cci, bool showCoverSheet, XmlDocument theme, int paperSize,
+            string report = "Report.xml", string data = "Data.xml")
         {
             var doc = new ReportDocument();
-            doc.Load(DataFile("Report.xml"));
-            new SRS_XML_DSSetup(DataFile("Data.xml"), DataFile("Data.xsd"), ref doc).UseLegacyReporting(cci, showCoverSheet, theme, paperSize);
+            doc.Load(DataFile(report));
+            new SRS_XML_DSSetup(DataFile(data), DataFile("Data.xsd"), ref doc).UseLegacyReporting(cci, showCoverSheet, theme, paperSize);
             return doc;
+        }
+
+        /// <summary>A copy of a file of the test data with one piece of text replaced, in the temp folder.</summary>
+        static string Changed(string name, string from, string to)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "SystemInformation" + name);
+            File.WriteAllText(path, File.ReadAllText(DataFile(name)).Replace(from, to));
+            return path;
         }
 
         static ReportDocument LegacyJob(sysproreportingservices.sysproreportingservices cci) => LegacyJob(cci, false, null, 0);
@@ -145,6 +154,18 @@ namespace ZENVIVIK.Tests
             // TranslatedText goes in untranslated, also in condition formulas; other formulas are untouched.
             Assert.Equal("\"Stock Valuation\"", RasObject(doc, "SortNote").Format.ConditionFormulas[Ras.CrObjectFormatConditionFormulaTypeEnum.crObjectFormatConditionFormulaTypeToolTipText].Text);
             Assert.Equal("{Report/StockLine.Qty} * 2", Formula(doc, "Qty"));
+        }
+
+        [Theory]
+        [InlineData("<Fax/>", "<Fax/><CompanyName/>")]
+        [InlineData("<SortBy/>", "<SortBy/><Warehouse/>")]
+        [InlineData("</TranslatedText>", "<ReportTitle/></TranslatedText>")]
+        public void RepeatedEmptyElement_KeepsTheFirstValue(string from, string to)
+        {
+            ReportDocument doc = LegacyJob(null, false, null, 0, data: Changed("Data.xml", from, to));
+
+            Assert.Equal("\"Stock Valuation\" + \" - \" + \"FG \"", Formula(doc, "Title"));
+            Assert.Equal("\"Company: \" + \"Acme Ltd\" + \", \" + \"1 High StSpringfield\" + \"\" + \"\"", Formula(doc, "Company"));
         }
 
         [Fact]
