@@ -451,7 +451,7 @@ namespace ZENVIVIK
 
 
                 // Replace all the system queries
-                while (CurrentFormulaText.Contains("SystemInformation"))
+                while (CurrentFormulaText.Contains("{" + XmlRootNode + "/SystemInformation."))
                 {
                     strQueryFinder = "{" + XmlRootNode + "/SystemInformation.";
                     iStartCount = CurrentFormulaText.IndexOf(strQueryFinder) + strQueryFinder.Length;
@@ -467,7 +467,7 @@ namespace ZENVIVIK
 
 
                 // Replace all the Query Option
-                while (CurrentFormulaText.Contains("QueryOptions"))
+                while (CurrentFormulaText.Contains("{" + XmlRootNode + "/QueryOptions."))
                 {
                     strQueryFinder = "{" + XmlRootNode + "/QueryOptions.";
                     iStartCount = CurrentFormulaText.IndexOf(strQueryFinder) + strQueryFinder.Length;
@@ -479,7 +479,7 @@ namespace ZENVIVIK
                 // Replace all the Translated Texts
                 if (TranslatedText.Count > 0)
                 {
-                    while (CurrentFormulaText.Contains("TranslatedText"))
+                    while (CurrentFormulaText.Contains("{" + XmlRootNode + "/TranslatedText."))
                     {
                         strQueryFinder = "{" + XmlRootNode + "/TranslatedText.";
                         iStartCount = CurrentFormulaText.IndexOf(strQueryFinder) + strQueryFinder.Length;

@@ -168,6 +168,17 @@ namespace ZENVIVIK.Tests
             Assert.Equal("\"Company: \" + \"Acme Ltd\" + \", \" + \"1 High StSpringfield\" + \"\" + \"\"", Formula(doc, "Company"));
         }
 
+        [Theory]
+        [InlineData("SystemInformation")]
+        [InlineData("QueryOptions")]
+        [InlineData("TranslatedText")]
+        public void FormulaNamingABlockOutsideATag_GetsItsTagsReplaced(string word)
+        {
+            ReportDocument doc = LegacyJob(null, false, null, 0, report: Changed("Report.xml", "\"Company: \"", "\"" + word + ": \""));
+
+            Assert.Equal("\"" + word + ": \" + \"Acme Ltd\" + \", \" + \"1 High StSpringfield\" + \"\" + \"\"", Formula(doc, "Company"));
+        }
+
         [Fact]
         public void DelimQueryOption_DropsMarkerAndDelimiterOnly()
         {
