@@ -22,8 +22,8 @@ namespace ZENVIVIK
 		/// </summary>
 		private void SetupSectionFormulasSystemInfo()
 		{
-		// Any exception ends the whole walk over areas and sections. Swaps already made stay in
-		// place, and the caller gets no sign that processing stopped early.
+		// Any exception ends the whole walk over areas and sections and goes to the caller. Swaps
+		// already made stay in place.
 		try
 		{
 		// Counter for placeholder section names. It is local to this call and is bumped each time
@@ -680,7 +680,7 @@ namespace ZENVIVIK
 		}
 		} catch (Exception ex)
 		{
-		
+		throw;
 		}
 		}
 	}
