@@ -283,7 +283,7 @@ namespace ZENVIVIK
                     return StringToTranslate;
                 }
 
-                if (StripAmpersend)
+                if (StripAmpersend && !StringToTranslate.Contains("~"))
                 {
                     // Replace any existing ampersands.
                     string translatedRaw = CCIObject.Translate(StringToTranslate.Replace("&", "~"));
