@@ -319,8 +319,7 @@ namespace ZENVIVIK
                     try
                     {
                         // The indexer throws when the object is missing rather than returning
-                        // null. The catch below then ends the whole scan, so sections after the
-                        // first one without the object are never checked.
+                        // null. The catch below then moves on to the next section.
                         if (_ReportDocument.ReportDefinition.Sections[x].ReportObjects["zzzreportoptions"] != null)
                         {
                             _Section = RCD.ReportDefController.ReportDefinition.ReportHeaderArea.Sections[x];
@@ -336,7 +335,7 @@ namespace ZENVIVIK
                     }
                     catch (Exception)
                     {
-                        break;
+                        continue;
 
                     }
 
