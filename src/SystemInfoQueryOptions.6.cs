@@ -594,6 +594,8 @@ namespace ZENVIVIK
                     if (_Font != null)
                     {
                         _TextObject.ApplyFont(_Font);
+                        _Font.Dispose();
+                        font.Dispose();
                     }
 
                     ((ReportObject)(_TextObject)).Border.BackgroundColor = System.Drawing.ColorTranslator.FromOle((Int32)UInt32.Parse(SectionNode.SelectSingleNode("TextObject").Attributes.GetNamedItem("BackColor").Value));
@@ -671,6 +673,8 @@ namespace ZENVIVIK
                     if (_Font != null)
                     {
                         _FieldObject.ApplyFont(_Font);
+                        _Font.Dispose();
+                        font.Dispose();
                     }
                     ((ReportObject)(_FieldObject)).Border.BackgroundColor = System.Drawing.ColorTranslator.FromOle((Int32)UInt32.Parse(FieldNode.SelectSingleNode("FieldObject").Attributes.GetNamedItem("BackColor").Value));
 
