@@ -742,7 +742,7 @@ namespace ZENVIVIK
 
                 ReportObjects _ReportObjects;
                 SubreportObject _SubReportObject;
-                ReportDocument _SubReportDocument = new ReportDocument();
+                ReportDocument _SubReportDocument = null;
                 //loop through each section
                 foreach (Section _Section in _TranslateDocument.ReportDefinition.Sections)
                 {
