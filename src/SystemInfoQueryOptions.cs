@@ -107,7 +107,7 @@ namespace ZENVIVIK
                     {
                         // The count check means only the first SystemInformation block is loaded.
                         // A block that yields no entries lets a later one be read.
-                        if ((SystemInformation.Count == 0) && (reader.Name == "SystemInformation"))
+                        if ((SystemInformation.Count == 0) && (reader.Name == "SystemInformation") && !reader.IsEmptyElement)
                         {
                             while (reader.Read())
                             {
@@ -165,6 +165,9 @@ namespace ZENVIVIK
 
                         if (reader.Name == "QueryOptions")
                         {
+                            // A self-closing block has no end tag for the loop below to stop at.
+                            if (reader.IsEmptyElement)
+                                break;
                             while (reader.Read())
                             {
                                 if (reader.Name == "QueryOptions" && !reader.IsStartElement())
@@ -220,7 +223,7 @@ namespace ZENVIVIK
                     // no QueryOptions, the outer loop reads to the end and nothing is found.
                     if (reader.ReadToFollowing("TranslatedText"))
                     {
-                        if (reader.Name == "TranslatedText")
+                        if (reader.Name == "TranslatedText" && !reader.IsEmptyElement)
                         {
                             while (reader.Read())
                             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml;
 using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.ReportAppServer.DataDefModel;
@@ -52,11 +53,11 @@ namespace ZENVIVIK.Tests
             return doc;
         }
 
-        /// <summary>A copy of a file of the test data with one piece of text replaced, in the temp folder.</summary>
+        /// <summary>A copy of a file of the test data with a pattern replaced, in the temp folder.</summary>
         static string Changed(string name, string from, string to)
         {
             string path = Path.Combine(Path.GetTempPath(), "SystemInformation" + name);
-            File.WriteAllText(path, File.ReadAllText(DataFile(name)).Replace(from, to));
+            File.WriteAllText(path, Regex.Replace(File.ReadAllText(DataFile(name)), from, to, RegexOptions.Singleline));
             return path;
         }
 
@@ -166,6 +167,17 @@ namespace ZENVIVIK.Tests
 
             Assert.Equal("\"Stock Valuation\" + \" - \" + \"FG \"", Formula(doc, "Title"));
             Assert.Equal("\"Company: \" + \"Acme Ltd\" + \", \" + \"1 High StSpringfield\" + \"\" + \"\"", Formula(doc, "Company"));
+        }
+
+        [Fact]
+        public void SelfClosingBlock_HoldsNoValuesAndLeavesTheOtherBlocks()
+        {
+            ReportDocument doc = LegacyJob(null, false, null, 0, data: Changed("Data.xml", "<QueryOptions>.*</QueryOptions>", "<QueryOptions/>"));
+            Assert.Equal("\"Stock Valuation\" + \" - \" + \"\"", Formula(doc, "Title"));
+
+            doc = LegacyJob(null, false, null, 0, data: Changed("Data.xml", "<SystemInformation>.*</SystemInformation>", "<SystemInformation/>"));
+            Assert.Equal("\"Stock Valuation\" + \" - \" + \"FG \"", Formula(doc, "Title"));
+            Assert.Equal("\"Company: \" + \"\" + \", \" + \"\" + \"\" + \"\"", Formula(doc, "Company"));
         }
 
         [Theory]
