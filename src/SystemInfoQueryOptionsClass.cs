@@ -601,9 +601,6 @@ namespace ZENVIVIK
                 // Surrounding whitespace is removed before lookup. Callers add any space they need
                 // back themselves.
                 transText = transText.TrimStart().TrimEnd();
-                // Objects whose name starts with "notrans", in any case, keep their designed text.
-                if (textName.ToLower().StartsWith("notrans"))
-                    return transText;
 
                 hasUserDefined = false;
 

@@ -222,14 +222,6 @@ namespace ZENVIVIK.Tests
         }
 
         [Fact]
-        public void NotransText_KeepsItsDesignedText()
-        {
-            ReportDocument doc = LegacyJob(new French(), false, null, 0, report: Changed("Report.xml", "APField1Label", "NotransLabel"));
-
-            Assert.Equal("Supplier field", Text(doc, "NotransLabel").Text);
-        }
-
-        [Fact]
         public void Theme_StylesTheSectionsItNames()
         {
             var theme = new XmlDocument();
