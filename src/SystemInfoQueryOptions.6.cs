@@ -283,7 +283,7 @@ namespace ZENVIVIK
                     return StringToTranslate;
                 }
 
-                if (StripAmpersend)
+                if (StripAmpersend && !StringToTranslate.Contains("~"))
                 {
                     // Replace any existing ampersands.
                     string translatedRaw = CCIObject.Translate(StringToTranslate.Replace("&", "~"));
@@ -319,8 +319,7 @@ namespace ZENVIVIK
                     try
                     {
                         // The indexer throws when the object is missing rather than returning
-                        // null. The catch below then ends the whole scan, so sections after the
-                        // first one without the object are never checked.
+                        // null. The catch below then moves on to the next section.
                         if (_ReportDocument.ReportDefinition.Sections[x].ReportObjects["zzzreportoptions"] != null)
                         {
                             _Section = RCD.ReportDefController.ReportDefinition.ReportHeaderArea.Sections[x];
@@ -336,7 +335,7 @@ namespace ZENVIVIK
                     }
                     catch (Exception)
                     {
-                        break;
+                        continue;
 
                     }
 
@@ -595,6 +594,8 @@ namespace ZENVIVIK
                     if (_Font != null)
                     {
                         _TextObject.ApplyFont(_Font);
+                        _Font.Dispose();
+                        font.Dispose();
                     }
 
                     ((ReportObject)(_TextObject)).Border.BackgroundColor = System.Drawing.ColorTranslator.FromOle((Int32)UInt32.Parse(SectionNode.SelectSingleNode("TextObject").Attributes.GetNamedItem("BackColor").Value));
@@ -672,6 +673,8 @@ namespace ZENVIVIK
                     if (_Font != null)
                     {
                         _FieldObject.ApplyFont(_Font);
+                        _Font.Dispose();
+                        font.Dispose();
                     }
                     ((ReportObject)(_FieldObject)).Border.BackgroundColor = System.Drawing.ColorTranslator.FromOle((Int32)UInt32.Parse(FieldNode.SelectSingleNode("FieldObject").Attributes.GetNamedItem("BackColor").Value));
 
@@ -739,7 +742,7 @@ namespace ZENVIVIK
 
                 ReportObjects _ReportObjects;
                 SubreportObject _SubReportObject;
-                ReportDocument _SubReportDocument = new ReportDocument();
+                ReportDocument _SubReportDocument = null;
                 //loop through each section
                 foreach (Section _Section in _TranslateDocument.ReportDefinition.Sections)
                 {

@@ -107,7 +107,7 @@ namespace ZENVIVIK
                     {
                         // The count check means only the first SystemInformation block is loaded.
                         // A block that yields no entries lets a later one be read.
-                        if ((SystemInformation.Count == 0) && (reader.Name == "SystemInformation"))
+                        if ((SystemInformation.Count == 0) && (reader.Name == "SystemInformation") && !reader.IsEmptyElement)
                         {
                             while (reader.Read())
                             {
@@ -127,7 +127,8 @@ namespace ZENVIVIK
                                     // reach its text.
                                     if (reader.IsEmptyElement)
                                     {
-                                        SystemInformation.Add(strNodeName, "");
+                                        try { SystemInformation.Add(strNodeName, ""); }
+                                        catch (System.Exception) { }
                                     }
                                     else
                                     {
@@ -164,6 +165,9 @@ namespace ZENVIVIK
 
                         if (reader.Name == "QueryOptions")
                         {
+                            // A self-closing block has no end tag for the loop below to stop at.
+                            if (reader.IsEmptyElement)
+                                break;
                             while (reader.Read())
                             {
                                 if (reader.Name == "QueryOptions" && !reader.IsStartElement())
@@ -176,7 +180,8 @@ namespace ZENVIVIK
                                     {
                                         // An empty option is stored with an empty string value,
                                         // not left out.
-                                        QueryOptions.Add(strNodeName, "");
+                                        try { QueryOptions.Add(strNodeName, ""); }
+                                        catch (System.Exception) { }
                                     }
                                     else
                                     {
@@ -218,7 +223,7 @@ namespace ZENVIVIK
                     // no QueryOptions, the outer loop reads to the end and nothing is found.
                     if (reader.ReadToFollowing("TranslatedText"))
                     {
-                        if (reader.Name == "TranslatedText")
+                        if (reader.Name == "TranslatedText" && !reader.IsEmptyElement)
                         {
                             while (reader.Read())
                             {
@@ -230,7 +235,8 @@ namespace ZENVIVIK
                                     strNodeName = reader.Name;
                                     if (reader.IsEmptyElement)
                                     {
-                                        TranslatedText.Add(strNodeName, "");
+                                        try { TranslatedText.Add(strNodeName, ""); }
+                                        catch (System.Exception) { }
                                     }
                                     else
                                     {
