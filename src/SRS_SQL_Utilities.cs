@@ -84,18 +84,16 @@ namespace ZENVIVIK
                 }
 
                 string sqlString = Properties.Resources.InsertReportLogItem;
-                string SQLData = "";
-                SQLData = String.Format(sqlString,
-                    BELMEVELOperator,
-                    TableGUID,
-                    DateTime.Now.ToString("yyyyMMdd"),
-                    debuglog);
 
                 using (SqlConnection conn = new SqlConnection(_SQLConnectionString))
                 {
                     conn.Open();
-                    using (SqlCommand cmd = new SqlCommand(SQLData, conn))
+                    using (SqlCommand cmd = new SqlCommand(sqlString, conn))
                     {
+                        cmd.Parameters.AddWithValue("@Operator", BELMEVELOperator ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@TableKey", TableGUID ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@ReportDate", DateTime.Now.ToString("yyyyMMdd"));
+                        cmd.Parameters.AddWithValue("@DebugMode", debuglog);
                         cmd.ExecuteNonQuery();
                     }
                 }

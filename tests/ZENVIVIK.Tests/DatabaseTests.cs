@@ -222,6 +222,17 @@ namespace ZENVIVIK.Tests
             Assert.Equal(new[] { "ADMIN|R6|" + Today + "|N", "ADMIN|R7|" + Today + "|Y" }, LogRows("Rep6"));
         }
 
+        [Fact]
+        public void SqlUtilitiesLogsARunOfAnOperatorWithAnApostrophe()
+        {
+            CreateReportDatabase("Biz9", "Rep9");
+            ReportDocument doc = new ZENVIVIK.Resources.Cachedtem_srs().CreateReport();
+
+            new SRS_SQL_Utilities(ref doc, sql.ConnectionString("Rep9"), Path.Combine(DataFolder, "orders.xml"), "R9", "O'NEIL");
+
+            Assert.Equal(new[] { "O'NEIL|R9|" + Today + "|N" }, LogRows("Rep9"));
+        }
+
         private string[] Columns(string db, string table)
         {
             List<string> columns = new List<string>();
