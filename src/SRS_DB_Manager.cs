@@ -137,21 +137,26 @@ namespace ZENVIVIK
                         var qrySetMultiUser = "ALTER DATABASE " + QuoteIdentifier(SRSDatabaseName) + " SET MULTI_USER WITH ROLLBACK IMMEDIATE";
 
                         // Order matters: collation cannot change while other users are connected,
-                        // so single-user mode comes first. Multi-user is restored last. If the
-                        // change fails, the database stays in single-user mode.
+                        // so single-user mode comes first. Multi-user is restored last, also when
+                        // the change fails.
                         using (SqlCommand cmdSingle = new SqlCommand(qrySetSingleUser, connection))
                         {
                             cmdSingle.ExecuteScalar();
                         }
 
-                        using (SqlCommand cmdAlterSrsDb = new SqlCommand(qryAlterSrsCollation, connection))
+                        try
                         {
-                            cmdAlterSrsDb.ExecuteScalar();
+                            using (SqlCommand cmdAlterSrsDb = new SqlCommand(qryAlterSrsCollation, connection))
+                            {
+                                cmdAlterSrsDb.ExecuteScalar();
+                            }
                         }
-
-                        using (SqlCommand cmdMulti = new SqlCommand(qrySetMultiUser, connection))
+                        finally
                         {
-                            cmdMulti.ExecuteScalar();
+                            using (SqlCommand cmdMulti = new SqlCommand(qrySetMultiUser, connection))
+                            {
+                                cmdMulti.ExecuteScalar();
+                            }
                         }
 
                         connection.Close();

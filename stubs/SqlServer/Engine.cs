@@ -26,7 +26,7 @@ namespace SqlServerStandIn
 
     sealed class Database
     {
-        public string Name, Collation; public int Id;
+        public string Name, Collation, UserAccess = "MULTI_USER"; public int Id;
         public readonly Dictionary<string, Table> Tables = new Dictionary<string, Table>(StringComparer.OrdinalIgnoreCase);
     }
 
@@ -169,10 +169,11 @@ namespace SqlServerStandIn
                     cat.AddDb(cd.DatabaseName.Value, cd.Collation == null ? Catalog.DefaultCollation : Conv.CheckCollation(cd.Collation.Value));
                     Done(0, 0);
                     break;
-                case AlterDatabaseSetStatement ads: // SINGLE_USER / MULTI_USER: nothing to do with one lock over everything
-                    AlterDb(ads.DatabaseName, ads.UseCurrent);
+                case AlterDatabaseSetStatement ads: // SINGLE_USER / MULTI_USER: only recorded, with one lock over everything
+                    var sDb = AlterDb(ads.DatabaseName, ads.UseCurrent);
                     foreach (var opt in ads.Options)
                         if (opt.GetType() != typeof(DatabaseOption) || opt.OptionKind != DatabaseOptionKind.SingleUser && opt.OptionKind != DatabaseOptionKind.MultiUser) throw Unsupported(opt, sc);
+                        else sDb.UserAccess = opt.OptionKind == DatabaseOptionKind.SingleUser ? "SINGLE_USER" : "MULTI_USER";
                     Done(0, 0);
                     break;
                 case AlterDatabaseCollateStatement adc:
@@ -675,10 +676,10 @@ namespace SqlServerStandIn
                     var t = a[0] == null ? null : ByName(Conv.Str(a[0]), out var _);
                     if (t == null || a.Length > 1 && !Table.Eq(Conv.Str(a[1])?.Trim(), "U")) return null;
                     return (long)t.Id;
-                case "DATABASEPROPERTYEX": // the 'Collation' property
+                case "DATABASEPROPERTYEX": // the 'Collation' and 'UserAccess' properties
                     Args(2, 2);
                     var d = cat.Db(Conv.Str(a[0]));
-                    return d != null && Table.Eq(Conv.Str(a[1]), "Collation") ? d.Collation : null;
+                    return d == null ? null : Table.Eq(Conv.Str(a[1]), "Collation") ? d.Collation : Table.Eq(Conv.Str(a[1]), "UserAccess") ? d.UserAccess : null;
                 case "GETDATE": Args(0, 0); return DateTime.Now;
                 case "ISNULL": Args(2, 2); return a[0] ?? a[1];
             }

@@ -15,7 +15,7 @@
 // DROP TABLE [IF EXISTS]; INSERT .. VALUES, DELETE .. WHERE; SELECT cols|*|COUNT FROM one table
 // [alias] WHERE .. ORDER BY; [NOT] EXISTS; sys.sysdatabases (name, dbid) and INFORMATION_SCHEMA.TABLES;
 // = <> != < <= > >=, LIKE [ESCAPE], AND/OR/NOT, IS [NOT] NULL, + - * / %; CHAR, QUOTENAME, OBJECT_ID,
-// DATABASEPROPERTYEX(db, 'Collation'), GETDATE, CONVERT (styles 0, 23, 112, 120, 121, 126), CAST,
+// DATABASEPROPERTYEX(db, 'Collation' | 'UserAccess'), GETDATE, CONVERT (styles 0, 23, 112, 120, 121, 126), CAST,
 // ISNULL, @@TRANCOUNT. Types: int, bigint, bit, decimal/numeric, float, datetime, [n]varchar(n|max),
 // [n]char(n), binary(n). Names are case-insensitive and keep their case; only schema dbo. Databases
 // master, tempdb, model, msdb exist at start; default collation SQL_Latin1_General_CP1_CI_AS.

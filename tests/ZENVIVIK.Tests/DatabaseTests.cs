@@ -145,6 +145,17 @@ namespace ZENVIVIK.Tests
         }
 
         [Fact]
+        public void CheckSqlCollationsLeavesTheReportDatabaseMultiUserWhenTheChangeFails()
+        {
+            Exec("master", "CREATE DATABASE [Rep3]");
+
+            // The business database is not on the server, so its collation is empty.
+            Assert.ThrowsAny<Exception>(() => SRS_DB_Manager.CheckSqlCollations("Biz3", "Rep3", sql.ConnectionString("master")));
+
+            Assert.Equal("MULTI_USER", Query("master", "SELECT DATABASEPROPERTYEX('Rep3', 'UserAccess')")[0][0]);
+        }
+
+        [Fact]
         public void CheckIfTableexistFindsTheTableByItsWholeName()
         {
             Exec("master", "CREATE DATABASE [Tabs]");
