@@ -260,10 +260,10 @@ namespace ZENVIVIK
                                             }
 
                                         }
-                                        catch (Exception)
+                                        catch (Exception ex)
                                         {
                                             bulkCopy.ColumnMappings.Clear();
-
+                                            throw ex;
                                         }
 
                                     }

@@ -313,5 +313,27 @@ namespace ZENVIVIK.Tests
                 Directory.Delete(folder, true);
             }
         }
+
+        [Fact]
+        public void PeformSQLBulkCopyFailsWhenATableCannotBeLoaded()
+        {
+            CreateReportDatabase("Biz10", "Rep10");
+            string folder = Path.Combine(Path.GetTempPath(), "srs_db_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                // A quantity with decimals does not fit the XSD's int column.
+                string xml = Path.Combine(folder, "orders.xml"), xsd = Path.Combine(DataFolder, "orders.xsd");
+                File.WriteAllText(xml, File.ReadAllText(Path.Combine(DataFolder, "orders.xml")).Replace("<Qty>2</Qty>", "<Qty>2.5</Qty>"));
+                SRS_SQL_Utilities utilities = NewUtilities("Rep10", "B10");
+                utilities.CreateSQLTablesFromXSD(xsd, new List<string>());
+
+                Assert.ThrowsAny<Exception>(() => utilities.PeformSQLBulkCopy(xml, xsd));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }
