@@ -164,6 +164,7 @@ namespace ZENVIVIK
 
         public void PeformSQLBulkCopy(string XMLFileName, string XSDFileName)
         {
+            StreamWriter LogFile = null;
             try
             {
                 if (System.IO.File.Exists(XMLFileName))
@@ -184,7 +185,7 @@ namespace ZENVIVIK
 
                     SysInfoXmlDocument = null;
 
-                    StreamWriter LogFile = new StreamWriter(LogFileName);
+                    LogFile = new StreamWriter(LogFileName);
                     //--load the main datasource (also schema info)
                     using (DataSet xmlDataset = new DataSet())
                     {
@@ -280,6 +281,13 @@ namespace ZENVIVIK
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                if (LogFile != null)
+                {
+                    LogFile.Close();
+                }
             }
         }
 
