@@ -364,6 +364,7 @@ namespace ZENVIVIK
                     {
                         CrystalDecisions.ReportAppServer.ReportDefModel.SubreportLinks Rlinks = _ReportDocument.ReportClientDocument.SubreportController.GetSubreportLinks(_ReportDocument.Subreports[subr].Name);
                         SubreportLinksList.Add(Rlinks);
+                        names.Add(_ReportDocument.Subreports[subr].Name);
                         _ReportDocument.ReportClientDocument.SubreportController.GetSubreportLinks(_ReportDocument.Subreports[subr].Name).RemoveAll();
                     }
                 }
