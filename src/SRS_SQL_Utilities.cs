@@ -324,7 +324,7 @@ namespace ZENVIVIK
                             bulkCopy.WriteToServer(XMLDT);
                             bulkCopy.ColumnMappings.Clear();
 
-                            XSDDT.Dispose();
+                            XSDDT?.Dispose();
                             XSDDT = null;
                         }
                         catch (Exception)
@@ -335,8 +335,9 @@ namespace ZENVIVIK
                             {
                                 bulkCopy.WriteToServer(XMLDT);
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                throw ex;
                             }
                         }
                     }
