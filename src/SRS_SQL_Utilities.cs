@@ -578,7 +578,7 @@ namespace ZENVIVIK
                             newTblLink.TargetTableAlias = crTableLink.TargetTableAlias.Replace("/", "_");
                             newTblLink.SourceTableAlias = crTableLink.SourceTableAlias.Replace("/", "_");
 
-                            _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[subcount].Name).TableLinks.Remove(telinksremoved);
+                            _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[subcount].Name).TableLinks.Remove(0);
                             _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[subcount].Name).TableLinks.Add(newTblLink);
                             telinksremoved++;
                         }
