@@ -890,8 +890,9 @@ namespace ZENVIVIK
                     {
                         dbCtrl.SetTableLocation(crTable, crTableOld);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        throw ex;
                     }
 
                     crTableOld = null;
