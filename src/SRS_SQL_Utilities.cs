@@ -770,8 +770,9 @@ namespace ZENVIVIK
                             scd.DataDefController.Database.Tables[TableCounter].Alias = scd.DataDefController.Database.Tables[TableCounter].Alias.Replace("/", "_");
                             TableCounter++;
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            throw ex;
                         }
 
                         crTableOld = null;
