@@ -809,8 +809,9 @@ namespace ZENVIVIK
                             }
 
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            throw ex;
                         }
                         finally
                         {
@@ -950,8 +951,9 @@ namespace ZENVIVIK
 
                         RCD.DatabaseController.AddTableLink(newTblLink);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        throw ex;
                     }
                 }
 
