@@ -296,7 +296,7 @@ namespace ZENVIVIK
 
         /// <summary>
         /// Stores the connection string and operator in static fields, then starts cleanup on a new
-        /// thread. A second call before that thread reads the fields overwrites them.
+        /// thread with this call's values, so a second call does not change the first cleanup.
         /// </summary>
         public static void CleanUpTables(string SYSPROOpeator, string SQLServerName, string SRSDBName, string UserID, string Password, bool IntegratedSecurity)
         {
@@ -308,7 +308,8 @@ namespace ZENVIVIK
 
                 CleanUpOpeatorCode = SYSPROOpeator;
 
-                Thread MyThread = new Thread(new ThreadStart(CleanUpThread));
+                string ConnectionString = CleanUpConnectionString, OpeatorCode = CleanUpOpeatorCode;
+                Thread MyThread = new Thread(() => CleanUpThread(ConnectionString, OpeatorCode));
                 MyThread.Start();
             }
             catch (Exception Except)
@@ -321,7 +322,7 @@ namespace ZENVIVIK
         /// For each expired log row of the operator, the first column is used as the table key and
         /// dropped. A new connection is opened per key while the reader is still open.
         /// </summary>
-        private static void CleanUpThread()
+        private static void CleanUpThread(string ConnectionString, string OpeatorCode)
         {
             //1. Search for all the table that belongs to the operator
             //2. Search if the table has expired
@@ -329,11 +330,11 @@ namespace ZENVIVIK
             //4. delete all report log table
             try
             {
-                using (SqlConnection connection = new SqlConnection(CleanUpConnectionString))
+                using (SqlConnection connection = new SqlConnection(ConnectionString))
                 {
                     connection.Open();
 
-                    string sqlSearchForReportTable = string.Format(Properties.Resources.ListReportLogByExpired, EscapeSqlLiteral(CleanUpOpeatorCode));
+                    string sqlSearchForReportTable = string.Format(Properties.Resources.ListReportLogByExpired, EscapeSqlLiteral(OpeatorCode));
 
                     using (SqlCommand cmdSearchReportTable = new SqlCommand(sqlSearchForReportTable, connection))
                     {
@@ -341,7 +342,7 @@ namespace ZENVIVIK
                         {
                             while (rdr.Read())
                             {
-                                DropReportTables(rdr[0].ToString(), CleanUpConnectionString);
+                                DropReportTables(rdr[0].ToString(), ConnectionString);
                             }
                         }
                     }
