@@ -57,10 +57,9 @@ namespace ZENVIVIK
                         {
                             while (rdr.Read())
                             {
-                                // The comparison is ordinal and case-sensitive. A server that
-                                // reports the name in a different case gives back an empty
-                                // connection string.
-                                if (SRSDBName == rdr[0].ToString())
+                                // The server found the row by its own name rules, so the name it
+                                // reports is compared without regard to case.
+                                if (string.Equals(SRSDBName, rdr[0].ToString(), StringComparison.OrdinalIgnoreCase))
                                 {
                                     string NewSQLConnectionStringTemplate = "Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}";
                                     NewSQLConnectionString = string.Format(NewSQLConnectionStringTemplate, SQLServerName, SRSDBName, UserID, Password, IntegratedSecurity);

@@ -134,12 +134,12 @@ namespace ZENVIVIK.Tests
             Exec("Rep2", "INSERT INTO SRSReportLog VALUES ('ADMIN', 'K1', '20200101', 'N')");
 
             string again = SRS_DB_Manager.CheckIfTheDBExist(sql.Source, "Biz2", "sa", "x", false, "Rep2", "Latin1_General_BIN");
-            // The server answers with the name as stored: another case finds no database.
+            // The server answers with the name as stored: another case still finds the database.
             string otherCase = SRS_DB_Manager.CheckIfTheDBExist(sql.Source, "Biz2", "sa", "x", false, "REP2");
 
             Assert.Equal(sql.ConnectionString("Rep2"), first);
             Assert.Equal(first, again);
-            Assert.Equal("", otherCase);
+            Assert.Equal(sql.ConnectionString("REP2"), otherCase);
             Assert.Equal(new[] { "ADMIN|K1|20200101|N" }, LogRows("Rep2"));
             Assert.Equal("SQL_Latin1_General_CP1_CI_AS", Collation("Rep2"));
         }
