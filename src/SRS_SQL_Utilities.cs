@@ -170,7 +170,7 @@ namespace ZENVIVIK
                 if (System.IO.File.Exists(XMLFileName))
                 {
                     string LogFileName = XMLFileName.ToLower().Replace(".xml", ".txt");
-                    string DecCharToUse = "";
+                    string DecCharToUse = ".";
                     string strValue = string.Empty;
 
                     XmlDocument SysInfoXmlDocument = new XmlDocument();

@@ -335,5 +335,31 @@ namespace ZENVIVIK.Tests
                 Directory.Delete(folder, true);
             }
         }
+
+        [Fact]
+        public void PeformSQLBulkCopyKeepsTheDecimalsWhenTheXmlGivesNoDecimalCharacter()
+        {
+            CreateReportDatabase("Biz11", "Rep11");
+            string folder = Path.Combine(Path.GetTempPath(), "srs_db_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                string xml = Path.Combine(folder, "orders.xml"), xsd = Path.Combine(DataFolder, "orders.xsd");
+                File.WriteAllText(xml, File.ReadAllText(Path.Combine(DataFolder, "orders.xml")).Replace("<DecCharToUse>,</DecCharToUse>", ""));
+                SRS_SQL_Utilities utilities = NewUtilities("Rep11", "B11");
+                utilities.CreateSQLTablesFromXSD(xsd, new List<string>());
+
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+                utilities.PeformSQLBulkCopy(xml, xsd);
+
+                Assert.Equal(new object[] { 12.5, 1234.5, 0.75 }, Query("Rep11", "SELECT Price FROM B11_Line").Select(r => r[0]));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }
