@@ -57,10 +57,9 @@ namespace ZENVIVIK
                         {
                             while (rdr.Read())
                             {
-                                // The comparison is ordinal and case-sensitive. A server that
-                                // reports the name in a different case gives back an empty
-                                // connection string.
-                                if (SRSDBName == rdr[0].ToString())
+                                // The server found the row by its own name rules, so the name it
+                                // reports is compared without regard to case.
+                                if (string.Equals(SRSDBName, rdr[0].ToString(), StringComparison.OrdinalIgnoreCase))
                                 {
                                     string NewSQLConnectionStringTemplate = "Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}";
                                     NewSQLConnectionString = string.Format(NewSQLConnectionStringTemplate, SQLServerName, SRSDBName, UserID, Password, IntegratedSecurity);
@@ -137,21 +136,26 @@ namespace ZENVIVIK
                         var qrySetMultiUser = "ALTER DATABASE " + QuoteIdentifier(SRSDatabaseName) + " SET MULTI_USER WITH ROLLBACK IMMEDIATE";
 
                         // Order matters: collation cannot change while other users are connected,
-                        // so single-user mode comes first. Multi-user is restored last. If the
-                        // change fails, the database stays in single-user mode.
+                        // so single-user mode comes first. Multi-user is restored last, also when
+                        // the change fails.
                         using (SqlCommand cmdSingle = new SqlCommand(qrySetSingleUser, connection))
                         {
                             cmdSingle.ExecuteScalar();
                         }
 
-                        using (SqlCommand cmdAlterSrsDb = new SqlCommand(qryAlterSrsCollation, connection))
+                        try
                         {
-                            cmdAlterSrsDb.ExecuteScalar();
+                            using (SqlCommand cmdAlterSrsDb = new SqlCommand(qryAlterSrsCollation, connection))
+                            {
+                                cmdAlterSrsDb.ExecuteScalar();
+                            }
                         }
-
-                        using (SqlCommand cmdMulti = new SqlCommand(qrySetMultiUser, connection))
+                        finally
                         {
-                            cmdMulti.ExecuteScalar();
+                            using (SqlCommand cmdMulti = new SqlCommand(qrySetMultiUser, connection))
+                            {
+                                cmdMulti.ExecuteScalar();
+                            }
                         }
 
                         connection.Close();
@@ -291,7 +295,7 @@ namespace ZENVIVIK
 
         /// <summary>
         /// Stores the connection string and operator in static fields, then starts cleanup on a new
-        /// thread. A second call before that thread reads the fields overwrites them.
+        /// thread with this call's values, so a second call does not change the first cleanup.
         /// </summary>
         public static void CleanUpTables(string SYSPROOpeator, string SQLServerName, string SRSDBName, string UserID, string Password, bool IntegratedSecurity)
         {
@@ -303,7 +307,8 @@ namespace ZENVIVIK
 
                 CleanUpOpeatorCode = SYSPROOpeator;
 
-                Thread MyThread = new Thread(new ThreadStart(CleanUpThread));
+                string ConnectionString = CleanUpConnectionString, OpeatorCode = CleanUpOpeatorCode;
+                Thread MyThread = new Thread(() => CleanUpThread(ConnectionString, OpeatorCode));
                 MyThread.Start();
             }
             catch (Exception Except)
@@ -316,7 +321,7 @@ namespace ZENVIVIK
         /// For each expired log row of the operator, the first column is used as the table key and
         /// dropped. A new connection is opened per key while the reader is still open.
         /// </summary>
-        private static void CleanUpThread()
+        private static void CleanUpThread(string ConnectionString, string OpeatorCode)
         {
             //1. Search for all the table that belongs to the operator
             //2. Search if the table has expired
@@ -324,11 +329,11 @@ namespace ZENVIVIK
             //4. delete all report log table
             try
             {
-                using (SqlConnection connection = new SqlConnection(CleanUpConnectionString))
+                using (SqlConnection connection = new SqlConnection(ConnectionString))
                 {
                     connection.Open();
 
-                    string sqlSearchForReportTable = string.Format(Properties.Resources.ListReportLogByExpired, EscapeSqlLiteral(CleanUpOpeatorCode));
+                    string sqlSearchForReportTable = string.Format(Properties.Resources.ListReportLogByExpired, EscapeSqlLiteral(OpeatorCode));
 
                     using (SqlCommand cmdSearchReportTable = new SqlCommand(sqlSearchForReportTable, connection))
                     {
@@ -336,7 +341,7 @@ namespace ZENVIVIK
                         {
                             while (rdr.Read())
                             {
-                                DropReportTables(rdr[0].ToString(), CleanUpConnectionString);
+                                DropReportTables(rdr[0].ToString(), ConnectionString);
                             }
                         }
                     }

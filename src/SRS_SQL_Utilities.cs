@@ -84,18 +84,16 @@ namespace ZENVIVIK
                 }
 
                 string sqlString = Properties.Resources.InsertReportLogItem;
-                string SQLData = "";
-                SQLData = String.Format(sqlString,
-                    BELMEVELOperator,
-                    TableGUID,
-                    DateTime.Now.ToString("yyyyMMdd"),
-                    debuglog);
 
                 using (SqlConnection conn = new SqlConnection(_SQLConnectionString))
                 {
                     conn.Open();
-                    using (SqlCommand cmd = new SqlCommand(SQLData, conn))
+                    using (SqlCommand cmd = new SqlCommand(sqlString, conn))
                     {
+                        cmd.Parameters.AddWithValue("@Operator", BELMEVELOperator ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@TableKey", TableGUID ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@ReportDate", DateTime.Now.ToString("yyyyMMdd"));
+                        cmd.Parameters.AddWithValue("@DebugMode", debuglog);
                         cmd.ExecuteNonQuery();
                     }
                 }
@@ -166,12 +164,13 @@ namespace ZENVIVIK
 
         public void PeformSQLBulkCopy(string XMLFileName, string XSDFileName)
         {
+            StreamWriter LogFile = null;
             try
             {
                 if (System.IO.File.Exists(XMLFileName))
                 {
                     string LogFileName = XMLFileName.ToLower().Replace(".xml", ".txt");
-                    string DecCharToUse = "";
+                    string DecCharToUse = ".";
                     string strValue = string.Empty;
 
                     XmlDocument SysInfoXmlDocument = new XmlDocument();
@@ -186,7 +185,7 @@ namespace ZENVIVIK
 
                     SysInfoXmlDocument = null;
 
-                    StreamWriter LogFile = new StreamWriter(LogFileName);
+                    LogFile = new StreamWriter(LogFileName);
                     //--load the main datasource (also schema info)
                     using (DataSet xmlDataset = new DataSet())
                     {
@@ -262,10 +261,10 @@ namespace ZENVIVIK
                                             }
 
                                         }
-                                        catch (Exception)
+                                        catch (Exception ex)
                                         {
                                             bulkCopy.ColumnMappings.Clear();
-
+                                            throw ex;
                                         }
 
                                     }
@@ -282,6 +281,13 @@ namespace ZENVIVIK
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                if (LogFile != null)
+                {
+                    LogFile.Close();
+                }
             }
         }
 
@@ -318,7 +324,7 @@ namespace ZENVIVIK
                             bulkCopy.WriteToServer(XMLDT);
                             bulkCopy.ColumnMappings.Clear();
 
-                            XSDDT.Dispose();
+                            XSDDT?.Dispose();
                             XSDDT = null;
                         }
                         catch (Exception)
@@ -329,8 +335,9 @@ namespace ZENVIVIK
                             {
                                 bulkCopy.WriteToServer(XMLDT);
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                throw ex;
                             }
                         }
                     }
@@ -358,6 +365,7 @@ namespace ZENVIVIK
                     {
                         CrystalDecisions.ReportAppServer.ReportDefModel.SubreportLinks Rlinks = _ReportDocument.ReportClientDocument.SubreportController.GetSubreportLinks(_ReportDocument.Subreports[subr].Name);
                         SubreportLinksList.Add(Rlinks);
+                        names.Add(_ReportDocument.Subreports[subr].Name);
                         _ReportDocument.ReportClientDocument.SubreportController.GetSubreportLinks(_ReportDocument.Subreports[subr].Name).RemoveAll();
                     }
                 }
@@ -570,7 +578,7 @@ namespace ZENVIVIK
                             newTblLink.TargetTableAlias = crTableLink.TargetTableAlias.Replace("/", "_");
                             newTblLink.SourceTableAlias = crTableLink.SourceTableAlias.Replace("/", "_");
 
-                            _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[subcount].Name).TableLinks.Remove(telinksremoved);
+                            _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[subcount].Name).TableLinks.Remove(0);
                             _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[subcount].Name).TableLinks.Add(newTblLink);
                             telinksremoved++;
                         }
@@ -762,8 +770,9 @@ namespace ZENVIVIK
                             scd.DataDefController.Database.Tables[TableCounter].Alias = scd.DataDefController.Database.Tables[TableCounter].Alias.Replace("/", "_");
                             TableCounter++;
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            throw ex;
                         }
 
                         crTableOld = null;
@@ -800,8 +809,9 @@ namespace ZENVIVIK
                             }
 
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            throw ex;
                         }
                         finally
                         {
@@ -882,8 +892,9 @@ namespace ZENVIVIK
                     {
                         dbCtrl.SetTableLocation(crTable, crTableOld);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        throw ex;
                     }
 
                     crTableOld = null;
@@ -940,8 +951,9 @@ namespace ZENVIVIK
 
                         RCD.DatabaseController.AddTableLink(newTblLink);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        throw ex;
                     }
                 }
 

@@ -134,14 +134,25 @@ namespace ZENVIVIK.Tests
             Exec("Rep2", "INSERT INTO SRSReportLog VALUES ('ADMIN', 'K1', '20200101', 'N')");
 
             string again = SRS_DB_Manager.CheckIfTheDBExist(sql.Source, "Biz2", "sa", "x", false, "Rep2", "Latin1_General_BIN");
-            // The server answers with the name as stored: another case finds no database.
+            // The server answers with the name as stored: another case still finds the database.
             string otherCase = SRS_DB_Manager.CheckIfTheDBExist(sql.Source, "Biz2", "sa", "x", false, "REP2");
 
             Assert.Equal(sql.ConnectionString("Rep2"), first);
             Assert.Equal(first, again);
-            Assert.Equal("", otherCase);
+            Assert.Equal(sql.ConnectionString("REP2"), otherCase);
             Assert.Equal(new[] { "ADMIN|K1|20200101|N" }, LogRows("Rep2"));
             Assert.Equal("SQL_Latin1_General_CP1_CI_AS", Collation("Rep2"));
+        }
+
+        [Fact]
+        public void CheckSqlCollationsLeavesTheReportDatabaseMultiUserWhenTheChangeFails()
+        {
+            Exec("master", "CREATE DATABASE [Rep3]");
+
+            // The business database is not on the server, so its collation is empty.
+            Assert.ThrowsAny<Exception>(() => SRS_DB_Manager.CheckSqlCollations("Biz3", "Rep3", sql.ConnectionString("master")));
+
+            Assert.Equal("MULTI_USER", Query("master", "SELECT DATABASEPROPERTYEX('Rep3', 'UserAccess')")[0][0]);
         }
 
         [Fact]
@@ -222,6 +233,17 @@ namespace ZENVIVIK.Tests
             Assert.Equal(new[] { "ADMIN|R6|" + Today + "|N", "ADMIN|R7|" + Today + "|Y" }, LogRows("Rep6"));
         }
 
+        [Fact]
+        public void SqlUtilitiesLogsARunOfAnOperatorWithAnApostrophe()
+        {
+            CreateReportDatabase("Biz9", "Rep9");
+            ReportDocument doc = new ZENVIVIK.Resources.Cachedtem_srs().CreateReport();
+
+            new SRS_SQL_Utilities(ref doc, sql.ConnectionString("Rep9"), Path.Combine(DataFolder, "orders.xml"), "R9", "O'NEIL");
+
+            Assert.Equal(new[] { "O'NEIL|R9|" + Today + "|N" }, LogRows("Rep9"));
+        }
+
         private string[] Columns(string db, string table)
         {
             List<string> columns = new List<string>();
@@ -284,6 +306,54 @@ namespace ZENVIVIK.Tests
                 Assert.Equal(new[] { "A100|3|12.5|0|1", "B200|1|1234.5|0|2", "C300|2|0.75|1|3" },
                     Query("Rep8", "SELECT StockCode, Qty, Price, Order_Id, Internal_ID FROM B8_Line")
                         .Select(r => string.Join("|", r.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)))));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void PeformSQLBulkCopyFailsWhenATableCannotBeLoaded()
+        {
+            CreateReportDatabase("Biz10", "Rep10");
+            string folder = Path.Combine(Path.GetTempPath(), "srs_db_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                // A quantity with decimals does not fit the XSD's int column.
+                string xml = Path.Combine(folder, "orders.xml"), xsd = Path.Combine(DataFolder, "orders.xsd");
+                File.WriteAllText(xml, File.ReadAllText(Path.Combine(DataFolder, "orders.xml")).Replace("<Qty>2</Qty>", "<Qty>2.5</Qty>"));
+                SRS_SQL_Utilities utilities = NewUtilities("Rep10", "B10");
+                utilities.CreateSQLTablesFromXSD(xsd, new List<string>());
+
+                Assert.ThrowsAny<Exception>(() => utilities.PeformSQLBulkCopy(xml, xsd));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void PeformSQLBulkCopyKeepsTheDecimalsWhenTheXmlGivesNoDecimalCharacter()
+        {
+            CreateReportDatabase("Biz11", "Rep11");
+            string folder = Path.Combine(Path.GetTempPath(), "srs_db_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                string xml = Path.Combine(folder, "orders.xml"), xsd = Path.Combine(DataFolder, "orders.xsd");
+                File.WriteAllText(xml, File.ReadAllText(Path.Combine(DataFolder, "orders.xml")).Replace("<DecCharToUse>,</DecCharToUse>", ""));
+                SRS_SQL_Utilities utilities = NewUtilities("Rep11", "B11");
+                utilities.CreateSQLTablesFromXSD(xsd, new List<string>());
+
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+                utilities.PeformSQLBulkCopy(xml, xsd);
+
+                Assert.Equal(new object[] { 12.5, 1234.5, 0.75 }, Query("Rep11", "SELECT Price FROM B11_Line").Select(r => r[0]));
             }
             finally
             {
