@@ -31,28 +31,15 @@ namespace ZENVIVIK.Tests
         }
 
         [Fact]
-        public void ProcessReportSendsPlusSignsAndHashMarksIntact()
+        public void ProcessReportSendsAndReturnsReservedCharactersIntact()
         {
             using (RestServer server = new RestServer(0))
             using (SRSDocumentPrinting printing = new SRSDocumentPrinting())
             {
                 server.Start();
-                string answer = printing.ProcessReport("PrintDocument", WriteRequest(server.BaseAddress, "Order #100231+2"));
+                string answer = printing.ProcessReport("PrintDocument", WriteRequest(server.BaseAddress, "Smith &amp; Sons #100231+2"));
 
-                Assert.Contains("<Document Type=\"Invoice\">Order #100231+2</Document>", answer);
-            }
-        }
-
-        [Fact]
-        public void ProcessReportReturnsAmpersandsAsTheServiceSentThem()
-        {
-            using (RestServer server = new RestServer(0))
-            using (SRSDocumentPrinting printing = new SRSDocumentPrinting())
-            {
-                server.Start();
-                string answer = printing.ProcessReport("PrintDocument", WriteRequest(server.BaseAddress, "Smith &amp; Sons"));
-
-                Assert.Contains("<Document Type=\"Invoice\">Smith &amp; Sons</Document>", answer);
+                Assert.Contains("<Document Type=\"Invoice\">Smith &amp; Sons #100231+2</Document>", answer);
             }
         }
 

@@ -195,34 +195,8 @@ namespace ZENVIVIK.Tests
                 }
                 try
                 {
-                    new SRS_Setup_ODBC_DataSource(Conn, ref doc, xml, "abc", "", "", sql + ";Initial Catalog=SRSDB").SetupReportODBCDataSource();
-                }
-                finally
-                {
-                    SqlConnection.ClearAllPools();
-                }
-            }
-
-            Assert.Equal("abc_Header|SRSDB.dbo.abc_Header|Documents_Document_Header; abc_DetailLine|SRSDB.dbo.abc_DetailLine|Documents_Document_DetailLine", Tables());
-            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id OuterJoin", Links());
-        }
-
-        [Fact]
-        public void OdbcJobChecksTheRootTableInItsOwnReportDatabase()
-        {
-            using (TdsServer server = new TdsServer(0))
-            {
-                server.Start();
-                string sql = "Data Source='127.0.0.1," + server.Port + "';User Id=sa;Password=x;Integrated Security=False";
-                using (SqlConnection conn = new SqlConnection(sql))
-                using (SqlCommand cmd = new SqlCommand("CREATE DATABASE SRSDB", conn))
-                {
-                    conn.Open();
-                    cmd.ExecuteNonQuery();
-                }
-                try
-                {
                     SRS_Setup_ODBC_DataSource setup = new SRS_Setup_ODBC_DataSource(Conn, ref doc, xml, "abc", "", "", sql + ";Initial Catalog=SRSDB");
+                    // A later instance for another database leaves this one on its own.
                     ReportDocument other = Load("Invoice.rpt");
                     new SRS_Setup_ODBC_DataSource(Conn, ref other, xml, "abc", "", "", Unreachable);
                     setup.SetupReportODBCDataSource();
@@ -234,6 +208,7 @@ namespace ZENVIVIK.Tests
             }
 
             Assert.Equal("abc_Header|SRSDB.dbo.abc_Header|Documents_Document_Header; abc_DetailLine|SRSDB.dbo.abc_DetailLine|Documents_Document_DetailLine", Tables());
+            Assert.Equal("Documents_Document_DetailLine.Header_Id>Documents_Document_Header.Header_Id OuterJoin", Links());
         }
 
         [Fact]
