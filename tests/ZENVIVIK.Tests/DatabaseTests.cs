@@ -279,87 +279,62 @@ namespace ZENVIVIK.Tests
             Assert.Equal(new[] { "StockCode nvarchar", "Qty nvarchar", "Price float", "Order_Id int", "Internal_ID int" }, Columns("Rep7", "X7_Line"));
         }
 
-        [Fact]
-        public void PeformSQLBulkCopyLoadsTheXmlRowsAndCountsThem()
+        /// <summary>
+        /// Bulk loads orders.xml, with one text replaced, into run key Bn of a new report database
+        /// Repn under the given culture, and returns the lines of the row-count file.
+        /// </summary>
+        private string[] LoadOrders(int n, string culture, string from = null, string to = null)
         {
-            CreateReportDatabase("Biz8", "Rep8");
+            CreateReportDatabase("Biz" + n, "Rep" + n);
             string folder = Path.Combine(Path.GetTempPath(), "srs_db_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            CultureInfo current = Thread.CurrentThread.CurrentCulture;
             try
             {
                 string xml = Path.Combine(folder, "orders.xml"), xsd = Path.Combine(folder, "orders.xsd");
-                File.Copy(Path.Combine(DataFolder, "orders.xml"), xml);
+                string text = File.ReadAllText(Path.Combine(DataFolder, "orders.xml"));
+                File.WriteAllText(xml, from == null ? text : text.Replace(from, to));
                 File.Copy(Path.Combine(DataFolder, "orders.xsd"), xsd);
-                SRS_SQL_Utilities utilities = NewUtilities("Rep8", "B8");
+                SRS_SQL_Utilities utilities = NewUtilities("Rep" + n, "B" + n);
                 utilities.CreateSQLTablesFromXSD(xsd, new List<string>());
 
-                // The service runs where the decimal character of the XML's SystemInformation is the culture's.
-                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
                 utilities.PeformSQLBulkCopy(xml, xsd);
-                Thread.CurrentThread.CurrentCulture = culture;
-
-                Assert.Equal(new[] { "SystemInformation records in table: 1", "Order records in table: 2", "Line records in table: 3" },
-                    File.ReadAllLines(Path.Combine(folder, "orders.txt")));
-                Assert.Equal(new[] { "000100|Bayside|0|1", "000101|Coast|1|2" },
-                    Query("Rep8", "SELECT OrderNo, Customer, Order_Id, Internal_ID FROM B8_Order").Select(r => string.Join("|", r)));
-                Assert.Equal(new[] { "A100|3|12.5|0|1", "B200|1|1234.5|0|2", "C300|2|0.75|1|3" },
-                    Query("Rep8", "SELECT StockCode, Qty, Price, Order_Id, Internal_ID FROM B8_Line")
-                        .Select(r => string.Join("|", r.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)))));
+                return File.ReadAllLines(Path.Combine(folder, "orders.txt"));
             }
             finally
             {
-                Thread.CurrentThread.CurrentCulture = culture;
+                Thread.CurrentThread.CurrentCulture = current;
                 Directory.Delete(folder, true);
             }
+        }
+
+        [Fact]
+        public void PeformSQLBulkCopyLoadsTheXmlRowsAndCountsThem()
+        {
+            // The service runs where the decimal character of the XML's SystemInformation is the culture's.
+            Assert.Equal(new[] { "SystemInformation records in table: 1", "Order records in table: 2", "Line records in table: 3" },
+                LoadOrders(8, "de-DE"));
+            Assert.Equal(new[] { "000100|Bayside|0|1", "000101|Coast|1|2" },
+                Query("Rep8", "SELECT OrderNo, Customer, Order_Id, Internal_ID FROM B8_Order").Select(r => string.Join("|", r)));
+            Assert.Equal(new[] { "A100|3|12.5|0|1", "B200|1|1234.5|0|2", "C300|2|0.75|1|3" },
+                Query("Rep8", "SELECT StockCode, Qty, Price, Order_Id, Internal_ID FROM B8_Line")
+                    .Select(r => string.Join("|", r.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)))));
         }
 
         [Fact]
         public void PeformSQLBulkCopyFailsWhenATableCannotBeLoaded()
         {
-            CreateReportDatabase("Biz10", "Rep10");
-            string folder = Path.Combine(Path.GetTempPath(), "srs_db_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            try
-            {
-                // A quantity with decimals does not fit the XSD's int column.
-                string xml = Path.Combine(folder, "orders.xml"), xsd = Path.Combine(DataFolder, "orders.xsd");
-                File.WriteAllText(xml, File.ReadAllText(Path.Combine(DataFolder, "orders.xml")).Replace("<Qty>2</Qty>", "<Qty>2.5</Qty>"));
-                SRS_SQL_Utilities utilities = NewUtilities("Rep10", "B10");
-                utilities.CreateSQLTablesFromXSD(xsd, new List<string>());
-
-                Assert.ThrowsAny<Exception>(() => utilities.PeformSQLBulkCopy(xml, xsd));
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
+            // A quantity with decimals does not fit the XSD's int column.
+            Assert.ThrowsAny<Exception>(() => LoadOrders(10, "en-US", "<Qty>2</Qty>", "<Qty>2.5</Qty>"));
         }
 
         [Fact]
         public void PeformSQLBulkCopyKeepsTheDecimalsWhenTheXmlGivesNoDecimalCharacter()
         {
-            CreateReportDatabase("Biz11", "Rep11");
-            string folder = Path.Combine(Path.GetTempPath(), "srs_db_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-            try
-            {
-                string xml = Path.Combine(folder, "orders.xml"), xsd = Path.Combine(DataFolder, "orders.xsd");
-                File.WriteAllText(xml, File.ReadAllText(Path.Combine(DataFolder, "orders.xml")).Replace("<DecCharToUse>,</DecCharToUse>", ""));
-                SRS_SQL_Utilities utilities = NewUtilities("Rep11", "B11");
-                utilities.CreateSQLTablesFromXSD(xsd, new List<string>());
+            LoadOrders(11, "en-US", "<DecCharToUse>,</DecCharToUse>", "");
 
-                Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
-                utilities.PeformSQLBulkCopy(xml, xsd);
-
-                Assert.Equal(new object[] { 12.5, 1234.5, 0.75 }, Query("Rep11", "SELECT Price FROM B11_Line").Select(r => r[0]));
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = culture;
-                Directory.Delete(folder, true);
-            }
+            Assert.Equal(new object[] { 12.5, 1234.5, 0.75 }, Query("Rep11", "SELECT Price FROM B11_Line").Select(r => r[0]));
         }
     }
 }
