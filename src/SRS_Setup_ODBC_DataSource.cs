@@ -316,7 +316,7 @@ namespace ZENVIVIK
                     RCD = _ReportDocument.ReportClientDocument;
                 }
 
-                DataDefModel.ISCRDatabase sycciDatabase = (DataDefModel.ISCRDatabase)RCD.DatabaseController.Database;
+                DataDefModel.ISCRDatabase sycciDatabase = RCD.DatabaseController.Database;
                 DataDefModel.Database crDatabase = ((DataDefModel.Database)(sycciDatabase));
                 CrystalDecisions.ReportAppServer.Controllers.DatabaseController crDatabaseController = RCD.DatabaseController;
 
@@ -485,7 +485,7 @@ namespace ZENVIVIK
 
                 // The database is read again after verification. Table lookups by alias must see
                 // the post-verify state, not the object taken before the tables were moved.
-                sycciDatabase = (DataDefModel.ISCRDatabase)RCD.DatabaseController.Database;
+                sycciDatabase = RCD.DatabaseController.Database;
                 clsDebug.WriteDebug("After verify database", " Table links count: " + sycciDatabase.TableLinks.Count);
 
                 foreach (string alias in TableAliases)
@@ -1122,7 +1122,7 @@ namespace ZENVIVIK
                     RCD = _ReportDocument.ReportClientDocument;
                 }
 
-                DataDefModel.ISCRDatabase sycciDatabase = (DataDefModel.ISCRDatabase)RCD.DatabaseController.Database;
+                DataDefModel.ISCRDatabase sycciDatabase = RCD.DatabaseController.Database;
                 DataDefModel.Database crDatabase = ((DataDefModel.Database)(sycciDatabase));
                 
 				if (WriteTraceTimes)
@@ -1242,7 +1242,7 @@ namespace ZENVIVIK
 					}
                 }
 
-                sycciDatabase = (DataDefModel.ISCRDatabase)RCD.DatabaseController.Database;
+                sycciDatabase = RCD.DatabaseController.Database;
 
                 foreach (string alias in TableAliases)
                 {
@@ -1864,7 +1864,7 @@ namespace ZENVIVIK
                     {
                         Removetablelinks.Add(TblName.InnerText.ToLower());
                     }
-                    foreach (DataDefModel.TableLink tblinks in ((CrystalDecisions.ReportAppServer.DataDefModel.ISCRDatabase)RCD.DatabaseController.Database).TableLinks)
+                    foreach (DataDefModel.TableLink tblinks in RCD.DatabaseController.Database.TableLinks)
                     {
                         if ((Removetablelinks.Contains(tblinks.SourceTableAlias.ToLower())) ||
                         (Removetablelinks.Contains(tblinks.TargetTableAlias.ToLower())))
@@ -1988,7 +1988,7 @@ namespace ZENVIVIK
                         Removetablelinks.Add(TblName.InnerText.ToLower());
                     }
 
-                    foreach (DataDefModel.TableLink tblinks in ((CrystalDecisions.ReportAppServer.DataDefModel.ISCRDatabase)SRCD.DatabaseController.Database).TableLinks)
+                    foreach (DataDefModel.TableLink tblinks in SRCD.DatabaseController.Database.TableLinks)
                     {
                         if ((Removetablelinks.Contains(tblinks.SourceTableAlias.ToLower())) ||
                         (Removetablelinks.Contains(tblinks.TargetTableAlias.ToLower())))
