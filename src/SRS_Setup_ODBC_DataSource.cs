@@ -1689,9 +1689,8 @@ namespace ZENVIVIK
                 // If the source key is missing, TryGetValue leaves Fields null and the Split below
                 // throws. SetupTableLinks rethrows that.
                 TablesInReport.TryGetValue(SourceTableAlias, out Fields);
-                string srcFields = Fields;
 
-                List<String> ListObj = new List<String>(srcFields.Split(';'));
+                List<String> ListObj = new List<String>(Fields.Split(';'));
                 DataDefModel.Strings NewSrcField = new DataDefModel.Strings();
                 DataDefModel.Strings NewTrgField = new DataDefModel.Strings();
 
@@ -1709,10 +1708,9 @@ namespace ZENVIVIK
                 Fields = string.Empty;
 
                 TablesInReport.TryGetValue(TargetTableAlias, out Fields);
-                string trgFields = Fields;
 
 
-                ListObj = new List<String>(trgFields.Split(';'));
+                ListObj = new List<String>(Fields.Split(';'));
 
 
                 if (ListObj.Contains(TargetTableAlias + "_Id"))
