@@ -7,10 +7,7 @@ using CrystalDecisions.ReportAppServer.ClientDoc;
 using CrystalDecisions.ReportAppServer.Controllers;
 using CrystalDecisions.ReportAppServer.DataDefModel;
 using CrystalDecisions.ReportAppServer.ReportDefModel;
-using ISCRTables = CrystalDecisions.ReportAppServer.DataDefModel.ISCRTables;
 using Table = CrystalDecisions.ReportAppServer.DataDefModel.Table;
-using ISCRFields = CrystalDecisions.ReportAppServer.DataDefModel.ISCRFields;
-using ISCRDatabase = CrystalDecisions.ReportAppServer.DataDefModel.ISCRDatabase;
 using ConnectionInfo = CrystalDecisions.ReportAppServer.DataDefModel.ConnectionInfo;
 using Database = CrystalDecisions.ReportAppServer.DataDefModel.Database;
 using TableLinks = CrystalDecisions.ReportAppServer.DataDefModel.TableLinks;
@@ -367,7 +364,7 @@ namespace ZENVIVIK
                 // LogonEx is called once per table with the same credentials, before the new table
                 // is returned and located.
                 RCD.DatabaseController.LogonEx(Server, DB, User, Password);
-                crPropertyBagCrendential = (PropertyBag)crTableLogOnInfo.ConnectionInfo.Attributes;
+                crPropertyBagCrendential = crTableLogOnInfo.ConnectionInfo.Attributes;
 
                 // The QE property bags are only built when the old table's connection kind is
                 // CRQE; for any other kind the returned table keeps the blank connection info of a
@@ -685,11 +682,11 @@ namespace ZENVIVIK
 
                     // Only fields whose name ends in "_id", ignoring case, are collected into the
                     // ";"-separated list used for link matching.
-                    for (int fldcount = 0; fldcount < ((ISCRFields)(tbl.DataFields)).Count; fldcount++)
+                    for (int fldcount = 0; fldcount < tbl.DataFields.Count; fldcount++)
                     {
-                        if (((ISCRFields)tbl.DataFields)[fldcount].Name.ToLower().EndsWith("_id"))//just adding _Id frlds
+                        if (tbl.DataFields[fldcount].Name.ToLower().EndsWith("_id"))//just adding _Id frlds
                         {
-                            strFields = strFields + ((ISCRFields)tbl.DataFields)[fldcount].Name + ";";
+                            strFields = strFields + tbl.DataFields[fldcount].Name + ";";
                         }
                     }
                     // A table with no field ending in "_id" leaves strFields null, so Substring
@@ -818,7 +815,7 @@ namespace ZENVIVIK
                 _ReportDocument.ReportClientDocument.DatabaseController.LogonEx(_SqlConnectionStringBuilder.DataSource, _SqlConnectionStringBuilder.InitialCatalog, _SqlConnectionStringBuilder.UserID, _SqlConnectionStringBuilder.Password);
                 for (int i = 0; i < _ReportDocument.Subreports.Count; i++)
                 {
-                    ((SubreportClientDocument)RCD.SubreportController.GetSubreport(_ReportDocument.Subreports[i].Name)).DatabaseController.LogonEx(_SqlConnectionStringBuilder.DataSource, _SqlConnectionStringBuilder.InitialCatalog, _SqlConnectionStringBuilder.UserID, _SqlConnectionStringBuilder.Password);
+                    RCD.SubreportController.GetSubreport(_ReportDocument.Subreports[i].Name).DatabaseController.LogonEx(_SqlConnectionStringBuilder.DataSource, _SqlConnectionStringBuilder.InitialCatalog, _SqlConnectionStringBuilder.UserID, _SqlConnectionStringBuilder.Password);
                 }
             }
             catch (Exception ex)
@@ -862,7 +859,7 @@ namespace ZENVIVIK
                 for (int i = 0; i < _ReportDocument.Subreports.Count; i++)
                 {
                     SubreportClientDocument SubreportClientDoc = null;
-                    SubreportClientDoc = ((SubreportClientDocument)_ReportDocument.ReportClientDocument.SubreportController.GetSubreport(_ReportDocument.Subreports[i].Name));
+                    SubreportClientDoc = _ReportDocument.ReportClientDocument.SubreportController.GetSubreport(_ReportDocument.Subreports[i].Name);
                     int Tblcount = 0;
                     // Tblcount follows the position of each relocated table so its alias in the
                     // subreport's data definition can be rewritten. Removed root tables are
@@ -875,7 +872,7 @@ namespace ZENVIVIK
                             {
                                 try
                                 {
-                                    ((SubreportClientDocument)SubreportClientDoc).DatabaseController.RemoveTable(table.Alias);
+                                    SubreportClientDoc.DatabaseController.RemoveTable(table.Alias);
                                     continue;
                                 }
                                 catch (Exception)
@@ -929,7 +926,7 @@ namespace ZENVIVIK
                             // controller, using the subreport name.
                             _ReportDocument.ReportClientDocument.SubreportController.SetTableLocation(_ReportDocument.Subreports[i].Name, table, crtable);
 
-                            ((SubreportClientDocument)SubreportClientDoc).DataDefController.Database.Tables[Tblcount].Alias = ((SubreportClientDocument)SubreportClientDoc).DataDefController.Database.Tables[Tblcount].Alias.Replace("/", "_");
+                            SubreportClientDoc.DataDefController.Database.Tables[Tblcount].Alias = SubreportClientDoc.DataDefController.Database.Tables[Tblcount].Alias.Replace("/", "_");
 
                             Tblcount = Tblcount + 1;
                         }
@@ -942,10 +939,10 @@ namespace ZENVIVIK
                     // The links are cloned after relocation, so unlike the main report their
                     // aliases already reflect the new tables; the "/" to "_" replacement below
                     // still runs.
-                    TableLinks AllNewTableLinks = ((SubreportClientDocument)SubreportClientDoc).DataDefController.Database.TableLinks.Clone(true);
+                    TableLinks AllNewTableLinks = SubreportClientDoc.DataDefController.Database.TableLinks.Clone(true);
 
                     //clear all tablelinks
-                    ((SubreportClientDocument)SubreportClientDoc).DataDefController.Database.TableLinks.RemoveAll();
+                    SubreportClientDoc.DataDefController.Database.TableLinks.RemoveAll();
 
                     try
                     {
@@ -961,24 +958,24 @@ namespace ZENVIVIK
                     SubreportClientDoc = null;
                     // The subreport document is fetched again after the refresh so that the tables
                     // and fields read below are current.
-                    SubreportClientDoc = ((SubreportClientDocument)_ReportDocument.ReportClientDocument.SubreportController.GetSubreport(_ReportDocument.Subreports[i].Name));
+                    SubreportClientDoc = _ReportDocument.ReportClientDocument.SubreportController.GetSubreport(_ReportDocument.Subreports[i].Name);
                     _ReportDocument.Refresh();
                     Dictionary<string, string> TablesInReport = new Dictionary<string, string>();
 
-                    ((SubreportClientDocument)SubreportClientDoc).DataDefController.Database.TableLinks.RemoveAll();
+                    SubreportClientDoc.DataDefController.Database.TableLinks.RemoveAll();
 
                     String tableName, strFields;
                     tableName = null; strFields = null;
-                    Database crDatabase = ((SubreportClientDocument)SubreportClientDoc).DatabaseController.Database;
-                    foreach (Table tbl in ((ISCRDatabase)crDatabase).Tables)
+                    Database crDatabase = SubreportClientDoc.DatabaseController.Database;
+                    foreach (Table tbl in crDatabase.Tables)
                     {
                         tableName = tbl.Alias.Substring(tbl.Alias.LastIndexOf("_") + 1);
 
-                        for (int fldcount = 0; fldcount < ((ISCRFields)(tbl.DataFields)).Count; fldcount++)
+                        for (int fldcount = 0; fldcount < tbl.DataFields.Count; fldcount++)
                         {
-                            if (((ISCRFields)tbl.DataFields)[fldcount].Name.ToLower().EndsWith("_id"))//just adding _Id frlds
+                            if (tbl.DataFields[fldcount].Name.ToLower().EndsWith("_id"))//just adding _Id frlds
                             {
-                                strFields = strFields + ((ISCRFields)tbl.DataFields)[fldcount].Name + ";";
+                                strFields = strFields + tbl.DataFields[fldcount].Name + ";";
                             }
                         }
                         strFields = strFields.Substring(0, strFields.Length - 1);
@@ -1002,7 +999,7 @@ namespace ZENVIVIK
                             NewTableLink.TargetTableAlias = CurrTableLink.TargetTableAlias.Replace("/", "_");
                             NewTableLink.SourceTableAlias = CurrTableLink.SourceTableAlias.Replace("/", "_");
 
-                            ((SubreportClientDocument)SubreportClientDoc).DatabaseController.AddTableLink(NewTableLink);
+                            SubreportClientDoc.DatabaseController.AddTableLink(NewTableLink);
 
                         }
                         catch (Exception ex)
