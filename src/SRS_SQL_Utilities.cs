@@ -481,7 +481,6 @@ namespace ZENVIVIK
 
                 for (int subcount = 0; subcount < _ReportDocument.Subreports.Count; subcount++)
                 {
-                    object o = _ReportDocument.Subreports[subcount];
                     SubreportClientDocument scd = null;
                     scd = RCD.SubreportController.GetSubreport(_ReportDocument.Subreports[subcount].Name);
 
