@@ -239,7 +239,7 @@ namespace ZENVIVIK
                                                                         else
                                                                         {
                                                                             strValue = rw[dc.Caption].ToString();
-                                                                            rw[dc.Caption] = FixDecimal(strValue.ToString(), DecCharToUse);
+                                                                            rw[dc.Caption] = FixDecimal(strValue, DecCharToUse);
                                                                         }
                                                                     }
 
