@@ -460,34 +460,34 @@ namespace ZENVIVIK
                 STabels = new List<string>(STName.Split(';'));
                 TTabels = new List<string>(TTName.Split(';'));
 
-                Strings fields;
-                Strings fields2;
-                fields = new StringsClass();
-                fields2 = new StringsClass();
+                Strings TrgtFields;
+                Strings SrcFields;
+                TrgtFields = new StringsClass();
+                SrcFields = new StringsClass();
 
 
                 if (STabels.Contains(SrcTableName + "_Id"))
                 {
-                    fields2.Add(SrcTableName + "_Id");
-                    fields.Add(SrcTableName + "_Id");
+                    SrcFields.Add(SrcTableName + "_Id");
+                    TrgtFields.Add(SrcTableName + "_Id");
 
 
                 }
                 else if (TTabels.Contains(TrgtTableName + "_Id"))
                 {
-                    fields2.Add(TrgtTableName + "_Id");
-                    fields.Add(TrgtTableName + "_Id");
+                    SrcFields.Add(TrgtTableName + "_Id");
+                    TrgtFields.Add(TrgtTableName + "_Id");
                 }
                 else
                 {
                     // Here the join type is not forced to outer when falling back to
                     // "Internal_ID"; the original join type is copied as is.
-                    fields2.Add("Internal_ID");
-                    fields.Add("Internal_ID");
+                    SrcFields.Add("Internal_ID");
+                    TrgtFields.Add("Internal_ID");
                 }
 
-                NewTableLink.SourceFieldNames = fields2;
-                NewTableLink.TargetFieldNames = fields;
+                NewTableLink.SourceFieldNames = SrcFields;
+                NewTableLink.TargetFieldNames = TrgtFields;
 
                 if (TblLink.JoinType == CrTableJoinTypeEnum.crTableJoinTypeEqualJoin)
                 {
@@ -556,10 +556,10 @@ namespace ZENVIVIK
                 STabels = new List<string>(STName.Split(';'));
                 TTabels = new List<string>(TTName.Split(';'));
 
-                Strings fields;
-                Strings fields2;
-                fields = new StringsClass();
-                fields2 = new StringsClass();
+                Strings TrgtFields;
+                Strings SrcFields;
+                TrgtFields = new StringsClass();
+                SrcFields = new StringsClass();
 
 
                 // Rule for a rebuilt link: if the source table has a field "<target>_Id", both
@@ -568,20 +568,20 @@ namespace ZENVIVIK
                 // does not match "Orders_Id".
                 if (STabels.Contains(TrgtTableName + "_Id"))
                 {
-                    fields2.Add(TrgtTableName + "_Id");
-                    fields.Add(TrgtTableName + "_Id");
+                    SrcFields.Add(TrgtTableName + "_Id");
+                    TrgtFields.Add(TrgtTableName + "_Id");
 
 
                 }
                 else if (TTabels.Contains(SrcTableName + "_Id"))
                 {
-                    fields2.Add(SrcTableName + "_Id");
-                    fields.Add(SrcTableName + "_Id");
+                    SrcFields.Add(SrcTableName + "_Id");
+                    TrgtFields.Add(SrcTableName + "_Id");
                 }
                 else
                 {
-                    fields2.Add("Internal_ID");
-                    fields.Add("Internal_ID");
+                    SrcFields.Add("Internal_ID");
+                    TrgtFields.Add("Internal_ID");
 
                     // With no matching ID field the original link is changed in place to an outer
                     // join, so the copy below always gets OuterJoin in this case.
@@ -589,8 +589,8 @@ namespace ZENVIVIK
 
                 }
 
-                NewTableLink.SourceFieldNames = fields2;
-                NewTableLink.TargetFieldNames = fields;
+                NewTableLink.SourceFieldNames = SrcFields;
+                NewTableLink.TargetFieldNames = TrgtFields;
 
                 if (TblLink.JoinType == CrTableJoinTypeEnum.crTableJoinTypeEqualJoin)
                 {
