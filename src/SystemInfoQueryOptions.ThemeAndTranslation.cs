@@ -730,7 +730,7 @@ namespace ZENVIVIK
         /// <summary>
         /// Translation work horse.
         /// </summary>
-        private void ApplyTranslation12(ReportDocument _TranslateDocument)
+        private void ApplyTranslation(ReportDocument _TranslateDocument)
         {
             // Translates every text object in the document and, through recursion, in every
             // subreport it contains.
@@ -757,7 +757,7 @@ namespace ZENVIVIK
                             // contains them.
                             _SubReportDocument = _SubReportObject.OpenSubreport(_SubReportObject.SubreportName);
 
-                            ApplyTranslation12(_SubReportDocument);
+                            ApplyTranslation(_SubReportDocument);
                         }
                     }
 

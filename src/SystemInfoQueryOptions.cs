@@ -303,7 +303,7 @@ namespace ZENVIVIK
                 #endregion
 
                 #region " Payment Options "
-                ApplyTranslation12(_ReportDocument);
+                ApplyTranslation(_ReportDocument);
                 #endregion
 
                 #region " Papersize "
