@@ -302,7 +302,7 @@ namespace ZENVIVIK
                     ShowThemeOnReport();
                 #endregion
 
-                #region " Payment Options "
+                #region " Translation "
                 ApplyTranslation(_ReportDocument);
                 #endregion
 
