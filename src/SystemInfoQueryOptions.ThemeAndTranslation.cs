@@ -776,10 +776,6 @@ namespace ZENVIVIK
                                 {
                                     continue;
                                 }
-                                if (_TextObject.Name.ToLower().StartsWith("notrans"))
-                                {
-                                    continue;
-                                }
 
                                 // Fixed-size text that holds brackets, braces or "PageNumber" is
                                 // treated as containing field or special references and is left
