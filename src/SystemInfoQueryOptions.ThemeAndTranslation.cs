@@ -1,5 +1,3 @@
-#region
-
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -11,8 +9,6 @@ using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.ReportAppServer.ClientDoc;
 using CrystalDecisions.ReportAppServer.Controllers;
 using sysproreportingservices;
-
-#endregion
 
 namespace ZENVIVIK
 {
