@@ -388,12 +388,10 @@ namespace ZENVIVIK
                         // engine subreport's name, so both object models must list the subreports
                         // under the same names.
                         objReport = ((ISCRReportDefController2)((ISCRSubreportClientDocument)((ISCRSubreportController)RCD.SubreportController).GetSubreport(_ReportDocument.Subreports[i].Name)).ReportDefController).ReportObjectController;
-                        ReportObject _rasReportObject;
                         // GetAllReportObjects returns a collection taken before the loop. The
                         // field handling may remove and add objects while the loop runs.
-                        foreach (ReportObject tempLoopVar__rasReportObject in ((ISCRReportObjectController)objReport).GetAllReportObjects())
+                        foreach (ReportObject _rasReportObject in ((ISCRReportObjectController)objReport).GetAllReportObjects())
                         {
-                            _rasReportObject = tempLoopVar__rasReportObject;
                             SetupConditionalFormulas(_rasReportObject);
                             switch (((ISCRReportObject)_rasReportObject).Kind)
                             {
