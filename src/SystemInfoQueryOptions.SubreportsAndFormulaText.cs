@@ -406,7 +406,7 @@ namespace ZENVIVIK
                 }
 
                 // Clean-up object
-                ((EngineObjectBase)_rptFieldObject.ObjectFormat).Dispose();
+                _rptFieldObject.ObjectFormat.Dispose();
 
 
 

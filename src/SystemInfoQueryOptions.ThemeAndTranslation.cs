@@ -514,12 +514,12 @@ namespace ZENVIVIK
                     // cast directly to the Crystal LineStyle enum.
                     if (Int32.Parse(_Node.Attributes.GetNamedItem("LineStyle").Value) == 0)
                     {
-                        ((ReportObject)(_LineObject)).ObjectFormat.EnableSuppress = true;
+                        _LineObject.ObjectFormat.EnableSuppress = true;
 
                     }
                     else
                     {
-                        ((ReportObject)(_LineObject)).ObjectFormat.EnableSuppress = false;
+                        _LineObject.ObjectFormat.EnableSuppress = false;
                         _LineObject.LineStyle = (CrystalDecisions.Shared.LineStyle)Int32.Parse(_Node.Attributes.GetNamedItem("LineStyle").Value);
                     }
 
@@ -594,7 +594,7 @@ namespace ZENVIVIK
                         font.Dispose();
                     }
 
-                    ((ReportObject)(_TextObject)).Border.BackgroundColor = System.Drawing.ColorTranslator.FromOle((Int32)UInt32.Parse(SectionNode.SelectSingleNode("TextObject").Attributes.GetNamedItem("BackColor").Value));
+                    _TextObject.Border.BackgroundColor = System.Drawing.ColorTranslator.FromOle((Int32)UInt32.Parse(SectionNode.SelectSingleNode("TextObject").Attributes.GetNamedItem("BackColor").Value));
                     _TextObject.Color = System.Drawing.ColorTranslator.FromWin32(Convert.ToInt32(SectionNode.SelectSingleNode("TextObject").Attributes.GetNamedItem("ForeColor").Value));
 
                 }
@@ -672,7 +672,7 @@ namespace ZENVIVIK
                         _Font.Dispose();
                         font.Dispose();
                     }
-                    ((ReportObject)(_FieldObject)).Border.BackgroundColor = System.Drawing.ColorTranslator.FromOle((Int32)UInt32.Parse(FieldNode.SelectSingleNode("FieldObject").Attributes.GetNamedItem("BackColor").Value));
+                    _FieldObject.Border.BackgroundColor = System.Drawing.ColorTranslator.FromOle((Int32)UInt32.Parse(FieldNode.SelectSingleNode("FieldObject").Attributes.GetNamedItem("BackColor").Value));
 
                 }
 
