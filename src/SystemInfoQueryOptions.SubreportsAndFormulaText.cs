@@ -188,7 +188,6 @@ namespace ZENVIVIK
                 // can be reapplied afterwards.
                 originalFont_ = _rptFieldObject.Font;
                 originalColor_ = _rptFieldObject.Color;
-                _rasTextObject = (RAS.TextObject)_rasReportObject;
                 // The clone keeps the object's settings, and its paragraphs are cleared so only
                 // rebuilt ones are added back.
                 _rasNewObject = (RAS.TextObject)((ISCRTextObject)_rasTextObject).Clone(true);
