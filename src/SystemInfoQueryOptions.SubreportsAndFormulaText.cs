@@ -83,7 +83,7 @@ namespace ZENVIVIK
                     SystemInformation.TryGetValue(arrQueries[1], out strValue);
                     paraTextElement.Text = strValue;
                     _rasFieldParagraph = new ParagraphClass();
-                    ((ISCRParagraphElements)_rasFieldParagraph.ParagraphElements).Add(paraTextElement); ;
+                    ((ISCRParagraphElements)_rasFieldParagraph.ParagraphElements).Add(paraTextElement);
                     ((ISCRParagraphs)_rasNewFieldObject.Paragraphs).Add(_rasFieldParagraph);
                     // The original name is reused so the engine lookup by name below finds the new
                     // text object.
