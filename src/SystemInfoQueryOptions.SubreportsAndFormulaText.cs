@@ -606,8 +606,7 @@ namespace ZENVIVIK
                 _strGetUserDefined = GetUserDefined(transText, textName);
                 if (hasUserDefined && _strGetUserDefined != "")
                 {
-                    transText = _strGetUserDefined;
-                    return transText;
+                    return _strGetUserDefined;
                 }
 
                 // Empty text is returned unchanged without a lookup.
@@ -647,8 +646,7 @@ namespace ZENVIVIK
                 }
                 else
                 {
-                    transText = getTranslation(transText, false);
-                    return transText;
+                    return getTranslation(transText, false);
                 }
 
             }
