@@ -186,7 +186,6 @@ namespace ZENVIVIK
                 System.Drawing.Font obsoleteFont = null;
                 System.Drawing.Color color;
                 CrystalDecisions.ReportAppServer.ReportDefModel.TextObject textObject2 = null;
-                CrystalDecisions.ReportAppServer.ReportDefModel.TextObject textObject3 = null;
                 Paragraph paragraph = null;
                 ParagraphFieldElement paragraphFieldElement = null;
                 ParagraphTextElement paragraphTextElement = null;
@@ -194,24 +193,23 @@ namespace ZENVIVIK
                 CrystalDecisions.ReportAppServer.ReportDefModel.TextObject textObject4 = (CrystalDecisions.ReportAppServer.ReportDefModel.TextObject)_rasReportObject;
                 obsoleteFont = textObject.Font;
                 color = textObject.Color;
-                textObject3 = textObject4;
                 // Holds the engine format before Modify and Refresh, whose settings are copied
                 // back at the end.
                 CrystalDecisions.CrystalReports.Engine.ObjectFormat objectFormat = textObject.ObjectFormat;
                 // A deep clone with emptied paragraphs is filled with the rebuilt elements and
                 // then swapped in for the original through Modify.
-                textObject2 = (CrystalDecisions.ReportAppServer.ReportDefModel.TextObject)((ISCRTextObject)textObject3).Clone(true);
+                textObject2 = (CrystalDecisions.ReportAppServer.ReportDefModel.TextObject)((ISCRTextObject)textObject4).Clone(true);
                 ((ISCRTextObject)textObject2).Paragraphs.RemoveAll();
-                for (int i = 0; i < ((ISCRTextObject)textObject3).Paragraphs.Count; i++)
+                for (int i = 0; i < ((ISCRTextObject)textObject4).Paragraphs.Count; i++)
                 {
                     // Each element is handled on its own: the buffers are cleared at the bottom of
                     // this loop, so translation never spans elements.
-                    for (int j = 0; j < ((ISCRTextObject)textObject3).Paragraphs[i].ParagraphElements.Count; j++)
+                    for (int j = 0; j < ((ISCRTextObject)textObject4).Paragraphs[i].ParagraphElements.Count; j++)
                     {
-                        if (((ISCRTextObject)textObject3).Paragraphs[i].ParagraphElements[j].Kind == CrParagraphElementKindEnum.crParagraphElementKindText)
+                        if (((ISCRTextObject)textObject4).Paragraphs[i].ParagraphElements[j].Kind == CrParagraphElementKindEnum.crParagraphElementKindText)
                         {
                             ParagraphTextElement paragraphTextElement2 = null;
-                            paragraphTextElement2 = (ParagraphTextElement)((ISCRTextObject)textObject3).Paragraphs[i].ParagraphElements[j];
+                            paragraphTextElement2 = (ParagraphTextElement)((ISCRTextObject)textObject4).Paragraphs[i].ParagraphElements[j];
                             if (((ISCRParagraphTextElement)paragraphTextElement2).Text != null)
                             {
                                 // endSpace and startSpace record edge spaces on the source text,
@@ -252,10 +250,10 @@ namespace ZENVIVIK
                                 }
                             }
                         }
-                        if (((ISCRTextObject)textObject3).Paragraphs[i].ParagraphElements[j].Kind == CrParagraphElementKindEnum.crParagraphElementKindField)
+                        if (((ISCRTextObject)textObject4).Paragraphs[i].ParagraphElements[j].Kind == CrParagraphElementKindEnum.crParagraphElementKindField)
                         {
                             paragraphFieldElement = null;
-                            paragraphFieldElement = (ParagraphFieldElement)((ISCRTextObject)textObject3).Paragraphs[i].ParagraphElements[j];
+                            paragraphFieldElement = (ParagraphFieldElement)((ISCRTextObject)textObject4).Paragraphs[i].ParagraphElements[j];
                             if (((ISCRParagraphFieldElement)paragraphFieldElement).DataSource != null)
                             {
                                 if (((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.ToString().Contains("SystemInformation"))
@@ -310,7 +308,7 @@ namespace ZENVIVIK
                         endSpace = false;
                         startSpace = false;
                     }
-                    ((ISCRTextObject)textObject2).TextObjectFormat = ((ISCRTextObject)textObject3).TextObjectFormat;
+                    ((ISCRTextObject)textObject2).TextObjectFormat = ((ISCRTextObject)textObject4).TextObjectFormat;
                     if (flag)
                     {
                         ((ISCRParagraphs)((ISCRTextObject)textObject2).Paragraphs).Add(paragraph);
@@ -318,11 +316,11 @@ namespace ZENVIVIK
                     flag = false;
                     paragraph = null;
                 }
-                ((ISCRTextObject)textObject2).Format.HorizontalAlignment = ((ISCRTextObject)textObject3).Format.HorizontalAlignment;
+                ((ISCRTextObject)textObject2).Format.HorizontalAlignment = ((ISCRTextObject)textObject4).Format.HorizontalAlignment;
                 // The RAS format is read before Modify, so the original alignment is still
                 // available for the engine object after the swap.
                 CrystalDecisions.ReportAppServer.ReportDefModel.ObjectFormat format = ((ISCRTextObject)textObject4).Format;
-                ((ISCRReportObjectController)((ISCRReportDefController2)this.RCD.ReportDefController).ReportObjectController).Modify((ISCRReportObject)textObject3, (ISCRReportObject)textObject2);
+                ((ISCRReportObjectController)((ISCRReportDefController2)this.RCD.ReportDefController).ReportObjectController).Modify((ISCRReportObject)textObject4, (ISCRReportObject)textObject2);
                 oTranslatedText = string.Empty;
                 oFldDataSource = string.Empty;
                 switch (((ISCRObjectFormat)format).HorizontalAlignment)
