@@ -182,52 +182,52 @@ namespace ZENVIVIK
                 string text = "";
                 bool endSpace = false;
                 bool startSpace = false;
-                bool flag = false;
-                System.Drawing.Font obsoleteFont = null;
+                bool paragraphHasElements = false;
+                System.Drawing.Font originalFont = null;
                 System.Drawing.Color color;
-                CrystalDecisions.ReportAppServer.ReportDefModel.TextObject textObject2 = null;
+                CrystalDecisions.ReportAppServer.ReportDefModel.TextObject newTextObject = null;
                 Paragraph paragraph = null;
                 ParagraphFieldElement paragraphFieldElement = null;
                 ParagraphTextElement paragraphTextElement = null;
-                ParagraphFieldElement paragraphFieldElement2 = null;
-                CrystalDecisions.ReportAppServer.ReportDefModel.TextObject textObject4 = (CrystalDecisions.ReportAppServer.ReportDefModel.TextObject)_rasReportObject;
-                obsoleteFont = textObject.Font;
+                ParagraphFieldElement newFieldElement = null;
+                CrystalDecisions.ReportAppServer.ReportDefModel.TextObject rasTextObject = (CrystalDecisions.ReportAppServer.ReportDefModel.TextObject)_rasReportObject;
+                originalFont = textObject.Font;
                 color = textObject.Color;
                 // Holds the engine format before Modify and Refresh, whose settings are copied
                 // back at the end.
                 CrystalDecisions.CrystalReports.Engine.ObjectFormat objectFormat = textObject.ObjectFormat;
                 // A deep clone with emptied paragraphs is filled with the rebuilt elements and
                 // then swapped in for the original through Modify.
-                textObject2 = (CrystalDecisions.ReportAppServer.ReportDefModel.TextObject)((ISCRTextObject)textObject4).Clone(true);
-                ((ISCRTextObject)textObject2).Paragraphs.RemoveAll();
-                for (int i = 0; i < ((ISCRTextObject)textObject4).Paragraphs.Count; i++)
+                newTextObject = (CrystalDecisions.ReportAppServer.ReportDefModel.TextObject)((ISCRTextObject)rasTextObject).Clone(true);
+                ((ISCRTextObject)newTextObject).Paragraphs.RemoveAll();
+                for (int i = 0; i < ((ISCRTextObject)rasTextObject).Paragraphs.Count; i++)
                 {
                     // Each element is handled on its own: the buffers are cleared at the bottom of
                     // this loop, so translation never spans elements.
-                    for (int j = 0; j < ((ISCRTextObject)textObject4).Paragraphs[i].ParagraphElements.Count; j++)
+                    for (int j = 0; j < ((ISCRTextObject)rasTextObject).Paragraphs[i].ParagraphElements.Count; j++)
                     {
-                        if (((ISCRTextObject)textObject4).Paragraphs[i].ParagraphElements[j].Kind == CrParagraphElementKindEnum.crParagraphElementKindText)
+                        if (((ISCRTextObject)rasTextObject).Paragraphs[i].ParagraphElements[j].Kind == CrParagraphElementKindEnum.crParagraphElementKindText)
                         {
-                            ParagraphTextElement paragraphTextElement2 = null;
-                            paragraphTextElement2 = (ParagraphTextElement)((ISCRTextObject)textObject4).Paragraphs[i].ParagraphElements[j];
-                            if (((ISCRParagraphTextElement)paragraphTextElement2).Text != null)
+                            ParagraphTextElement sourceTextElement = null;
+                            sourceTextElement = (ParagraphTextElement)((ISCRTextObject)rasTextObject).Paragraphs[i].ParagraphElements[j];
+                            if (((ISCRParagraphTextElement)sourceTextElement).Text != null)
                             {
                                 // endSpace and startSpace record edge spaces on the source text,
                                 // so they can be put back around the translated text. Both are
                                 // reset after each element.
-                                if (((ISCRParagraphTextElement)paragraphTextElement2).Text.EndsWith(" "))
+                                if (((ISCRParagraphTextElement)sourceTextElement).Text.EndsWith(" "))
                                 {
                                     endSpace = true;
                                 }
-                                if (((ISCRParagraphTextElement)paragraphTextElement2).Text.StartsWith(" "))
+                                if (((ISCRParagraphTextElement)sourceTextElement).Text.StartsWith(" "))
                                 {
                                     startSpace = true;
                                 }
                                 // A text made of a single space is kept as is, without
                                 // translation.
-                                if (((ISCRParagraphTextElement)paragraphTextElement2).Text == " ")
+                                if (((ISCRParagraphTextElement)sourceTextElement).Text == " ")
                                 {
-                                    oTranslatedText += ((ISCRParagraphTextElement)paragraphTextElement2).Text;
+                                    oTranslatedText += ((ISCRParagraphTextElement)sourceTextElement).Text;
                                 }
                                 else
                                 {
@@ -235,11 +235,11 @@ namespace ZENVIVIK
                                     {
                                         // TrimEnd with an empty array trims all trailing white
                                         // space before translation. One space is added back after.
-                                        oTranslatedText = oTranslatedText + GetTranslateText(((ISCRParagraphTextElement)paragraphTextElement2).Text.TrimEnd(new char[0]), _rasReportObject.Name) + " ";
+                                        oTranslatedText = oTranslatedText + GetTranslateText(((ISCRParagraphTextElement)sourceTextElement).Text.TrimEnd(new char[0]), _rasReportObject.Name) + " ";
                                     }
                                     else
                                     {
-                                        oTranslatedText += GetTranslateText(((ISCRParagraphTextElement)paragraphTextElement2).Text, _rasReportObject.Name);
+                                        oTranslatedText += GetTranslateText(((ISCRParagraphTextElement)sourceTextElement).Text, _rasReportObject.Name);
                                     }
                                     if (startSpace)
                                     {
@@ -250,25 +250,25 @@ namespace ZENVIVIK
                                 }
                             }
                         }
-                        if (((ISCRTextObject)textObject4).Paragraphs[i].ParagraphElements[j].Kind == CrParagraphElementKindEnum.crParagraphElementKindField)
+                        if (((ISCRTextObject)rasTextObject).Paragraphs[i].ParagraphElements[j].Kind == CrParagraphElementKindEnum.crParagraphElementKindField)
                         {
                             paragraphFieldElement = null;
-                            paragraphFieldElement = (ParagraphFieldElement)((ISCRTextObject)textObject4).Paragraphs[i].ParagraphElements[j];
+                            paragraphFieldElement = (ParagraphFieldElement)((ISCRTextObject)rasTextObject).Paragraphs[i].ParagraphElements[j];
                             if (((ISCRParagraphFieldElement)paragraphFieldElement).DataSource != null)
                             {
                                 if (((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.ToString().Contains("SystemInformation"))
                                 {
                                     // Same key parsing as in SetupFieldObject:
-                                    // "{QueryOptions.Key}" gives "Key" in array[1]. A missing key
+                                    // "{QueryOptions.Key}" gives "Key" in arrQueries[1]. A missing key
                                     // gives null text and adds nothing.
-                                    string[] array = ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Substring(1, ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Length - 2).Split('.');
-                                    SystemInformation.TryGetValue(array[1], out text);
+                                    string[] arrQueries = ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Substring(1, ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Length - 2).Split('.');
+                                    SystemInformation.TryGetValue(arrQueries[1], out text);
                                     oTranslatedText += text;
                                 }
                                 else if (((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.ToString().Contains("QueryOptions"))
                                 {
-                                    string[] array2 = ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Substring(1, ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Length - 2).Split('.');
-                                    QueryOptions.TryGetValue(array2[1], out text);
+                                    string[] arrQueries = ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Substring(1, ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Length - 2).Split('.');
+                                    QueryOptions.TryGetValue(arrQueries[1], out text);
                                     oTranslatedText += text;
                                 }
                                 else
@@ -284,43 +284,43 @@ namespace ZENVIVIK
                         ((ISCRParagraphTextElement)paragraphTextElement).Text = oTranslatedText;
                         // This new field element gets the data source, but the original
                         // paragraphFieldElement is the one added below.
-                        paragraphFieldElement2 = new ParagraphFieldElementClass();
-                        ((ISCRParagraphFieldElement)paragraphFieldElement2).DataSource = oFldDataSource;
+                        newFieldElement = new ParagraphFieldElementClass();
+                        ((ISCRParagraphFieldElement)newFieldElement).DataSource = oFldDataSource;
                         if (paragraph == null)
                         {
                             paragraph = new ParagraphClass();
                         }
-                        // Elements that give empty text and no kept field add nothing. flag
+                        // Elements that give empty text and no kept field add nothing. paragraphHasElements
                         // records whether the paragraph got any element, so empty paragraphs are
                         // not added.
                         if (oTranslatedText != "")
                         {
                             paragraph.ParagraphElements.Add(paragraphTextElement);
-                            flag = true;
+                            paragraphHasElements = true;
                         }
                         if (oFldDataSource != "")
                         {
                             paragraph.ParagraphElements.Add(paragraphFieldElement);
-                            flag = true;
+                            paragraphHasElements = true;
                         }
                         oTranslatedText = string.Empty;
                         oFldDataSource = string.Empty;
                         endSpace = false;
                         startSpace = false;
                     }
-                    ((ISCRTextObject)textObject2).TextObjectFormat = ((ISCRTextObject)textObject4).TextObjectFormat;
-                    if (flag)
+                    ((ISCRTextObject)newTextObject).TextObjectFormat = ((ISCRTextObject)rasTextObject).TextObjectFormat;
+                    if (paragraphHasElements)
                     {
-                        ((ISCRParagraphs)((ISCRTextObject)textObject2).Paragraphs).Add(paragraph);
+                        ((ISCRParagraphs)((ISCRTextObject)newTextObject).Paragraphs).Add(paragraph);
                     }
-                    flag = false;
+                    paragraphHasElements = false;
                     paragraph = null;
                 }
-                ((ISCRTextObject)textObject2).Format.HorizontalAlignment = ((ISCRTextObject)textObject4).Format.HorizontalAlignment;
+                ((ISCRTextObject)newTextObject).Format.HorizontalAlignment = ((ISCRTextObject)rasTextObject).Format.HorizontalAlignment;
                 // The RAS format is read before Modify, so the original alignment is still
                 // available for the engine object after the swap.
-                CrystalDecisions.ReportAppServer.ReportDefModel.ObjectFormat format = ((ISCRTextObject)textObject4).Format;
-                ((ISCRReportObjectController)((ISCRReportDefController2)this.RCD.ReportDefController).ReportObjectController).Modify((ISCRReportObject)textObject4, (ISCRReportObject)textObject2);
+                CrystalDecisions.ReportAppServer.ReportDefModel.ObjectFormat format = ((ISCRTextObject)rasTextObject).Format;
+                ((ISCRReportObjectController)((ISCRReportDefController2)this.RCD.ReportDefController).ReportObjectController).Modify((ISCRReportObject)rasTextObject, (ISCRReportObject)newTextObject);
                 oTranslatedText = string.Empty;
                 oFldDataSource = string.Empty;
                 switch (((ISCRObjectFormat)format).HorizontalAlignment)
@@ -355,7 +355,7 @@ namespace ZENVIVIK
                 // The engine ObjectFormat is disposed before new values are set, and the earlier
                 // objectFormat reference is the source for those values.
                 textObject.ObjectFormat.Dispose();
-                textObject.ApplyFont(obsoleteFont);
+                textObject.ApplyFont(originalFont);
                 textObject.Color = color;
                 textObject.ObjectFormat.HorizontalAlignment = objectFormat.HorizontalAlignment;
                 textObject.ObjectFormat.EnableSuppress = objectFormat.EnableSuppress;
