@@ -28,138 +28,138 @@ namespace ZENVIVIK
                 // afterwards.
                 ReportObjectController _reportObjectController = ((ISCRReportDefController2) this.RCD.ReportDefController).ReportObjectController;
                 CrystalDecisions.CrystalReports.Engine.FieldObject fieldObject = null;
-                string[] array = null;
+                string[] arrQueries = null;
                 string text;
                 ParagraphTextElement paragraphTextElement = null;
                 CrystalDecisions.ReportAppServer.ReportDefModel.TextObject textObject = new TextObjectClass();
                 Paragraph paragraph = null;
-                TextObject textObject2 = null;
-                System.Drawing.Font obsoleteFont = null;
+                TextObject rptTextObject = null;
+                System.Drawing.Font originalFont = null;
                 System.Drawing.Color color;
-                CrystalDecisions.ReportAppServer.ReportDefModel.FieldObject fieldObject2 = (CrystalDecisions.ReportAppServer.ReportDefModel.FieldObject) _rasReportObject;
+                CrystalDecisions.ReportAppServer.ReportDefModel.FieldObject rasFieldObject = (CrystalDecisions.ReportAppServer.ReportDefModel.FieldObject) _rasReportObject;
                 // Formula fields, whose data source contains "{@", are left as they are; only
                 // system information and query options fields are replaced.
-                if (fieldObject2.DataSourceName.Contains("{@"))
+                if (rasFieldObject.DataSourceName.Contains("{@"))
                 {
                     return;
                 }
-                if (fieldObject2.DataSourceName.Contains("SystemInformation"))
+                if (rasFieldObject.DataSourceName.Contains("SystemInformation"))
                 {
                     // The data source is stripped of its first and last characters and split on
-                    // '.', so a name such as "{SystemInformation.PrintDate}" gives array[1] =
+                    // '.', so a name such as "{SystemInformation.PrintDate}" gives arrQueries[1] =
                     // "PrintDate", the key looked up in SystemInformation. A name with no '.'
-                    // would leave array[1] out of range.
-                    array = fieldObject2.DataSourceName.Substring(1, fieldObject2.DataSourceName.Length - 2).Split('.');
+                    // would leave arrQueries[1] out of range.
+                    arrQueries = rasFieldObject.DataSourceName.Substring(1, rasFieldObject.DataSourceName.Length - 2).Split('.');
                     // Font and colour are read from the engine object before the RAS object is
                     // removed, since the engine lookup is by this name and the original object is
                     // gone afterwards.
-                    fieldObject = (CrystalDecisions.CrystalReports.Engine.FieldObject)_ReportDocument.ReportDefinition.ReportObjects[fieldObject2.Name];
-                    obsoleteFont = fieldObject.Font;
+                    fieldObject = (CrystalDecisions.CrystalReports.Engine.FieldObject)_ReportDocument.ReportDefinition.ReportObjects[rasFieldObject.Name];
+                    originalFont = fieldObject.Font;
                     color = fieldObject.Color;
-                    _reportObjectController.Remove(fieldObject2);
+                    _reportObjectController.Remove(rasFieldObject);
                     textObject.Paragraphs.RemoveAll();
                     paragraphTextElement = new ParagraphTextElementClass();
                     // When the key is missing, TryGetValue leaves text null, so the new text
                     // object shows no text.
-                    SystemInformation.TryGetValue(array[1], out text);
+                    SystemInformation.TryGetValue(arrQueries[1], out text);
                     paragraphTextElement.Text = text;
                     paragraph = new ParagraphClass();
                     paragraph.ParagraphElements.Add(paragraphTextElement);
                     textObject.Paragraphs.Add(paragraph);
                     // The text object takes the removed field's name, so the engine lookup further
                     // down finds the replacement under the same name.
-                    textObject.Name = fieldObject2.Name;
-                    textObject.Left = fieldObject2.Left;
-                    textObject.Width = fieldObject2.Width;
+                    textObject.Name = rasFieldObject.Name;
+                    textObject.Left = rasFieldObject.Left;
+                    textObject.Width = rasFieldObject.Width;
                     // The format is assigned from the field, and the centre alignment set next
                     // changes it before the object is added.
-                    textObject.Format = fieldObject2.Format;
-                    textObject.Height = fieldObject2.Height;
-                    textObject.Top = fieldObject2.Top;
+                    textObject.Format = rasFieldObject.Format;
+                    textObject.Height = rasFieldObject.Height;
+                    textObject.Top = rasFieldObject.Top;
                     textObject.Format.HorizontalAlignment = CrAlignmentEnum.crAlignmentHorizontalCenter;
                     // The replacement is added to the section the removed field was in, at index
                     // 0.
-                    _reportObjectController.Add(textObject, RCD.ReportDefinition.FindSectionByName(fieldObject2.SectionName), 0);
-                    textObject2 = (TextObject)_ReportDocument.ReportDefinition.ReportObjects[textObject.Name];
+                    _reportObjectController.Add(textObject, RCD.ReportDefinition.FindSectionByName(rasFieldObject.SectionName), 0);
+                    rptTextObject = (TextObject)_ReportDocument.ReportDefinition.ReportObjects[textObject.Name];
                     // Maps the field's original RAS alignment onto the engine enum so the
                     // replacement keeps the field's alignment. Any value not listed leaves the
                     // centre alignment set above.
-                    switch (fieldObject2.Format.HorizontalAlignment)
+                    switch (rasFieldObject.Format.HorizontalAlignment)
                     {
                         case CrAlignmentEnum.crAlignmentDecimal:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.Decimal;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.Decimal;
                             break;
                         case CrAlignmentEnum.crAlignmentDefault:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.DefaultAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.DefaultAlign;
                             break;
                         case CrAlignmentEnum.crAlignmentHorizontalCenter:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.HorizontalCenterAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.HorizontalCenterAlign;
                             break;
                         case CrAlignmentEnum.crAlignmentJustified:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.Justified;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.Justified;
                             break;
                         case CrAlignmentEnum.crAlignmentLeft:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.LeftAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.LeftAlign;
                             break;
                         case CrAlignmentEnum.crAlignmentRight:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.RightAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.RightAlign;
                             break;
                     }
-                    textObject2.ApplyFont(obsoleteFont);
-                    textObject2.Color = color;
+                    rptTextObject.ApplyFont(originalFont);
+                    rptTextObject.Color = color;
                 }
                 // Same replacement as the system information branch, but the value comes from
                 // QueryOptions. The same textObject instance is used, so a data source containing
                 // both names would go through both branches with one object.
-                if (fieldObject2.DataSourceName.Contains("QueryOptions"))
+                if (rasFieldObject.DataSourceName.Contains("QueryOptions"))
                 {
-                    array = fieldObject2.DataSourceName.Substring(1, fieldObject2.DataSourceName.Length - 2).Split('.');
-                    fieldObject = (CrystalDecisions.CrystalReports.Engine.FieldObject)_ReportDocument.ReportDefinition.ReportObjects[fieldObject2.Name];
-                    obsoleteFont = fieldObject.Font;
+                    arrQueries = rasFieldObject.DataSourceName.Substring(1, rasFieldObject.DataSourceName.Length - 2).Split('.');
+                    fieldObject = (CrystalDecisions.CrystalReports.Engine.FieldObject)_ReportDocument.ReportDefinition.ReportObjects[rasFieldObject.Name];
+                    originalFont = fieldObject.Font;
                     color = fieldObject.Color;
-                    _reportObjectController.Remove(fieldObject2);
+                    _reportObjectController.Remove(rasFieldObject);
                     textObject.Paragraphs.RemoveAll();
                     paragraphTextElement = new ParagraphTextElementClass();
-                    QueryOptions.TryGetValue(array[1], out text);
+                    QueryOptions.TryGetValue(arrQueries[1], out text);
                     paragraphTextElement.Text = text;
                     paragraph = new ParagraphClass();
                     paragraph.ParagraphElements.Add(paragraphTextElement);
                     textObject.Paragraphs.Add(paragraph);
-                    textObject.Name = fieldObject2.Name;
-                    textObject.Left = fieldObject2.Left;
-                    textObject.Width = fieldObject2.Width;
-                    textObject.Format = fieldObject2.Format;
-                    textObject.Height = fieldObject2.Height;
-                    textObject.Top = fieldObject2.Top;
+                    textObject.Name = rasFieldObject.Name;
+                    textObject.Left = rasFieldObject.Left;
+                    textObject.Width = rasFieldObject.Width;
+                    textObject.Format = rasFieldObject.Format;
+                    textObject.Height = rasFieldObject.Height;
+                    textObject.Top = rasFieldObject.Top;
                     textObject.Format.HorizontalAlignment = CrAlignmentEnum.crAlignmentHorizontalCenter;
-                    _reportObjectController.Add(textObject, RCD.ReportDefinition.FindSectionByName(fieldObject2.SectionName), 0);
-                    textObject2 = (TextObject)_ReportDocument.ReportDefinition.ReportObjects[textObject.Name];
-                    switch (fieldObject2.Format.HorizontalAlignment)
+                    _reportObjectController.Add(textObject, RCD.ReportDefinition.FindSectionByName(rasFieldObject.SectionName), 0);
+                    rptTextObject = (TextObject)_ReportDocument.ReportDefinition.ReportObjects[textObject.Name];
+                    switch (rasFieldObject.Format.HorizontalAlignment)
                     {
                         case CrAlignmentEnum.crAlignmentDecimal:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.Decimal;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.Decimal;
                             break;
                         case CrAlignmentEnum.crAlignmentDefault:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.DefaultAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.DefaultAlign;
                             break;
                         case CrAlignmentEnum.crAlignmentHorizontalCenter:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.HorizontalCenterAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.HorizontalCenterAlign;
                             break;
                         case CrAlignmentEnum.crAlignmentJustified:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.Justified;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.Justified;
                             break;
                         case CrAlignmentEnum.crAlignmentLeft:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.LeftAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.LeftAlign;
                             break;
                         case CrAlignmentEnum.crAlignmentRight:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.RightAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.RightAlign;
                             break;
                     }
                     // Here the mapped alignment is always overwritten with left alignment, so
                     // query option values display left aligned whatever the field used.
-                    textObject2.ObjectFormat.HorizontalAlignment = Alignment.LeftAlign;
-                    textObject2.ApplyFont(obsoleteFont);
-                    textObject2.Color = color;
+                    rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.LeftAlign;
+                    rptTextObject.ApplyFont(originalFont);
+                    rptTextObject.Color = color;
                 }
             }
             catch (Exception exception)
