@@ -174,7 +174,7 @@ namespace ZENVIVIK
                 string[] arrTextQueries = null;
                 RAS.TextObject _rasNewObject = null;
                 RAS.TextObject _rasTextObject = null;
-                RAS.Paragraph _ParaDateTime = null;
+                RAS.Paragraph _rasNewParagraph = null;
 
                 RAS.ParagraphTextElement _rasParaText = null;
                 RAS.ParagraphTextElement paraTextElement = null;
@@ -308,22 +308,22 @@ namespace ZENVIVIK
                         ((ISCRParagraphFieldElement)_rasQueryField).DataSource = strQueryName;
 
                         //To have a single Paragraph object to add back to the TextObject object
-                        if (_ParaDateTime == null)
+                        if (_rasNewParagraph == null)
                         {
-                            _ParaDateTime = new ParagraphClass();
+                            _rasNewParagraph = new ParagraphClass();
                         }
 
                         // Empty text is not added, so elements that resolve to nothing leave no
                         // empty run in the paragraph.
                         if (strTextQueryName != "")
                         {
-                            ((ISCRParagraphElements)_ParaDateTime.ParagraphElements).Add(_rasParaText);
+                            ((ISCRParagraphElements)_rasNewParagraph.ParagraphElements).Add(_rasParaText);
                             blnParagraph = true;
                         }
 
                         if (strQueryName != "")
                         {
-                            ((ISCRParagraphElements)_ParaDateTime.ParagraphElements).Add(_rasTextField);
+                            ((ISCRParagraphElements)_rasNewParagraph.ParagraphElements).Add(_rasTextField);
                             blnParagraph = true;
                         }
 
@@ -341,12 +341,12 @@ namespace ZENVIVIK
                     // paragraphs that produce nothing are dropped.
                     if (blnParagraph)
                     {
-                        ((ISCRParagraphs)_rasNewObject.Paragraphs).Add(_ParaDateTime);
+                        ((ISCRParagraphs)_rasNewObject.Paragraphs).Add(_rasNewParagraph);
                     }
 
                     // Reset so the next source paragraph starts a fresh paragraph.
                     blnParagraph = false;
-                    _ParaDateTime = null;
+                    _rasNewParagraph = null;
                 }
 
                 //Copy the Text Alignment from original to new object
@@ -355,7 +355,7 @@ namespace ZENVIVIK
 
 
                 //Copying the formatting to the new objects
-                RAS.ObjectFormat originalFormat2 = ((ISCRTextObject)_rasReportObject).Format;
+                RAS.ObjectFormat rasOriginalFormat = ((ISCRTextObject)_rasReportObject).Format;
 
 
 
@@ -370,7 +370,7 @@ namespace ZENVIVIK
 
                 // The RAS alignment is mapped onto the engine object. Values not listed leave it
                 // unchanged.
-                switch (((ISCRObjectFormat)originalFormat2).HorizontalAlignment)
+                switch (((ISCRObjectFormat)rasOriginalFormat).HorizontalAlignment)
                 {
 
                     case CrAlignmentEnum.crAlignmentDecimal:
