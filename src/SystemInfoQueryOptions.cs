@@ -302,8 +302,8 @@ namespace ZENVIVIK
                     ShowThemeOnReport();
                 #endregion
 
-                #region " Payment Options "
-                ApplyTranslation12(_ReportDocument);
+                #region " Translation "
+                ApplyTranslation(_ReportDocument);
                 #endregion
 
                 #region " Papersize "

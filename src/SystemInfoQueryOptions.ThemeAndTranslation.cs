@@ -1,5 +1,3 @@
-#region
-
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -11,8 +9,6 @@ using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.ReportAppServer.ClientDoc;
 using CrystalDecisions.ReportAppServer.Controllers;
 using sysproreportingservices;
-
-#endregion
 
 namespace ZENVIVIK
 {
@@ -518,12 +514,12 @@ namespace ZENVIVIK
                     // cast directly to the Crystal LineStyle enum.
                     if (Int32.Parse(_Node.Attributes.GetNamedItem("LineStyle").Value) == 0)
                     {
-                        ((ReportObject)(_LineObject)).ObjectFormat.EnableSuppress = true;
+                        _LineObject.ObjectFormat.EnableSuppress = true;
 
                     }
                     else
                     {
-                        ((ReportObject)(_LineObject)).ObjectFormat.EnableSuppress = false;
+                        _LineObject.ObjectFormat.EnableSuppress = false;
                         _LineObject.LineStyle = (CrystalDecisions.Shared.LineStyle)Int32.Parse(_Node.Attributes.GetNamedItem("LineStyle").Value);
                     }
 
@@ -598,7 +594,7 @@ namespace ZENVIVIK
                         font.Dispose();
                     }
 
-                    ((ReportObject)(_TextObject)).Border.BackgroundColor = System.Drawing.ColorTranslator.FromOle((Int32)UInt32.Parse(SectionNode.SelectSingleNode("TextObject").Attributes.GetNamedItem("BackColor").Value));
+                    _TextObject.Border.BackgroundColor = System.Drawing.ColorTranslator.FromOle((Int32)UInt32.Parse(SectionNode.SelectSingleNode("TextObject").Attributes.GetNamedItem("BackColor").Value));
                     _TextObject.Color = System.Drawing.ColorTranslator.FromWin32(Convert.ToInt32(SectionNode.SelectSingleNode("TextObject").Attributes.GetNamedItem("ForeColor").Value));
 
                 }
@@ -676,7 +672,7 @@ namespace ZENVIVIK
                         _Font.Dispose();
                         font.Dispose();
                     }
-                    ((ReportObject)(_FieldObject)).Border.BackgroundColor = System.Drawing.ColorTranslator.FromOle((Int32)UInt32.Parse(FieldNode.SelectSingleNode("FieldObject").Attributes.GetNamedItem("BackColor").Value));
+                    _FieldObject.Border.BackgroundColor = System.Drawing.ColorTranslator.FromOle((Int32)UInt32.Parse(FieldNode.SelectSingleNode("FieldObject").Attributes.GetNamedItem("BackColor").Value));
 
                 }
 
@@ -730,7 +726,7 @@ namespace ZENVIVIK
         /// <summary>
         /// Translation work horse.
         /// </summary>
-        private void ApplyTranslation12(ReportDocument _TranslateDocument)
+        private void ApplyTranslation(ReportDocument _TranslateDocument)
         {
             // Translates every text object in the document and, through recursion, in every
             // subreport it contains.
@@ -757,7 +753,7 @@ namespace ZENVIVIK
                             // contains them.
                             _SubReportDocument = _SubReportObject.OpenSubreport(_SubReportObject.SubreportName);
 
-                            ApplyTranslation12(_SubReportDocument);
+                            ApplyTranslation(_SubReportDocument);
                         }
                     }
 
@@ -772,10 +768,6 @@ namespace ZENVIVIK
                                 TextObject _TextObject = (TextObject)_Section.ReportObjects[index];
                                 // Objects whose name starts with "notrans", in any case, keep
                                 // their designed text.
-                                if (_TextObject.Name.ToLower().StartsWith("notrans"))
-                                {
-                                    continue;
-                                }
                                 if (_TextObject.Name.ToLower().StartsWith("notrans"))
                                 {
                                     continue;

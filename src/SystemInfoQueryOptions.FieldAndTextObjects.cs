@@ -28,138 +28,138 @@ namespace ZENVIVIK
                 // afterwards.
                 ReportObjectController _reportObjectController = ((ISCRReportDefController2) this.RCD.ReportDefController).ReportObjectController;
                 CrystalDecisions.CrystalReports.Engine.FieldObject fieldObject = null;
-                string[] array = null;
+                string[] arrQueries = null;
                 string text;
                 ParagraphTextElement paragraphTextElement = null;
                 CrystalDecisions.ReportAppServer.ReportDefModel.TextObject textObject = new TextObjectClass();
                 Paragraph paragraph = null;
-                TextObject textObject2 = null;
-                System.Drawing.Font obsoleteFont = null;
+                TextObject rptTextObject = null;
+                System.Drawing.Font originalFont = null;
                 System.Drawing.Color color;
-                CrystalDecisions.ReportAppServer.ReportDefModel.FieldObject fieldObject2 = (CrystalDecisions.ReportAppServer.ReportDefModel.FieldObject) _rasReportObject;
+                CrystalDecisions.ReportAppServer.ReportDefModel.FieldObject rasFieldObject = (CrystalDecisions.ReportAppServer.ReportDefModel.FieldObject) _rasReportObject;
                 // Formula fields, whose data source contains "{@", are left as they are; only
                 // system information and query options fields are replaced.
-                if (fieldObject2.DataSourceName.Contains("{@"))
+                if (rasFieldObject.DataSourceName.Contains("{@"))
                 {
                     return;
                 }
-                if (fieldObject2.DataSourceName.Contains("SystemInformation"))
+                if (rasFieldObject.DataSourceName.Contains("SystemInformation"))
                 {
                     // The data source is stripped of its first and last characters and split on
-                    // '.', so a name such as "{SystemInformation.PrintDate}" gives array[1] =
+                    // '.', so a name such as "{SystemInformation.PrintDate}" gives arrQueries[1] =
                     // "PrintDate", the key looked up in SystemInformation. A name with no '.'
-                    // would leave array[1] out of range.
-                    array = fieldObject2.DataSourceName.Substring(1, fieldObject2.DataSourceName.Length - 2).Split('.');
+                    // would leave arrQueries[1] out of range.
+                    arrQueries = rasFieldObject.DataSourceName.Substring(1, rasFieldObject.DataSourceName.Length - 2).Split('.');
                     // Font and colour are read from the engine object before the RAS object is
                     // removed, since the engine lookup is by this name and the original object is
                     // gone afterwards.
-                    fieldObject = (CrystalDecisions.CrystalReports.Engine.FieldObject)_ReportDocument.ReportDefinition.ReportObjects[fieldObject2.Name];
-                    obsoleteFont = fieldObject.Font;
+                    fieldObject = (CrystalDecisions.CrystalReports.Engine.FieldObject)_ReportDocument.ReportDefinition.ReportObjects[rasFieldObject.Name];
+                    originalFont = fieldObject.Font;
                     color = fieldObject.Color;
-                    _reportObjectController.Remove(fieldObject2);
+                    _reportObjectController.Remove(rasFieldObject);
                     textObject.Paragraphs.RemoveAll();
                     paragraphTextElement = new ParagraphTextElementClass();
                     // When the key is missing, TryGetValue leaves text null, so the new text
                     // object shows no text.
-                    SystemInformation.TryGetValue(array[1], out text);
+                    SystemInformation.TryGetValue(arrQueries[1], out text);
                     paragraphTextElement.Text = text;
                     paragraph = new ParagraphClass();
                     paragraph.ParagraphElements.Add(paragraphTextElement);
                     textObject.Paragraphs.Add(paragraph);
                     // The text object takes the removed field's name, so the engine lookup further
                     // down finds the replacement under the same name.
-                    textObject.Name = fieldObject2.Name;
-                    textObject.Left = fieldObject2.Left;
-                    textObject.Width = fieldObject2.Width;
+                    textObject.Name = rasFieldObject.Name;
+                    textObject.Left = rasFieldObject.Left;
+                    textObject.Width = rasFieldObject.Width;
                     // The format is assigned from the field, and the centre alignment set next
                     // changes it before the object is added.
-                    textObject.Format = fieldObject2.Format;
-                    textObject.Height = fieldObject2.Height;
-                    textObject.Top = fieldObject2.Top;
+                    textObject.Format = rasFieldObject.Format;
+                    textObject.Height = rasFieldObject.Height;
+                    textObject.Top = rasFieldObject.Top;
                     textObject.Format.HorizontalAlignment = CrAlignmentEnum.crAlignmentHorizontalCenter;
                     // The replacement is added to the section the removed field was in, at index
                     // 0.
-                    _reportObjectController.Add(textObject, RCD.ReportDefinition.FindSectionByName(fieldObject2.SectionName), 0);
-                    textObject2 = (TextObject)_ReportDocument.ReportDefinition.ReportObjects[textObject.Name];
+                    _reportObjectController.Add(textObject, RCD.ReportDefinition.FindSectionByName(rasFieldObject.SectionName), 0);
+                    rptTextObject = (TextObject)_ReportDocument.ReportDefinition.ReportObjects[textObject.Name];
                     // Maps the field's original RAS alignment onto the engine enum so the
                     // replacement keeps the field's alignment. Any value not listed leaves the
                     // centre alignment set above.
-                    switch (fieldObject2.Format.HorizontalAlignment)
+                    switch (rasFieldObject.Format.HorizontalAlignment)
                     {
                         case CrAlignmentEnum.crAlignmentDecimal:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.Decimal;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.Decimal;
                             break;
                         case CrAlignmentEnum.crAlignmentDefault:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.DefaultAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.DefaultAlign;
                             break;
                         case CrAlignmentEnum.crAlignmentHorizontalCenter:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.HorizontalCenterAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.HorizontalCenterAlign;
                             break;
                         case CrAlignmentEnum.crAlignmentJustified:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.Justified;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.Justified;
                             break;
                         case CrAlignmentEnum.crAlignmentLeft:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.LeftAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.LeftAlign;
                             break;
                         case CrAlignmentEnum.crAlignmentRight:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.RightAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.RightAlign;
                             break;
                     }
-                    textObject2.ApplyFont(obsoleteFont);
-                    textObject2.Color = color;
+                    rptTextObject.ApplyFont(originalFont);
+                    rptTextObject.Color = color;
                 }
                 // Same replacement as the system information branch, but the value comes from
                 // QueryOptions. The same textObject instance is used, so a data source containing
                 // both names would go through both branches with one object.
-                if (fieldObject2.DataSourceName.Contains("QueryOptions"))
+                if (rasFieldObject.DataSourceName.Contains("QueryOptions"))
                 {
-                    array = fieldObject2.DataSourceName.Substring(1, fieldObject2.DataSourceName.Length - 2).Split('.');
-                    fieldObject = (CrystalDecisions.CrystalReports.Engine.FieldObject)_ReportDocument.ReportDefinition.ReportObjects[fieldObject2.Name];
-                    obsoleteFont = fieldObject.Font;
+                    arrQueries = rasFieldObject.DataSourceName.Substring(1, rasFieldObject.DataSourceName.Length - 2).Split('.');
+                    fieldObject = (CrystalDecisions.CrystalReports.Engine.FieldObject)_ReportDocument.ReportDefinition.ReportObjects[rasFieldObject.Name];
+                    originalFont = fieldObject.Font;
                     color = fieldObject.Color;
-                    _reportObjectController.Remove(fieldObject2);
+                    _reportObjectController.Remove(rasFieldObject);
                     textObject.Paragraphs.RemoveAll();
                     paragraphTextElement = new ParagraphTextElementClass();
-                    QueryOptions.TryGetValue(array[1], out text);
+                    QueryOptions.TryGetValue(arrQueries[1], out text);
                     paragraphTextElement.Text = text;
                     paragraph = new ParagraphClass();
                     paragraph.ParagraphElements.Add(paragraphTextElement);
                     textObject.Paragraphs.Add(paragraph);
-                    textObject.Name = fieldObject2.Name;
-                    textObject.Left = fieldObject2.Left;
-                    textObject.Width = fieldObject2.Width;
-                    textObject.Format = fieldObject2.Format;
-                    textObject.Height = fieldObject2.Height;
-                    textObject.Top = fieldObject2.Top;
+                    textObject.Name = rasFieldObject.Name;
+                    textObject.Left = rasFieldObject.Left;
+                    textObject.Width = rasFieldObject.Width;
+                    textObject.Format = rasFieldObject.Format;
+                    textObject.Height = rasFieldObject.Height;
+                    textObject.Top = rasFieldObject.Top;
                     textObject.Format.HorizontalAlignment = CrAlignmentEnum.crAlignmentHorizontalCenter;
-                    _reportObjectController.Add(textObject, RCD.ReportDefinition.FindSectionByName(fieldObject2.SectionName), 0);
-                    textObject2 = (TextObject)_ReportDocument.ReportDefinition.ReportObjects[textObject.Name];
-                    switch (fieldObject2.Format.HorizontalAlignment)
+                    _reportObjectController.Add(textObject, RCD.ReportDefinition.FindSectionByName(rasFieldObject.SectionName), 0);
+                    rptTextObject = (TextObject)_ReportDocument.ReportDefinition.ReportObjects[textObject.Name];
+                    switch (rasFieldObject.Format.HorizontalAlignment)
                     {
                         case CrAlignmentEnum.crAlignmentDecimal:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.Decimal;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.Decimal;
                             break;
                         case CrAlignmentEnum.crAlignmentDefault:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.DefaultAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.DefaultAlign;
                             break;
                         case CrAlignmentEnum.crAlignmentHorizontalCenter:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.HorizontalCenterAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.HorizontalCenterAlign;
                             break;
                         case CrAlignmentEnum.crAlignmentJustified:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.Justified;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.Justified;
                             break;
                         case CrAlignmentEnum.crAlignmentLeft:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.LeftAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.LeftAlign;
                             break;
                         case CrAlignmentEnum.crAlignmentRight:
-                            textObject2.ObjectFormat.HorizontalAlignment = Alignment.RightAlign;
+                            rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.RightAlign;
                             break;
                     }
                     // Here the mapped alignment is always overwritten with left alignment, so
                     // query option values display left aligned whatever the field used.
-                    textObject2.ObjectFormat.HorizontalAlignment = Alignment.LeftAlign;
-                    textObject2.ApplyFont(obsoleteFont);
-                    textObject2.Color = color;
+                    rptTextObject.ObjectFormat.HorizontalAlignment = Alignment.LeftAlign;
+                    rptTextObject.ApplyFont(originalFont);
+                    rptTextObject.Color = color;
                 }
             }
             catch (Exception exception)
@@ -182,54 +182,52 @@ namespace ZENVIVIK
                 string text = "";
                 bool endSpace = false;
                 bool startSpace = false;
-                bool flag = false;
-                System.Drawing.Font obsoleteFont = null;
+                bool paragraphHasElements = false;
+                System.Drawing.Font originalFont = null;
                 System.Drawing.Color color;
-                CrystalDecisions.ReportAppServer.ReportDefModel.TextObject textObject2 = null;
-                CrystalDecisions.ReportAppServer.ReportDefModel.TextObject textObject3 = null;
+                CrystalDecisions.ReportAppServer.ReportDefModel.TextObject newTextObject = null;
                 Paragraph paragraph = null;
                 ParagraphFieldElement paragraphFieldElement = null;
                 ParagraphTextElement paragraphTextElement = null;
-                ParagraphFieldElement paragraphFieldElement2 = null;
-                CrystalDecisions.ReportAppServer.ReportDefModel.TextObject textObject4 = (CrystalDecisions.ReportAppServer.ReportDefModel.TextObject)_rasReportObject;
-                obsoleteFont = textObject.Font;
+                ParagraphFieldElement newFieldElement = null;
+                CrystalDecisions.ReportAppServer.ReportDefModel.TextObject rasTextObject = (CrystalDecisions.ReportAppServer.ReportDefModel.TextObject)_rasReportObject;
+                originalFont = textObject.Font;
                 color = textObject.Color;
-                textObject3 = textObject4;
                 // Holds the engine format before Modify and Refresh, whose settings are copied
                 // back at the end.
                 CrystalDecisions.CrystalReports.Engine.ObjectFormat objectFormat = textObject.ObjectFormat;
                 // A deep clone with emptied paragraphs is filled with the rebuilt elements and
                 // then swapped in for the original through Modify.
-                textObject2 = (CrystalDecisions.ReportAppServer.ReportDefModel.TextObject)((ISCRTextObject)textObject3).Clone(true);
-                ((ISCRTextObject)textObject2).Paragraphs.RemoveAll();
-                for (int i = 0; i < ((ISCRTextObject)textObject3).Paragraphs.Count; i++)
+                newTextObject = (CrystalDecisions.ReportAppServer.ReportDefModel.TextObject)((ISCRTextObject)rasTextObject).Clone(true);
+                ((ISCRTextObject)newTextObject).Paragraphs.RemoveAll();
+                for (int i = 0; i < ((ISCRTextObject)rasTextObject).Paragraphs.Count; i++)
                 {
                     // Each element is handled on its own: the buffers are cleared at the bottom of
                     // this loop, so translation never spans elements.
-                    for (int j = 0; j < ((ISCRTextObject)textObject3).Paragraphs[i].ParagraphElements.Count; j++)
+                    for (int j = 0; j < ((ISCRTextObject)rasTextObject).Paragraphs[i].ParagraphElements.Count; j++)
                     {
-                        if (((ISCRTextObject)textObject3).Paragraphs[i].ParagraphElements[j].Kind == CrParagraphElementKindEnum.crParagraphElementKindText)
+                        if (((ISCRTextObject)rasTextObject).Paragraphs[i].ParagraphElements[j].Kind == CrParagraphElementKindEnum.crParagraphElementKindText)
                         {
-                            ParagraphTextElement paragraphTextElement2 = null;
-                            paragraphTextElement2 = (ParagraphTextElement)((ISCRTextObject)textObject3).Paragraphs[i].ParagraphElements[j];
-                            if (((ISCRParagraphTextElement)paragraphTextElement2).Text != null)
+                            ParagraphTextElement sourceTextElement = null;
+                            sourceTextElement = (ParagraphTextElement)((ISCRTextObject)rasTextObject).Paragraphs[i].ParagraphElements[j];
+                            if (((ISCRParagraphTextElement)sourceTextElement).Text != null)
                             {
                                 // endSpace and startSpace record edge spaces on the source text,
                                 // so they can be put back around the translated text. Both are
                                 // reset after each element.
-                                if (((ISCRParagraphTextElement)paragraphTextElement2).Text.EndsWith(" "))
+                                if (((ISCRParagraphTextElement)sourceTextElement).Text.EndsWith(" "))
                                 {
                                     endSpace = true;
                                 }
-                                if (((ISCRParagraphTextElement)paragraphTextElement2).Text.StartsWith(" "))
+                                if (((ISCRParagraphTextElement)sourceTextElement).Text.StartsWith(" "))
                                 {
                                     startSpace = true;
                                 }
                                 // A text made of a single space is kept as is, without
                                 // translation.
-                                if (((ISCRParagraphTextElement)paragraphTextElement2).Text == " ")
+                                if (((ISCRParagraphTextElement)sourceTextElement).Text == " ")
                                 {
-                                    oTranslatedText += ((ISCRParagraphTextElement)paragraphTextElement2).Text;
+                                    oTranslatedText += ((ISCRParagraphTextElement)sourceTextElement).Text;
                                 }
                                 else
                                 {
@@ -237,11 +235,11 @@ namespace ZENVIVIK
                                     {
                                         // TrimEnd with an empty array trims all trailing white
                                         // space before translation. One space is added back after.
-                                        oTranslatedText = oTranslatedText + GetTranslateText(((ISCRParagraphTextElement)paragraphTextElement2).Text.TrimEnd(new char[0]), _rasReportObject.Name) + " ";
+                                        oTranslatedText = oTranslatedText + GetTranslateText(((ISCRParagraphTextElement)sourceTextElement).Text.TrimEnd(new char[0]), _rasReportObject.Name) + " ";
                                     }
                                     else
                                     {
-                                        oTranslatedText += GetTranslateText(((ISCRParagraphTextElement)paragraphTextElement2).Text, _rasReportObject.Name);
+                                        oTranslatedText += GetTranslateText(((ISCRParagraphTextElement)sourceTextElement).Text, _rasReportObject.Name);
                                     }
                                     if (startSpace)
                                     {
@@ -252,25 +250,25 @@ namespace ZENVIVIK
                                 }
                             }
                         }
-                        if (((ISCRTextObject)textObject3).Paragraphs[i].ParagraphElements[j].Kind == CrParagraphElementKindEnum.crParagraphElementKindField)
+                        if (((ISCRTextObject)rasTextObject).Paragraphs[i].ParagraphElements[j].Kind == CrParagraphElementKindEnum.crParagraphElementKindField)
                         {
                             paragraphFieldElement = null;
-                            paragraphFieldElement = (ParagraphFieldElement)((ISCRTextObject)textObject3).Paragraphs[i].ParagraphElements[j];
+                            paragraphFieldElement = (ParagraphFieldElement)((ISCRTextObject)rasTextObject).Paragraphs[i].ParagraphElements[j];
                             if (((ISCRParagraphFieldElement)paragraphFieldElement).DataSource != null)
                             {
                                 if (((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.ToString().Contains("SystemInformation"))
                                 {
                                     // Same key parsing as in SetupFieldObject:
-                                    // "{QueryOptions.Key}" gives "Key" in array[1]. A missing key
+                                    // "{QueryOptions.Key}" gives "Key" in arrQueries[1]. A missing key
                                     // gives null text and adds nothing.
-                                    string[] array = ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Substring(1, ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Length - 2).Split('.');
-                                    SystemInformation.TryGetValue(array[1], out text);
+                                    string[] arrQueries = ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Substring(1, ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Length - 2).Split('.');
+                                    SystemInformation.TryGetValue(arrQueries[1], out text);
                                     oTranslatedText += text;
                                 }
                                 else if (((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.ToString().Contains("QueryOptions"))
                                 {
-                                    string[] array2 = ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Substring(1, ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Length - 2).Split('.');
-                                    QueryOptions.TryGetValue(array2[1], out text);
+                                    string[] arrQueries = ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Substring(1, ((ISCRParagraphFieldElement)paragraphFieldElement).DataSource.Length - 2).Split('.');
+                                    QueryOptions.TryGetValue(arrQueries[1], out text);
                                     oTranslatedText += text;
                                 }
                                 else
@@ -286,43 +284,43 @@ namespace ZENVIVIK
                         ((ISCRParagraphTextElement)paragraphTextElement).Text = oTranslatedText;
                         // This new field element gets the data source, but the original
                         // paragraphFieldElement is the one added below.
-                        paragraphFieldElement2 = new ParagraphFieldElementClass();
-                        ((ISCRParagraphFieldElement)paragraphFieldElement2).DataSource = oFldDataSource;
+                        newFieldElement = new ParagraphFieldElementClass();
+                        ((ISCRParagraphFieldElement)newFieldElement).DataSource = oFldDataSource;
                         if (paragraph == null)
                         {
                             paragraph = new ParagraphClass();
                         }
-                        // Elements that give empty text and no kept field add nothing. flag
+                        // Elements that give empty text and no kept field add nothing. paragraphHasElements
                         // records whether the paragraph got any element, so empty paragraphs are
                         // not added.
                         if (oTranslatedText != "")
                         {
                             paragraph.ParagraphElements.Add(paragraphTextElement);
-                            flag = true;
+                            paragraphHasElements = true;
                         }
                         if (oFldDataSource != "")
                         {
                             paragraph.ParagraphElements.Add(paragraphFieldElement);
-                            flag = true;
+                            paragraphHasElements = true;
                         }
                         oTranslatedText = string.Empty;
                         oFldDataSource = string.Empty;
                         endSpace = false;
                         startSpace = false;
                     }
-                    ((ISCRTextObject)textObject2).TextObjectFormat = ((ISCRTextObject)textObject3).TextObjectFormat;
-                    if (flag)
+                    ((ISCRTextObject)newTextObject).TextObjectFormat = ((ISCRTextObject)rasTextObject).TextObjectFormat;
+                    if (paragraphHasElements)
                     {
-                        ((ISCRParagraphs)((ISCRTextObject)textObject2).Paragraphs).Add(paragraph);
+                        ((ISCRParagraphs)((ISCRTextObject)newTextObject).Paragraphs).Add(paragraph);
                     }
-                    flag = false;
+                    paragraphHasElements = false;
                     paragraph = null;
                 }
-                ((ISCRTextObject)textObject2).Format.HorizontalAlignment = ((ISCRTextObject)textObject3).Format.HorizontalAlignment;
+                ((ISCRTextObject)newTextObject).Format.HorizontalAlignment = ((ISCRTextObject)rasTextObject).Format.HorizontalAlignment;
                 // The RAS format is read before Modify, so the original alignment is still
                 // available for the engine object after the swap.
-                CrystalDecisions.ReportAppServer.ReportDefModel.ObjectFormat format = ((ISCRTextObject)textObject4).Format;
-                ((ISCRReportObjectController)((ISCRReportDefController2)this.RCD.ReportDefController).ReportObjectController).Modify((ISCRReportObject)textObject3, (ISCRReportObject)textObject2);
+                CrystalDecisions.ReportAppServer.ReportDefModel.ObjectFormat format = ((ISCRTextObject)rasTextObject).Format;
+                ((ISCRReportObjectController)((ISCRReportDefController2)this.RCD.ReportDefController).ReportObjectController).Modify((ISCRReportObject)rasTextObject, (ISCRReportObject)newTextObject);
                 oTranslatedText = string.Empty;
                 oFldDataSource = string.Empty;
                 switch (((ISCRObjectFormat)format).HorizontalAlignment)
@@ -357,7 +355,7 @@ namespace ZENVIVIK
                 // The engine ObjectFormat is disposed before new values are set, and the earlier
                 // objectFormat reference is the source for those values.
                 textObject.ObjectFormat.Dispose();
-                textObject.ApplyFont(obsoleteFont);
+                textObject.ApplyFont(originalFont);
                 textObject.Color = color;
                 textObject.ObjectFormat.HorizontalAlignment = objectFormat.HorizontalAlignment;
                 textObject.ObjectFormat.EnableSuppress = objectFormat.EnableSuppress;
@@ -388,12 +386,10 @@ namespace ZENVIVIK
                         // engine subreport's name, so both object models must list the subreports
                         // under the same names.
                         objReport = ((ISCRReportDefController2)((ISCRSubreportClientDocument)((ISCRSubreportController)RCD.SubreportController).GetSubreport(_ReportDocument.Subreports[i].Name)).ReportDefController).ReportObjectController;
-                        ReportObject _rasReportObject;
                         // GetAllReportObjects returns a collection taken before the loop. The
                         // field handling may remove and add objects while the loop runs.
-                        foreach (ReportObject tempLoopVar__rasReportObject in ((ISCRReportObjectController)objReport).GetAllReportObjects())
+                        foreach (ReportObject _rasReportObject in ((ISCRReportObjectController)objReport).GetAllReportObjects())
                         {
-                            _rasReportObject = tempLoopVar__rasReportObject;
                             SetupConditionalFormulas(_rasReportObject);
                             switch (((ISCRReportObject)_rasReportObject).Kind)
                             {
