@@ -55,7 +55,7 @@ namespace ZENVIVIK
                     // Loading by full strong name fails unless this exact engine version is
                     // resolvable, which is taken as the runtime being absent; the loaded assembly
                     // itself is not used.
-                    Assembly AsmLibrary = Assembly.Load("CrystalDecisions.CrystalReports.Engine, Version=12.0.2000.0, Culture=neutral,PublicKeyToken=692fbea5521e1304");
+                    Assembly.Load("CrystalDecisions.CrystalReports.Engine, Version=12.0.2000.0, Culture=neutral,PublicKeyToken=692fbea5521e1304");
                 }
                 catch (Exception)
                 {

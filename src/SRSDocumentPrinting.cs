@@ -88,7 +88,7 @@ namespace ZENVIVIK
 
                                 using (var reader = new StreamReader(stream))
                                 {
-                                    return Result = GetWCFOutputString(reader.ReadToEnd());
+                                    return GetWCFOutputString(reader.ReadToEnd());
                                 }
                             }
                         }

@@ -66,9 +66,7 @@ namespace ZENVIVIK
                     NewText.Append(pairText.Key).Append(":").Append(pairText.Value).Append(',');
                 }
 
-                string CurLine = NewText.ToString();
-
-                return CurLine = CurLine.TrimEnd(',');
+                return NewText.ToString().TrimEnd(',');
             }
             catch (Exception)
             {

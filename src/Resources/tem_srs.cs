@@ -234,8 +234,7 @@ namespace ZENVIVIK.Resources {
         public virtual string GetCustomizedCacheKey(RequestContext request)
         {
             // Returning null means no custom key, so the default caching key is used.
-            string key = null;
-            return key;
+            return null;
         }
     }
 }
