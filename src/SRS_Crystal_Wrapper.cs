@@ -51,9 +51,6 @@ namespace ZENVIVIK
                    PRO.AddPrinterPageRange(PD.PrinterSettings.FromPage, PD.PrinterSettings.ToPage);
                }
                PRO.Collated = PD.PrinterSettings.Collate;
-               
-
-               PRO.NumberOfCopies = (int)PD.PrinterSettings.Copies;
 
                PRO.PrinterName = PD.PrinterSettings.PrinterName;
 
