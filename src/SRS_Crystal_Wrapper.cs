@@ -45,7 +45,7 @@ namespace ZENVIVIK
                // Copies, page range, collation and printer name come from the dialog's printer
                // settings. The page range is added only when the user did not pick all pages.
                PrintReportOptions PRO = new PrintReportOptionsClass();
-               PRO.NumberOfCopies = (int)PD.PrinterSettings.Copies;
+               PRO.NumberOfCopies = PD.PrinterSettings.Copies;
                if (PD.PrinterSettings.PrintRange != System.Drawing.Printing.PrintRange.AllPages)
                {
                    PRO.AddPrinterPageRange(PD.PrinterSettings.FromPage, PD.PrinterSettings.ToPage);

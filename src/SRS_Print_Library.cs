@@ -25,7 +25,7 @@ namespace ZENVIVIK
                 PrintReportOptions o_PrintReportOptions = new PrintReportOptionsClass();
 
                 o_PrintReportOptions.PrinterName = PS.DefaultPageSettings.PrinterSettings.PrinterName;
-                o_PrintReportOptions.NumberOfCopies = (int)PS.Copies;
+                o_PrintReportOptions.NumberOfCopies = PS.Copies;
                 o_PrintReportOptions.Collated = PS.Collate;
                 if (PS.PrintRange != PrintRange.AllPages)
                 {
